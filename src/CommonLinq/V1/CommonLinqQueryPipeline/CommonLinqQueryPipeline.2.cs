@@ -1,0 +1,26 @@
+using System.Linq.Expressions;
+
+namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
+
+public enum CommonLinqQueryPipelineOutputMode
+{
+    RuntimeGeneratedType,
+    DictionaryRows,
+    StronglyTyped
+}
+
+/// <summary>
+/// Backend that the built expression targets: in memory, EF Core or MongoDB.
+/// </summary>
+public enum CommonLinqQueryPipelineTarget
+{
+    InMemory,
+    EntityFramework,
+    MongoDb
+}
+
+public enum CommonLinqQueryPipelineIssueSeverity
+{
+    Error,
+    Warning
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Threading;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BuildingBlocks.Core;
+
+public static class AppLockExtensions
+{
+    public static IAppLock GetRequiredAppLockService(
+        this IServiceProvider sp,
+        CancellationToken cancellationToken = default
+    )
+    {
+        // GetRequiredService throws InvalidOperationException when no IAppLock is registered,
+        // rather than returning null.
+        var result = sp.GetRequiredService<IAppLock>();
+
+        return result;
+    }
+}

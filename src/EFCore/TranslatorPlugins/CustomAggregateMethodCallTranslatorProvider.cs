@@ -1,0 +1,32 @@
+using System.Reflection;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Query;
+using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
+using Microsoft.EntityFrameworkCore.SqlServer.Query.Internal;
+
+namespace BuildingBlocks.EFCore.TranslatorPlugins;
+
+public class CustomAggregateMethodCallTranslatorProvider : SqlServerAggregateMethodCallTranslatorProvider
+{
+    public CustomAggregateMethodCallTranslatorProvider(RelationalAggregateMethodCallTranslatorProviderDependencies dependencies) : base(dependencies)
+    {
+    }
+
+    /// <summary>
+    /// A new plugin set is built on every call. The first translator that returns a non-null result
+    /// wins, and only when none matches does the SQL Server base provider run.
+    /// </summary>
+    public override SqlExpression? Translate(IModel model, MethodInfo method, EnumerableExpression source, IReadOnlyList<SqlExpression> arguments, IDiagnosticsLogger<DbLoggerCategory.Query> logger)
+    {
+        var _pluginTranslators = new CustomAggregateMethodCallTranslatorPlugins(this.Dependencies);
+
+        foreach (var tr in _pluginTranslators.Translators)
+        {
+            if (tr.Translate(method, source, arguments, logger) is { } result)
+                return result;
+        }
+
+        return base.Translate(model, method, source, arguments, logger);
+    }
+}

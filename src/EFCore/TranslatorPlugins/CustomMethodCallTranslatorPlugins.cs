@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Query;
+
+namespace BuildingBlocks.EFCore.TranslatorPlugins;
+
+public class CustomMethodCallTranslatorPlugins : IMethodCallTranslatorPlugin
+{
+    #region Fields and Constructors
+    public static readonly List<IMethodCallTranslator> MethodCallTranslators = [];
+    #endregion
+
+    public IEnumerable<IMethodCallTranslator> Translators => MethodCallTranslators;
+}

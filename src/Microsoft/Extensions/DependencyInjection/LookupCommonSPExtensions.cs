@@ -1,4 +1,4 @@
-using App.Grpc.Protobuf.Common.v1.CommonServiceLookupsService;
+using static App.Grpc.Protobuf.Common.v1.CommonServiceLookupsService;
 using BuildingBlocks.GrpcClient;
 using Microsoft.Extensions.Configuration;
 using Serilog;

@@ -1,0 +1,4 @@
+namespace BuildingBlocks.Core.Attributes;
+
+[AttributeUsage(AttributeTargets.Property)]
+public class EntityCodePropAttribute : Attribute;

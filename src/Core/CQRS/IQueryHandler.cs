@@ -1,0 +1,6 @@
+using MediatR;
+
+namespace BuildingBlocks.Core.CQRS;
+
+public interface IQueryHandler<in TQuery, TResponse> : IRequestHandler<TQuery, TResponse>
+    where TQuery : IQuery<TResponse>;

@@ -1,0 +1,3 @@
+namespace BuildingBlocks.Core.Event;
+
+public interface IIntegrationEvent;

@@ -2,8 +2,10 @@ using System.Runtime.CompilerServices;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Exceptions;
 using BuildingBlocks.Grpcs;
-using BuildingBlocks.NoSql.Services;
+using BuildingBlocks.Web;
 using MapsterMapper;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace BuildingBlocks.Abstractions.Persistence;

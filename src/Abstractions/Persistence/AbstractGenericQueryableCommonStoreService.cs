@@ -1,6 +1,6 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Grpcs;
-using BuildingBlocks.NoSql.Services;
+using BuildingBlocks.Web;
 using Microsoft.Extensions.Logging;
 
 namespace BuildingBlocks.Abstractions.Persistence;

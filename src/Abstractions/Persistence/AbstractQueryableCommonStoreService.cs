@@ -1,10 +1,9 @@
 using System.Runtime.CompilerServices;
 using App.Grpc.Protobuf.Common.v1.DTO;
-using BuildingBlocks.Abstractions.Grpc.Common;
 using BuildingBlocks.EFCore.EFQuery;
 using BuildingBlocks.Exceptions;
 using BuildingBlocks.Grpcs;
-using BuildingBlocks.NoSql.Services;
+using BuildingBlocks.Web;
 using Mapster;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.Extensions.Logging;
@@ -59,6 +58,11 @@ public abstract class AbstractQueryableCommonStoreService<TEntity, TKey, TEntity
     /// INCORRECT example: return query.Cast&lt;CommonLookupResDto&gt;(); // This will fail with a InvalidCastException
     /// </remarks>
     protected abstract IQueryable<CommonLookupResDto> QueryProjectToLookup(IQueryable<TEntity> query);
+
+    /// <summary>
+    /// Turns the request's string id into the entity key with the mapper.
+    /// </summary>
+    protected virtual TKey MapId(string id) => _mapper.Value.Map<TKey>(id);
 
     /// <summary>
     /// Executes a projected query (with Select) and returns results as a list.

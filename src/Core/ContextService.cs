@@ -5,18 +5,11 @@ namespace BuildingBlocks.Core;
 /// <summary>
 /// Thread-safe string-keyed store that accepts null values.
 /// </summary>
-public class ContextService : IContextService, ISingletonContextService, IScopedContextService
+public partial class ContextService : IContextService, ISingletonContextService, IScopedContextService
 {
     private readonly ConcurrentDictionary<string, object?> _store = new();
 
     public ConcurrentDictionary<string, object?> Store => _store;
-
-    public object Set(string id, object? value)
-    {
-        _store[id] = value;
-        // Returns the stored value, which may be null despite the non-nullable return type.
-        return value!;
-    }
 
     public object? Get(string id, object? defaultValue = null)
     {
@@ -65,27 +58,6 @@ public class ContextService : IContextService, ISingletonContextService, IScoped
 
         foreach (string? oldKey in thisStore.Keys.Except(tempCopy.Keys).ToList())
             thisStore.TryRemove(oldKey, out _);
-    }
-
-    /// <summary>
-    /// The closure gets null when the key is absent. Under contention it may run more than once, so
-    /// it should have no side effects.
-    /// </summary>
-    public object Override(string id, Func<object?, object?> closure)
-    {
-        return _store.AddOrUpdate(
-            id,
-            _ => closure(null)!,
-            (_, existingValue) => closure(existingValue)!
-        )!;
-    }
-
-    /// <summary>
-    /// An existing value wins, and the given value is stored only when the key is absent.
-    /// </summary>
-    public object GetOrSet(string id, object? value)
-    {
-        return _store.GetOrAdd(id, value)!;
     }
 
     public Dictionary<string, object?> GetContainer()

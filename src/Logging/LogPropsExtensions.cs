@@ -24,7 +24,7 @@ public static class LogPropsExtensions
         catch
         {
             // If a push throws, undo the ones already made so no property outlives the request.
-            foreach (var d in disposables) d.Dispose();
+            foreach (var d in Enumerable.Reverse(disposables)) d.Dispose();
             throw;
         }
     }
@@ -43,9 +43,9 @@ public static class LogPropsExtensions
         private readonly IReadOnlyCollection<IDisposable> _disposables;
         public CompositeDisposable(IReadOnlyCollection<IDisposable> disposables) => _disposables = disposables;
         /// <summary>
-        /// Disposes in insertion order, not reverse; pushes nest, so a different order than the
-        /// pushes may leave the log context out of step.
+        /// Disposes in reverse order: pushes nest, and each one restores the context to its state
+        /// before its own push.
         /// </summary>
-        public void Dispose() { foreach (var d in _disposables) d.Dispose(); }
+        public void Dispose() { foreach (var d in _disposables.Reverse()) d.Dispose(); }
     }
 }

@@ -1,0 +1,6 @@
+namespace BuildingBlocks.Core;
+
+public enum AcquireAppLockLevel
+{
+    Session
+}

@@ -1,0 +1,7 @@
+namespace BuildingBlocks.Core;
+
+public enum AcquireAppLockType
+{
+    Distributed,
+    Local
+}

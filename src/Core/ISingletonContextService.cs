@@ -1,0 +1,3 @@
+namespace BuildingBlocks.Core;
+
+public interface ISingletonContextService : IContextService;

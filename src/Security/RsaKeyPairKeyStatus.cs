@@ -1,0 +1,6 @@
+namespace BuildingBlocks.Security;
+
+public enum RsaKeyPairKeyStatus
+{
+    Active
+}

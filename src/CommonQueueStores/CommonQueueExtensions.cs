@@ -64,6 +64,8 @@ public static class CommonQueueExtensions
         // map.
         services.AddSingleton<CommonQueuePayloadTypeRegistry>(sp => CommonQueuePayloadTypeRegistry.Instance);
         services.AddScoped<ICommonQueueStore, MongoCommonQueueStore>();
+        // The store resolves the app lock in its constructor.
+        services.AddCustomAppLock();
         // Forwards to the scoped store so index setup resolves the same instance as the queue.
         services.AddScoped<IHasNoSqlEnsureIndexes>(sp => sp.GetRequiredService<ICommonQueueStore>());
         services.AddScoped<ICommonQueueCancellationService, CommonQueueCancellationService>();

@@ -1,6 +1,9 @@
 using System;
 using System.Threading;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using StackExchange.Redis;
 
 namespace BuildingBlocks.Core;
 
@@ -19,5 +22,18 @@ public static partial class AppLockExtensions
         var result = sp.GetRequiredService<IAppLock>();
 
         return result;
+    }
+
+    /// <summary>
+    /// Registers the app lock once. Distributed locks connect to Redis at ConnectionStrings:Redis on
+    /// first use; Local locks need nothing.
+    /// </summary>
+    public static IServiceCollection AddCustomAppLock(this IServiceCollection services)
+    {
+        services.TryAddSingleton<IConnectionMultiplexer>(sp => ConnectionMultiplexer.Connect(
+            sp.GetRequiredService<IConfiguration>().GetConnectionString("Redis")
+            ?? throw new InvalidOperationException("ConnectionStrings:Redis is not configured.")));
+        services.TryAddSingleton<IAppLock, AppLock>();
+        return services;
     }
 }

@@ -99,6 +99,8 @@ public static class Extensions
         services.AddTransient<INotificationHandler<RequestForMigrateAndSeedDatabaseCreatedDomainEvent>, RequestFroMigrateAndSeedDatabaseCreatedNotificationHandler>();
         // One hosted service is registered per context type.
         services.AddHostedService<MigrationAndSeedDatabaseHostedService<TContext>>();
+        // The migrations take a distributed lock per data source.
+        services.AddCustomAppLock();
         return services;
     }
 

@@ -14,7 +14,7 @@ namespace BuildingBlocks.CommonQueueStores;
 /// </summary>
 /// <param name="ProcessId">شناسه پردازش هدف</param>
 /// <param name="CancelAfter">اختیاری: زمان پس از آن که لغو فعال می‌شود (کاهش فشار لغو فوری برای عملیات طولانی)</param>
-public record DistributedProcessCancellationToken(string ProcessId, TimeSpan? CancelAfter);
+public record DistributedProcessCancellationToken(string ProcessId, TimeSpan? CancelAfter = null);
 
 /// <summary>
 /// فروشگاه ترد-سیف توکن‌های لغو (CancellationTokens) مبتنی بر شناسه پردازش (Process ID).
@@ -225,12 +225,12 @@ public class ProcessCancellationStore : IProcessCancellationStore, IDisposable
     /// </summary>
     private void CleanupExpired(object? state)
     {
-        var cutoff = DateTime.UtcNow.AddHours(1);
+        var cutoff = DateTime.UtcNow.AddHours(-1);
         // Iterating a snapshot lets entries be removed during the loop without disturbing
         // enumeration.
         foreach (var kvp in _store.ToArray())
         {
-            if (kvp.Value.RegisteredAt >= cutoff || kvp.Value.Cts.Token.IsCancellationRequested)
+            if (kvp.Value.RegisteredAt <= cutoff || kvp.Value.Cts.Token.IsCancellationRequested)
             {
                 if (_store.TryRemove(kvp.Key, out var record))
                 {

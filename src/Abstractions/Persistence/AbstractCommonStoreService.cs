@@ -243,7 +243,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
 
         // Goes through the virtual GetAllAsync, so an override also handles by-id lists and its
         // reply wrapping applies.
-        return GetAllAsync(reqDto);
+        return GetAllAsync(reqDto, cancellationToken);
     }
 
     public async Task<TEntityResMessage> GetByIdAsync(CommonActionByIdReqDto req,
@@ -395,7 +395,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
             }
         };
 
-        return LookupGetAllAsync(reqDto);
+        return LookupGetAllAsync(reqDto, cancellationToken);
     }
 
     public virtual async Task<CommonLookupResDtoMessage> LookupGetByIdAsync(CommonActionByIdReqDto req,

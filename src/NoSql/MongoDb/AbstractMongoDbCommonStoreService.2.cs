@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Abstractions.Persistence;
 using BuildingBlocks.Core.Model;
+using BuildingBlocks.Exceptions;
 using BuildingBlocks.Grpcs;
 using BuildingBlocks.NoSql.Services;
 using BuildingBlocks.Web;
@@ -66,7 +67,27 @@ public abstract class AbstractMongoDbCommonStoreService<
             mongoClient.GetDatabase(dbName).GetCollection<TEntity>(collectionName));
     }
 
+    /// <summary>
+    /// Builds the client from the settings' connection string; the database defaults to the
+    /// settings' one and the collection to the entity type name.
+    /// </summary>
+    protected AbstractMongoDbCommonStoreService(
+        ILogger logger,
+        IServiceProvider serviceProvider,
+        ObroLixNoSqlSettings noSqlSettings,
+        ICurrentTenantAndUserProvider currentTenant,
+        int sharedLevel,
+        string? dbName = null,
+        string? collectionName = null)
+        : this(logger, serviceProvider, new MongoClient(noSqlSettings.ConnectionString),
+            dbName ?? noSqlSettings.DatabaseName, collectionName ?? typeof(TEntity).Name)
+    {
+    }
+
     public override IQueryable<TEntity> GetQuery() => _collection.Value.AsQueryable();
+
+    protected override IQueryable<CommonLookupResDto> QueryProjectToLookup(IQueryable<TEntity> query)
+        => query.Select(e => new CommonLookupResDto { Id = e.Id!.ToString(), Text = e.Id!.ToString() });
 
     protected override async Task<TEntityResData> InternalAddAsync(TAddEntityReqMessage req, CancellationToken cancellationToken = default)
     {
@@ -83,7 +104,7 @@ public abstract class AbstractMongoDbCommonStoreService<
             audit.LastModified = DateTime.UtcNow;
         }
 
-        await _collection.Value.InsertOneAsync(entity);
+        await _collection.Value.InsertOneAsync(entity, cancellationToken: cancellationToken);
         return _mapper.Value.Map<TEntityResData>(entity);
     }
 
@@ -142,8 +163,9 @@ public abstract class AbstractMongoDbCommonStoreService<
         // not bumped.
         if (!updateDefs.Any())
         {
-            // fallback: return current entity without modifications
-            var existing = await _collection.Value.Find(filter).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
+            // fallback: return current entity without modifications; an unknown id is a 404
+            var existing = await _collection.Value.Find(filter).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false)
+                ?? throw new NotFoundException($"Entity with Id '{req.Id}' was not found.");
             return _mapper.Value.Map<TEntityResData>(existing);
         }
 
@@ -153,7 +175,7 @@ public abstract class AbstractMongoDbCommonStoreService<
         var combined = Builders<TEntity>.Update.Combine(updateDefs);
 
         // After makes the response show the new values. With upsert off, an unknown id matches
-        // nothing and leads to the KeyNotFoundException below.
+        // nothing and leads to the NotFoundException (404) below.
         var options = new FindOneAndUpdateOptions<TEntity>
         {
             ReturnDocument = ReturnDocument.After,
@@ -162,7 +184,7 @@ public abstract class AbstractMongoDbCommonStoreService<
 
         var updated = await _collection.Value.FindOneAndUpdateAsync(filter, combined, options, cancellationToken).ConfigureAwait(false);
         if (updated is null)
-            throw new KeyNotFoundException($"Entity with Id '{req.Id}' was not found.");
+            throw new NotFoundException($"Entity with Id '{req.Id}' was not found.");
 
         return _mapper.Value.Map<TEntityResData>(updated);
     }

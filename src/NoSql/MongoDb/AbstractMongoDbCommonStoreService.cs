@@ -33,8 +33,8 @@ namespace BuildingBlocks.NoSql.MongoDb
             ObroLixNoSqlSettings noSqlSettings,
             ICurrentTenantAndUserProvider currentTenant,
             int sharedLevel,
-            string dbName,
-            string collectionName
+            string? dbName = null,
+            string? collectionName = null
         )
             : base(
                 logger,
@@ -80,8 +80,8 @@ namespace BuildingBlocks.NoSql.MongoDb
             ObroLixNoSqlSettings noSqlSettings,
             ICurrentTenantAndUserProvider currentTenant,
             int sharedLevel,
-            string dbName,
-            string collectionName
+            string? dbName = null,
+            string? collectionName = null
         )
             : base(
                 logger,
@@ -164,8 +164,8 @@ namespace BuildingBlocks.NoSql.MongoDb
             ObroLixNoSqlSettings noSqlSettings,
             ICurrentTenantAndUserProvider currentTenant,
             int sharedLevel,
-            string dbName,
-            string collectionName
+            string? dbName = null,
+            string? collectionName = null
         )
             : base(
                 logger,

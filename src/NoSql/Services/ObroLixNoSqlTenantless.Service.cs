@@ -13,14 +13,14 @@ public class EllaTixNoSqlTenantlessService<TEntity>
     where TEntity : class, IHasIdProp<string>, ICustomGrpcResponseData
 {
     /// <summary>
-    /// The literal true is the only thing this constructor adds over the base call; the tenant
-    /// provider is still passed through.
+    /// The literal false (no tenant id in the collection name) is the only thing this constructor
+    /// adds over the base call; the tenant provider is still passed through.
     /// </summary>
     public EllaTixNoSqlTenantlessService(
         IServiceProvider sp,
         IOptions<ObroLixNoSqlSettings> options,
         ICurrentTenantAndUserProvider currentTenant)
-        : base(sp, options, currentTenant, true)
+        : base(sp, options, currentTenant, false)
     {
     }
 }

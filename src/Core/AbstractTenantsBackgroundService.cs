@@ -7,6 +7,8 @@ using BuildingBlocks.Web;
 using System.Linq.Expressions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
 namespace BuildingBlocks.Core;
@@ -38,6 +40,14 @@ public abstract class
 {
     private IOptionsMonitor<TOptions> _options;
 
+    protected AbstractTenantsBackgroundService(IServiceScopeFactory serviceScopeFactory, ILogger logger, IOptionsMonitor<TOptions> options)
+        : base(serviceScopeFactory, logger, options.CurrentValue.WithSharedTenant, options.CurrentValue.WithAppMasterTenant,
+            throwIfError: options.CurrentValue.ThrowIfErrorTenant,
+            startDelay: TimeSpan.FromMilliseconds(options.CurrentValue.StartDelayFromMilliseconds))
+    {
+        _options = options;
+    }
+
     /// <summary>
     /// CurrentValue is read on every access, so reloaded configuration takes effect without a
     /// restart.
@@ -66,4 +76,96 @@ public abstract class
     protected override TimeSpan TenantRetryDelay => _options.CurrentValue.TenantRetryDelayFromMilliseconds > 0
         ? TimeSpan.FromMilliseconds(_options.CurrentValue.TenantRetryDelayFromMilliseconds)
         : base.TenantRetryDelay;
+}
+
+/// <summary>
+/// Runs TenantScopedStartAsync once per tenant of the catalogue, each in its own tenant scope, at
+/// most MaxParallelism at once; with EnableLoop, again after each LoopDelay until stopped.
+/// </summary>
+public abstract class AbstractTenantsBackgroundService : BackgroundService
+{
+    private const string AppMasterTenantId = "AAAAAAAA-AAAA-AAAA-AAAA-AAAAAAAAAAAA";
+
+    protected readonly IServiceScopeFactory _serviceScopeFactory;
+    protected readonly ILogger _logger;
+    private readonly bool _withSharedTenant;
+    private readonly bool _withAppMasterTenant;
+    private readonly bool _enableLoop;
+    private readonly TimeSpan _loopDelay;
+    private readonly bool _throwIfError;
+    private readonly TimeSpan _startDelay;
+
+    protected AbstractTenantsBackgroundService(IServiceScopeFactory serviceScopeFactory, ILogger logger, bool withSharedTenant, bool withAppMasterTenant,
+        bool enableLoop = false, TimeSpan? loopDelay = null, bool throwIfError = false, TimeSpan? startDelay = null)
+    {
+        _serviceScopeFactory = serviceScopeFactory;
+        _logger = logger;
+        _withSharedTenant = withSharedTenant;
+        _withAppMasterTenant = withAppMasterTenant;
+        _enableLoop = enableLoop;
+        _loopDelay = loopDelay ?? TimeSpan.FromMinutes(1);
+        _throwIfError = throwIfError;
+        _startDelay = startDelay ?? TimeSpan.Zero;
+    }
+
+    protected virtual int MaxParallelism => 1;
+    protected virtual bool EnableLoop => _enableLoop;
+    protected virtual TimeSpan LoopDelay => _loopDelay;
+    protected virtual int TenantMaxRetryAttempts => 0;
+    protected virtual TimeSpan TenantRetryDelay => TimeSpan.FromSeconds(5);
+
+    protected abstract Task TenantScopedStartAsync(AsyncServiceScope scope, ApplicationTenantInfo tenant, CancellationToken cancellationToken);
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        if (_startDelay > TimeSpan.Zero)
+            await Task.Delay(_startDelay, stoppingToken);
+        await InternalStartAsync(stoppingToken);
+    }
+
+    protected virtual async Task InternalStartAsync(CancellationToken stoppingToken)
+    {
+        while (true)
+        {
+            List<ApplicationTenantInfo> tenants;
+            await using (var scope = _serviceScopeFactory.CreateAsyncScope())
+                tenants = (await scope.ServiceProvider.GetRequiredService<ILordezoTenantsService>().GetAllAsync()).ToList();
+            if (_withSharedTenant)
+                tenants.Add(ApplicationTenantInfo.CreateDefaultSharedInstance());
+            if (!_withAppMasterTenant)
+                tenants.RemoveAll(t => string.Equals(t.Id, AppMasterTenantId, StringComparison.OrdinalIgnoreCase));
+
+            await Parallel.ForEachAsync(tenants, new ParallelOptions { MaxDegreeOfParallelism = MaxParallelism, CancellationToken = stoppingToken },
+                (tenant, ct) => new ValueTask(RunTenantAsync(tenant, ct)));
+
+            if (!EnableLoop || stoppingToken.IsCancellationRequested)
+                return;
+            await Task.Delay(LoopDelay, stoppingToken);
+        }
+    }
+
+    private async Task RunTenantAsync(ApplicationTenantInfo tenant, CancellationToken cancellationToken)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                await using var scope = new AsyncServiceScope(_serviceScopeFactory.CreateTenantScope(tenant));
+                await TenantScopedStartAsync(scope, tenant, cancellationToken);
+                return;
+            }
+            catch (Exception ex) when (attempt < TenantMaxRetryAttempts && !cancellationToken.IsCancellationRequested)
+            {
+                _logger.LogWarning("{Service} tenant {TenantId} failed (attempt {Attempt}): {Msg}", GetType().Name, tenant.Id, attempt + 1, ex.Message);
+                await Task.Delay(TenantRetryDelay, cancellationToken);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "{Service} tenant {TenantId} failed", GetType().Name, tenant.Id);
+                if (_throwIfError)
+                    throw;
+                return;
+            }
+        }
+    }
 }

@@ -8,7 +8,7 @@ namespace BuildingBlocks.Core;
 /// Replaces known __TOKEN__ placeholders with context values, either in a string or in the writable
 /// string properties of an object graph.
 /// </summary>
-public class ContextValueResolver : IContextValueResolver
+public partial class ContextValueResolver : IContextValueResolver
 {
     protected readonly AppOptions _appOptions;
 

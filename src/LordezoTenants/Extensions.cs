@@ -1,9 +1,7 @@
 using Finbuckle.MultiTenant;
 using Finbuckle.MultiTenant.AspNetCore;
-using Finbuckle.MultiTenant.EntityFrameworkCore.Stores.EFCoreStore;
-using BuildingBlocks.LordezoTenants.Data;
 using BuildingBlocks.LordezoTenants.Models;
-using BuildingBlocks.LordezoTenants.ViewModels;
+using BuildingBlocks.Web;
 using MediatR;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Authorization;
@@ -14,6 +12,7 @@ using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 
@@ -41,6 +40,13 @@ public static partial class Extensions
 
     public static string ReplaceTenantPropValue(this string val, BuildingBlocks.Web.AppOptions appOptions, string identifier, string id, string tenantGroup)
       => ReplaceTenantPropValue(val, appOptions.Name, identifier, id, appOptions.ServicePlatform, appOptions.ServiceClusterName, tenantGroup);
+
+    /// <summary>
+    /// Fills the service tokens only; the tenant tokens stay.
+    /// </summary>
+    public static string ReplaceTenantPropValue(this string val, BuildingBlocks.Web.AppOptions appOptions)
+      => val.Replace("__SANEDTENANTSERVICECLUSTER__", String.IsNullOrWhiteSpace(appOptions.ServiceClusterName) ? appOptions.Name : appOptions.ServiceClusterName)
+        .Replace("__SANEDTENANTSERVICE__", appOptions.Name).Replace("__SERVICEPLATFORM__", appOptions.ServicePlatform);
 
     public static MultiTenantBuilder<ApplicationTenantInfo> WithCustomPerTenantOpenIdConnectOptions(this MultiTenantBuilder<ApplicationTenantInfo> finbuckleMultiTenantBuilder, IServiceCollection services, string[] addtionalAllowedUrls = null)
     {
@@ -205,6 +211,23 @@ public static partial class Extensions
         });
         return finbuckleMultiTenantBuilder;
     }
+    /// <summary>
+    /// Resolves each request's tenant from the TenantIdentifier, else TenantId, item that
+    /// UseCustomMultiTenant sets, in the catalogue: the one registered before (as
+    /// ILordezoTenantsService), else the remote LordezoTenantsService; one singleton serves as both
+    /// catalogue and store.
+    /// </summary>
+    public static MultiTenantBuilder<ApplicationTenantInfo> AddCustomMultiTenantWithoutAuth(this IServiceCollection services, IConfiguration configuration, IWebHostEnvironment env)
+    {
+        services.AddHttpContextAccessor();
+        services.TryAddScoped<ICurrentTenantAndUserProvider, CurrentTenantAndUserProvider>();
+        services.TryAddSingleton<ILordezoTenantsService, LordezoTenantsService>();
+        services.TryAddSingleton(sp => (LordezoTenantsService)sp.GetRequiredService<ILordezoTenantsService>());
+        return services.AddMultiTenant<ApplicationTenantInfo>()
+            .WithDelegateStrategy(ctx => Task.FromResult((ctx.Items["TenantIdentifier"] ?? ctx.Items["TenantId"]) as string))
+            .WithStore<LordezoTenantsService>(ServiceLifetime.Singleton);
+    }
+
     public static MultiTenantBuilder<ApplicationTenantInfo> AddCustomMultiTenant(this IServiceCollection services, IConfiguration configuration, IWebHostEnvironment env)
         => services.AddCustomMultiTenantWithoutAuth(configuration, env).WithPerTenantAuthentication(op =>
     {

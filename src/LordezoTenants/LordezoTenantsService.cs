@@ -1,11 +1,12 @@
 using System.Collections.Concurrent;
 using App.Grpc.Protobuf.LordezoTenantsStore.v0101.DTO;
-using BuildingBlocks.Grpc.Clients.ExternalServices.Grpc.Tenants.SManagement;
 using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.Web;
 using Finbuckle.MultiTenant.Abstractions;
 using Google.Protobuf.Collections;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace BuildingBlocks.LordezoTenants;
 

@@ -3,10 +3,8 @@ using BuildingBlocks.EFCore;
 using BuildingBlocks.EFCore.EFQuery;
 using BuildingBlocks.Exceptions;
 using BuildingBlocks.LordezoTenants;
-using BuildingBlocks.LordezoTenants.Injection;
 using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.Web;
-using BuildingBlocks.Web.Authentication;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -25,6 +23,8 @@ namespace BuildingBlocks.Tenants {
         protected Lazy<ILordezoTenantsService> _tenantsService = new Lazy<ILordezoTenantsService>(() => sp.GetRequiredService<ILordezoTenantsService>());
 
         protected Lazy<ICurrentTenantAndUserProvider> _currentTenant = new Lazy<ICurrentTenantAndUserProvider>(() => sp.GetRequiredService<ICurrentTenantAndUserProvider>());
+
+        public virtual string GetCurrentGroupId() => _currentTenant.Value.GetCurrentTenantGroupId();
 
         public virtual async Task<IEnumerable<ApplicationTenantInfo>> GetAllTenantsAsync(CommonGetAllReqDto request = null, CancellationToken cancellationToken = default) {
             request = request ?? new();

@@ -1,7 +1,7 @@
-using BuildingBlocks.LordezoTenants.Injection;
 using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.Web;
 using System.Collections.Concurrent;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace BuildingBlocks.Tenants {
     /// <summary>
@@ -89,10 +89,12 @@ namespace BuildingBlocks.Tenants {
                         throw new InvalidOperationException("tenant id not found with id " + tenantId);
                     }
 
-                    // CreateTenantAsync on this service makes sure the ServiceProvider and DbContext are created for this tenant.
-                    scopeExists = _sp.CreateTenantAsyncScope(tenant);
+                    if (!TenantsScope.Value.TryGetValue(tenant.Id, out scopeExists)) {
+                        // CreateTenantAsync on this service makes sure the ServiceProvider and DbContext are created for this tenant.
+                        scopeExists = _sp.CreateTenantAsyncScope(tenant);
 
-                    TenantsScope.Value.TryAdd(tenantId, scopeExists);
+                        TenantsScope.Value.TryAdd(tenant.Id, scopeExists);
+                    }
                 }
 
                 return scopeExists;

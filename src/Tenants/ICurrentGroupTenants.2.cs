@@ -7,7 +7,7 @@ namespace BuildingBlocks.Tenants;
 /// Provides read-access to the tenants in the current request group and
 /// scoped context (all tenants the user represents in this HTTP request).
 /// </summary>
-public interface ICurrentGroupTenants
+public partial interface ICurrentGroupTenants
 {
     /// <summary>
     /// Tenant selected by the UI for this step level.

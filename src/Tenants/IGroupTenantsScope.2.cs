@@ -4,7 +4,7 @@ namespace BuildingBlocks.Tenants;
 /// Uses only per-tenant service scopes. Lifetime semantics (Singleton/Transient/Scoped) are respected.
 /// Scoped per background job / message handler - not shared across jobs.
 /// </summary>
-public interface IGroupTenantsScope : IAsyncDisposable
+public partial interface IGroupTenantsScope : IAsyncDisposable
 {
     /// <summary>
     /// True only for tenants already added to this scope.

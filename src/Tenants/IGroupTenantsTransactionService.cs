@@ -1,10 +1,5 @@
 namespace BuildingBlocks.Tenants;
 
-public interface IGroupTenantsTransactionService
+public partial interface IGroupTenantsTransactionService
 {
-    bool IsInGroupTenantsScopeTransaction();
-    /// <summary>
-    /// The returned handle is nullable; a using statement accepts null.
-    /// </summary>
-    IDisposable? BeginScope();
 }

@@ -1,0 +1,5 @@
+namespace BuildingBlocks.Web;
+
+public interface ISharedServiceProvider : IServiceProvider, IDisposable
+{
+}

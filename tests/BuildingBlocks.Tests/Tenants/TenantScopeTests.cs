@@ -1,0 +1,82 @@
+using BuildingBlocks.Core;
+using BuildingBlocks.LordezoTenants;
+using BuildingBlocks.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace BuildingBlocks.Tests.Tenants;
+
+public class TenantScopeTests
+{
+    private record TenantBound(ICurrentTenantAndUserProvider Provider);
+
+    [Fact(Timeout = 20000)]
+    public async Task A_tenant_scope_gives_its_services_that_tenant_and_leaves_the_caller_alone()
+    {
+        var builder = TenantsHost.Builder();
+        builder.Services.AddScoped<TenantBound>();
+        await using var app = builder.Build();
+
+        Assert.Equal(("id-a", "north", "bob"), await app.Services.InTenantAsync("alpha", sp =>
+        {
+            var p = sp.GetRequiredService<TenantBound>().Provider;
+            return (p.GetCurrentTenantId(), p.GetCurrentTenantGroupId(), p.GetCurrentUserName());
+        }));
+        Assert.Equal(("gamma", "id-c"), await app.Services.InTenantAsync("id-c", sp =>
+            (sp.GetRequiredService<TenantBound>().Provider.GetCurrentTenantIdentifier(), sp.GetRequiredService<TenantBound>().Provider.GetCurrentTenantGroupId())));
+
+        await using var callerScope = app.Services.CreateAsyncScope();
+        Assert.Equal("", callerScope.ServiceProvider.GetRequiredService<ICurrentTenantAndUserProvider>().GetCurrentTenantId());
+    }
+
+    [Fact(Timeout = 20000)]
+    public async Task The_shared_service_provider_resolves_in_the_shared_tenant_with_the_callers_user()
+    {
+        var builder = TenantsHost.Builder();
+        builder.Services.AddCustomSharedServiceProvider();
+        await using var app = builder.Build();
+
+        var (shared, caller) = await app.Services.InTenantAsync("alpha", sp =>
+        {
+            using var sharedSp = sp.GetSharedServiceProvider();
+            var p = sharedSp.GetSharedRequiredService<ICurrentTenantAndUserProvider>();
+            return ((p.GetCurrentTenantId(), p.GetCurrentApplicationTenantInfo()?.Name, p.GetCurrentUserId()),
+                sp.GetRequiredService<ICurrentTenantAndUserProvider>().GetCurrentTenantId());
+        });
+        Assert.Equal(("shared", "shared", "u-1"), shared);
+        Assert.Equal("id-a", caller);
+    }
+
+    [Fact(Timeout = 20000)]
+    public async Task Context_value_resolver_replaces_known_tokens_in_strings_and_object_graphs()
+    {
+        var builder = TenantsHost.Builder();
+        builder.Services.AddScoped<IContextValueResolver, ContextValueResolver>();
+        await using var app = builder.Build();
+
+        var (text, graph) = await app.Services.InTenantAsync("beta", sp =>
+        {
+            var resolver = sp.GetRequiredService<IContextValueResolver>();
+            return (resolver.Resolve("__SANEDTENANTSERVICECLUSTER__/__SANEDTENANTSERVICE__/__SERVICEPLATFORM__/__SANEDTENANTIDENTIFIER__/__SANEDTENANTID__/__SANEDTENANTGROUP__/__OTHER__"),
+                resolver.Resolve(new Holder { Inner = new Holder { Text = "db-__SANEDTENANTIDENTIFIER__" } }));
+        });
+        Assert.Equal("cluster/svc/plat/beta/id-b/North/__OTHER__", text);
+        Assert.Equal("db-beta", graph.Inner!.Text);
+    }
+
+    private class Holder
+    {
+        public string? Text { get; set; }
+        public Holder? Inner { get; set; }
+    }
+
+    [Fact]
+    public void Placeholders_fall_back_to_the_service_name_and_the_tenant_id()
+    {
+        var options = new AppOptions { Name = "svc", ServicePlatform = "plat" };
+        const string value = "__SANEDTENANTSERVICECLUSTER__.__SANEDTENANTSERVICE__.__SERVICEPLATFORM__.__SANEDTENANTIDENTIFIER__.__SANEDTENANTID__.__SANEDTENANTGROUP__";
+
+        Assert.Equal("svc.svc.plat.alpha.id-a.id-a", value.ReplaceTenantPropValue(options, "alpha", "id-a", " "));
+        Assert.Equal("svc.svc.plat.__SANEDTENANTIDENTIFIER__.__SANEDTENANTID__.__SANEDTENANTGROUP__", value.ReplaceTenantPropValue(options));
+    }
+}

@@ -1,0 +1,46 @@
+using App.Grpc.Protobuf.LordezoTenantsStore.v0101.DTO;
+using BuildingBlocks.LordezoTenants;
+using BuildingBlocks.Web;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace BuildingBlocks.Tests.Tenants;
+
+public class TenantStoreTests
+{
+    private static readonly Uri StoreAddress = new(Environment.GetEnvironmentVariable("BB_TEST_TENANTS_STORE") ?? "http://127.0.0.1:5101");
+
+    [Fact(Timeout = 20000)]
+    public async Task App_settings_store_lists_each_tenant_once_and_finds_it_by_id_or_identifier()
+    {
+        await using var app = TenantsHost.Builder().Build();
+        var store = app.Services.GetRequiredService<ILordezoTenantsService>();
+
+        Assert.Equal(["alpha", "beta", "gamma"], (await store.GetAllAsync()).Select(t => t.Identifier).Order());
+        Assert.Equal("id-b", (await store.TryGetAsync("BETA"))?.Id);
+        Assert.Equal("gamma", (await store.TryGetByIdentifierAsync("id-c"))?.Identifier);
+        Assert.Null(await store.TryGetAsync("unknown"));
+    }
+
+    [Fact(Timeout = 20000)]
+    public async Task Grpc_store_loads_the_remote_tenants_with_their_placeholders_filled()
+    {
+        var services = new ServiceCollection().AddLogging()
+            .AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(TenantsHost.Settings).Build())
+            .AddValidateOptions<AppOptions>()
+            .AddCustomTenantsStoreGrpcClient(configureClient: (_, o) => o.Address = StoreAddress)
+            .AddSingleton<ILordezoTenantsService, LordezoTenantsService>();
+        await using var sp = services.BuildServiceProvider();
+        var store = sp.GetRequiredService<ILordezoTenantsService>();
+
+        Assert.Equal(3, (await store.GetAllAsync()).Count());
+        var beta = await store.TryGetByIdentifierAsync("BETA");
+        Assert.Equal(("Data Source=svc-beta.db", "svc", "north"), (beta?.ConnectionString, beta?.OpenIdConnectClientId, beta?.CustomFields?["Group"]));
+
+        var client = sp.GetRequiredService<IAppTenantsStoreGrpcClient>();
+        var byId = await client.TryGetAsync(new TryGetRequest { Id = beta!.Id });
+        Assert.Equal("beta", byId.Data.Identifier);
+        Assert.Null((await client.TryGetByIdentifierAsync(new TryGetByIdentifierRequest { Identifier = "unknown" })).Data);
+    }
+}

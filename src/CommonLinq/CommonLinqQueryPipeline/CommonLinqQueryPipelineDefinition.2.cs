@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 
 namespace BuildingBlocks.CommonLinq.CommonLinqQueryPipeline;
 

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 
 namespace BuildingBlocks.CommonLinq.CommonLinqQueryPipeline;
 

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
+using BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 
 namespace BuildingBlocks.CommonLinq.CommonLinqQueryPipeline;
 

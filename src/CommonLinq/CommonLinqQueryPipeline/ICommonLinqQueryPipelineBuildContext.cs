@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 
 using Microsoft.Extensions.DependencyInjection;
+using BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 
 namespace BuildingBlocks.CommonLinq.CommonLinqQueryPipeline;
 

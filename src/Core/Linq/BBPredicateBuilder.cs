@@ -176,7 +176,7 @@ internal static class BBPredicateBuilder
         // Any logic value other than Xor yields NOT(a XOR b), which is true exactly when both
         // sides agree.
         var body = logic == LogicExpressionType.Xor
-            ? Expression.ExclusiveOr(a.Body, visitor.Visit(b.Body))
+            ? (Expression)Expression.ExclusiveOr(a.Body, visitor.Visit(b.Body))
             : Expression.Not(Expression.ExclusiveOr(a.Body, visitor.Visit(b.Body)));
         return Expression.Lambda<Func<T, bool>>(body, parma);
     }
@@ -190,7 +190,7 @@ internal static class BBPredicateBuilder
         {
             "eq" or "==" or "equals to" or "=" =>
                 MakeBinary(ExpressionType.Equal, left, value, right: right),
-            "neq" or "!=" or "<>" or "not equals to" =>
+            "neq" or "ne" or "!=" or "<>" or "not equals to" =>
                 MakeBinary(ExpressionType.NotEqual, left, value, right: right),
             "gt" or "greater than" or ">" =>
                 MakeBinary(ExpressionType.GreaterThan, left, value, right: right),

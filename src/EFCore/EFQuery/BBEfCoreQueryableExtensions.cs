@@ -2,12 +2,11 @@ using BuildingBlocks.Core;
 using BuildingBlocks.Core.Linq;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using Serilog;
 using System.Linq.Expressions;
 using System.Reflection.Emit;
 using System.Reflection;
-using BuildingBlocks.GrpcImpl.GrpcExtensionsImpl;
-using BuildingBlocks.Impl.QueryExtendFuncExtension;
 
 namespace BuildingBlocks.EFCore.EFQuery;
 
@@ -22,7 +21,7 @@ internal static class BBEfCoreQueryableExtensions
     /// <param name="classDynamicName"></param>
     /// <param name="classDynamicModule"></param>
     /// <returns></returns>
-    public static Type CustomCreateRunTimeTypeV2(Dictionary<string, Type> properties, Type tInhiritFrom,
+    public static Type CustomCreateRunTimeTypeV2(this Dictionary<string, Type> properties, Type tInhiritFrom,
         string assemblyDynamicName = "DynamicAssembly", string classDynamicName = "DynamicClass",
         string classDynamicModule = "MainModule", bool forceMapObjectTarget = false)
     {
@@ -136,13 +135,44 @@ internal static class BBEfCoreQueryableExtensions
     /// <param name="source"></param>
     /// <param name="filters"></param>
     /// <returns></returns>
-    public static IQueryable<TEntity> ApplyFiltersByFilterRuleSet<TEntity>(this IQueryable<TEntity> source,
-        FilterRuleSet filters) where TEntity : class
+    public static IQueryable<TEntity> ApplyFilters<TEntity>(this IQueryable<TEntity> source,
+        FilterRuleSet? filters) where TEntity : class
     {
-        var predicate = ApplyGroupFilter<TEntity>(filters);
+        var predicate = ApplyGroupFilter<TEntity>(filters!);
         Console.WriteLine(predicate);
         if (predicate != null)
             source = source.Where(predicate);
+        return source;
+    }
+
+    /// <summary>
+    /// Orders by each field in turn (OrderBy, then ThenBy); a field that is not a member of the
+    /// entity is logged and skipped.
+    /// </summary>
+    public static IQueryable<TEntity> ApplyOrders<TEntity>(this IQueryable<TEntity> source,
+        IDictionary<string, CommonPropOrderValue>? orders, Microsoft.Extensions.Logging.ILogger logger)
+    {
+        var ordered = false;
+        foreach (var (field, order) in orders ?? new Dictionary<string, CommonPropOrderValue>())
+        {
+            var parameter = Expression.Parameter(typeof(TEntity), "x");
+            Expression body;
+            try
+            {
+                body = field.Split('.').Aggregate((Expression)parameter, Expression.PropertyOrField);
+            }
+            catch (ArgumentException)
+            {
+                logger.LogWarning("ApplyOrders: {Field} is not a member of {Entity}", field, typeof(TEntity).Name);
+                continue;
+            }
+
+            var method = (ordered ? "ThenBy" : "OrderBy") + (order == CommonPropOrderValue.Desc ? "Descending" : "");
+            source = source.Provider.CreateQuery<TEntity>(Expression.Call(typeof(Queryable), method,
+                [typeof(TEntity), body.Type], source.Expression, Expression.Quote(Expression.Lambda(body, parameter))));
+            ordered = true;
+        }
+
         return source;
     }
 

@@ -5,7 +5,6 @@ using BuildingBlocks.Web;
 using BuildingBlocks.EFCore.EFQuery;
 using BuildingBlocks.CommonLinq.V1;
 using App.Grpc.Protobuf.Common.v1.DTO;
-using App.Grpc.Protobuf.Common.v1.Service;
 
 namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 

@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using BuildingBlocks.EFCore.EFQuery;
 using App.Grpc.Protobuf.Common.v1.DTO;
-using App.Grpc.Protobuf.Common.v1.Service;
 
 namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 
@@ -32,11 +31,11 @@ internal static class CommonLinqQueryPipelineFilterBuilder
 
         if (filter.Rules.Count == 0)
             yield return new CommonLinqQueryPipelineIssue("filter-empty", "Filter has no rules; it is a no-op.",
-                severity: CommonLinqQueryPipelineIssueSeverity.Warning);
+                Severity: CommonLinqQueryPipelineIssueSeverity.Warning);
 
         foreach (var name in FindMissingParameters(filter, parameters))
             yield return new CommonLinqQueryPipelineIssue("filter-param-missing",
-                $"Filter references parameter '@{name}' but no value is supplied in definition.Parameters.");
+                $"Filter references parameter '@{name}' but no value is supplied in definition.Constants.");
     }
 
     public static Expression BuildWhere(
@@ -113,8 +112,8 @@ internal static class CommonLinqQueryPipelineFilterBuilder
         {
             if (item.ValueCase == FilterRulesValue.ValueOneofCase.RuleSet)
             {
-                foreach (var name in FindMissingParameters(item.RuleSet, parameters))
-                    yield return name;
+                foreach (var nested in FindMissingParameters(item.RuleSet, parameters))
+                    yield return nested;
 
                 continue;
             }
@@ -147,10 +146,10 @@ internal sealed class FilterTransformHandler : IBuiltInTransformHandler
     public IEnumerable<CommonLinqQueryPipelineIssue> Check(QueryTransformDefinition transform,
         ICommonLinqQueryPipelineStageContext context)
         => CommonLinqQueryPipelineFilterBuilder.Check(context.ElementType,
-            ((FilterTransform)transform).Filter, parameters: null);
+            ((FilterTransform)transform).Filter, parameters: context.Definition.Constants!);
 
     public async Task<Expression> BuildAsync(QueryTransformDefinition transform,
         ICommonLinqQueryPipelineStageContext context, CancellationToken cancellationToken = default)
         => CommonLinqQueryPipelineFilterBuilder.BuildWhere(context.Current, context.ElementType,
-            ((FilterTransform)transform).Filter, parameters: null);
+            ((FilterTransform)transform).Filter, parameters: context.Definition.Constants!);
 }

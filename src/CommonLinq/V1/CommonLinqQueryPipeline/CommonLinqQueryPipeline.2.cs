@@ -2,13 +2,6 @@ using System.Linq.Expressions;
 
 namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 
-public enum CommonLinqQueryPipelineOutputMode
-{
-    RuntimeGeneratedType,
-    DictionaryRows,
-    StronglyTyped
-}
-
 /// <summary>
 /// Backend that the built expression targets: in memory, EF Core or MongoDB.
 /// </summary>

@@ -274,10 +274,10 @@ public sealed class CommonLinqQueryPipeline : ICommonLinqQueryPipeline
         {
             if (build)
                 expression = CommonLinqQueryPipelineFilterBuilder.BuildWhere(
-                    expression, source.ElementType, baseFilter, runtimeValues: null);
+                    expression, source.ElementType, baseFilter, parameters: definition.Constants!);
             else
                 foreach (var issue in CommonLinqQueryPipelineFilterBuilder.Check(
-                             source.ElementType, baseFilter, runtimeValues: null))
+                             source.ElementType, baseFilter, parameters: definition.Constants!))
                     issues.Add(issue with {DatasetId = dataset.Id});
         }
 

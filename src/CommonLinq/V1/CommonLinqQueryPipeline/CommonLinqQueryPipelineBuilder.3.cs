@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Core;
-using BuildingBlocks.CommonLinq.V1.CommonLinqExpression;
 
 namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 

@@ -8,12 +8,12 @@ public sealed record QueryDatasetDefinition {
     /// <summary>
     /// Root source for DTO input. Resolved from sources list pass to <see cref="ICommonLinqQueryPipeline" />.
     /// </summary>
-    public string FromSource { get; init; }
+    public string FromSource { get; set; }
 
     /// <summary>
     /// Reference to another dataset (must appear earlier or pipeline handles dependency order).
     /// </summary>
-    public string FromDatasetId { get; init; }
+    public string FromDatasetId { get; set; }
 
     public int? FromDatasetTransformResult { get; init; }
 

@@ -1,4 +1,3 @@
-using BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline.CommonLinqQueryPipelineTransforms;
 using Google.Protobuf;
 using System;
 using System.Linq;

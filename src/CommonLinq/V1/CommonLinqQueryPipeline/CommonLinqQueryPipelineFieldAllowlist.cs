@@ -1,5 +1,4 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
-using BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline.CommonLinqQueryPipelineTransforms;
 using System.Collections.Generic;
 using System.Linq;
 

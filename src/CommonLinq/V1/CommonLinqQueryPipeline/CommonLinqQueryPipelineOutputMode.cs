@@ -5,15 +5,14 @@ namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 /// </summary>
 public enum CommonLinqQueryPipelineOutputMode
 {
+    RuntimeGeneratedType,
+    DictionaryRows,
+
     /// <summary>
     /// Builds expressions against the original CLR types.
     /// Useful for in-memory repositories and LINQ providers that support normal member access.
     /// </summary>
     StronglyTyped,
 
-    /// <summary>
-    /// Builds projections and filters using dynamic string member access.
-    /// Useful for MongoDB-like providers that cannot translate projected CLR objects.
-    /// </summary>
-    Dynamic
+    Raw = RuntimeGeneratedType
 }

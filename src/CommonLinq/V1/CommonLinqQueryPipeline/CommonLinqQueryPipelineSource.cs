@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using App.Grpc.Protobuf.Common.v1.DTO;
-using BuildingBlocks.CommonLinq.V1.CommonLinqOperations;
 
 namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 

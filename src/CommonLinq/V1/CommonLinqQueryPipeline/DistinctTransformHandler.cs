@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using BuildingBlocks.CommonLinq.V1;
-using App.Grpc.Protobuf.Common.v1.Service;
 
 namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 
@@ -19,13 +18,13 @@ internal sealed class DistinctTransformHandler : IBuiltInTransformHandler
             yield return new CommonLinqQueryPipelineIssue("distinct-key-too-many",
                 "Distinct supports at most 7 fields.");
 
-        // Outside the Entity Framework target the warning is always raised, because DistinctBy may
-        // not translate on other providers.
-        if (context.BuildContext.Target != CommonLinqQueryPipelineBuildTarget.EntityFramework)
+        // Outside the InMemory target the warning is always raised, because DistinctBy may not
+        // translate on EF/Mongo providers.
+        if (context.BuildContext.Target != CommonLinqQueryPipelineTarget.InMemory)
             yield return new CommonLinqQueryPipelineIssue(
                 "distinct-fields-may-not-translate",
                 "Distinct over fields uses DistinctBy, which EF/Mongo providers may not translate; prefer group for server-side execution.",
-                severity: CommonLinqQueryPipelineIssueSeverity.Warning);
+                Severity: CommonLinqQueryPipelineIssueSeverity.Warning);
 
         foreach (var field in distinct.Fields)
         {

@@ -43,7 +43,7 @@ internal sealed class FirstLastTransformHandler : IBuiltInTransformHandler
             yield return new CommonLinqQueryPipelineIssue(
                 "last-without-sort",
                 "Last without a preceding sort is arbitrary; EF also requires an ordering to translate Last.",
-                severity: CommonLinqQueryPipelineIssueSeverity.Warning);
+                Severity: CommonLinqQueryPipelineIssueSeverity.Warning);
         }
     }
 

@@ -49,7 +49,7 @@ internal sealed class GroupTransformHandler : IBuiltInTransformHandler
         // An empty key list is only a warning. BuildAsync then groups by the constant 1, so all
         // rows fall into a single group.
         if (group.Keys.Count == 0)
-            yield return new CommonLinqQueryPipelineIssue("group-keys-empty", "Group requires at least one key.", severity: CommonLinqQueryPipelineIssueSeverity.Warning);
+            yield return new CommonLinqQueryPipelineIssue("group-keys-empty", "Group requires at least one key.", Severity: CommonLinqQueryPipelineIssueSeverity.Warning);
         // Seven keys is the hard limit enforced here. Unlike the empty-key warning, exceeding it
         // marks the transform invalid.
         if (group.Keys.Count > 7)
@@ -242,7 +242,7 @@ internal sealed class GroupTransformHandler : IBuiltInTransformHandler
         // Having runs after the Select, so its filter refers to output member names, including
         // aggregate results.
         if (group.Having is not null)
-            result = CommonLinqQueryPipelineFilterBuilder.BuildWhere(result, projectType, group.Having);
+            result = CommonLinqQueryPipelineFilterBuilder.BuildWhere(result, projectType, group.Having, parameters: null);
         // BuildAsync updates the context the same way Check does, so later stages see the grouped
         // element type and columns.
         var groupedContext = (CommonLinqQueryPipelineStageContext)context;

@@ -1,14 +1,14 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Grpcs;
 
-namespace BuildingBlocks.CommonLinq.V1;
+namespace BuildingBlocks.EFCore.EFQuery;
 
-public static class CommonLinqFiltersV3Extensions
+public static class FilterV1ToV3Extensions
 {
     /// <summary>
     /// Merges both FiltersV1 and FiltersV3 into a unified FilterRuleSet.
     /// </summary>
-    public static FilterRuleSet GetMergedFiltersV1ToV3<TRequest>(this TRequest req)
+    public static FilterRuleSet GetMergedFiltersV1NV3ToV3<TRequest>(this TRequest req)
         where TRequest : class, ICustomGrpcRequestMessageWithFiltersV1, ICustomGrpcRequestMessageWithFiltersV3
     {
         // The outer AND means a row must satisfy both the V3 rule set and the converted V1

@@ -17,14 +17,16 @@ public class TenantScopeTests
         builder.Services.AddScoped<TenantBound>();
         await using var app = builder.Build();
 
-        Assert.Equal(("id-a", "north", "bob"), await app.Services.InTenantAsync("alpha", sp =>
+        await using (var alpha = await app.Services.TenantScopeAsync("alpha"))
         {
-            var p = sp.GetRequiredService<TenantBound>().Provider;
-            return (p.GetCurrentTenantId(), p.GetCurrentTenantGroupId(), p.GetCurrentUserName());
-        }));
-        Assert.Equal(("gamma", "id-c"), await app.Services.InTenantAsync("id-c", sp =>
-            (sp.GetRequiredService<TenantBound>().Provider.GetCurrentTenantIdentifier(), sp.GetRequiredService<TenantBound>().Provider.GetCurrentTenantGroupId())));
-
+            var p = alpha.ServiceProvider.GetRequiredService<TenantBound>().Provider;
+            Assert.Equal(("id-a", "north", "bob"), (p.GetCurrentTenantId(), p.GetCurrentTenantGroupId(), p.GetCurrentUserName()));
+        }
+        await using (var gamma = await app.Services.TenantScopeAsync("id-c"))
+        {
+            var p = gamma.ServiceProvider.GetRequiredService<TenantBound>().Provider;
+            Assert.Equal(("gamma", "id-c"), (p.GetCurrentTenantIdentifier(), p.GetCurrentTenantGroupId()));
+        }
         await using var callerScope = app.Services.CreateAsyncScope();
         Assert.Equal("", callerScope.ServiceProvider.GetRequiredService<ICurrentTenantAndUserProvider>().GetCurrentTenantId());
     }
@@ -35,16 +37,14 @@ public class TenantScopeTests
         var builder = TenantsHost.Builder();
         builder.Services.AddCustomSharedServiceProvider();
         await using var app = builder.Build();
+        await using var alpha = await app.Services.TenantScopeAsync("alpha");
 
-        var (shared, caller) = await app.Services.InTenantAsync("alpha", sp =>
+        using (var shared = alpha.ServiceProvider.GetSharedServiceProvider())
         {
-            using var sharedSp = sp.GetSharedServiceProvider();
-            var p = sharedSp.GetSharedRequiredService<ICurrentTenantAndUserProvider>();
-            return ((p.GetCurrentTenantId(), p.GetCurrentApplicationTenantInfo()?.Name, p.GetCurrentUserId()),
-                sp.GetRequiredService<ICurrentTenantAndUserProvider>().GetCurrentTenantId());
-        });
-        Assert.Equal(("shared", "shared", "u-1"), shared);
-        Assert.Equal("id-a", caller);
+            var p = shared.GetSharedRequiredService<ICurrentTenantAndUserProvider>();
+            Assert.Equal(("shared", "shared", "u-1"), (p.GetCurrentTenantId(), p.GetCurrentApplicationTenantInfo()?.Name, p.GetCurrentUserId()));
+        }
+        Assert.Equal("id-a", alpha.ServiceProvider.GetRequiredService<ICurrentTenantAndUserProvider>().GetCurrentTenantId());
     }
 
     [Fact(Timeout = 20000)]
@@ -53,15 +53,12 @@ public class TenantScopeTests
         var builder = TenantsHost.Builder();
         builder.Services.AddScoped<IContextValueResolver, ContextValueResolver>();
         await using var app = builder.Build();
+        await using var beta = await app.Services.TenantScopeAsync("beta");
+        var resolver = beta.ServiceProvider.GetRequiredService<IContextValueResolver>();
 
-        var (text, graph) = await app.Services.InTenantAsync("beta", sp =>
-        {
-            var resolver = sp.GetRequiredService<IContextValueResolver>();
-            return (resolver.Resolve("__SANEDTENANTSERVICECLUSTER__/__SANEDTENANTSERVICE__/__SERVICEPLATFORM__/__SANEDTENANTIDENTIFIER__/__SANEDTENANTID__/__SANEDTENANTGROUP__/__OTHER__"),
-                resolver.Resolve(new Holder { Inner = new Holder { Text = "db-__SANEDTENANTIDENTIFIER__" } }));
-        });
-        Assert.Equal("cluster/svc/plat/beta/id-b/North/__OTHER__", text);
-        Assert.Equal("db-beta", graph.Inner!.Text);
+        Assert.Equal("cluster/svc/plat/beta/id-b/North/__OTHER__",
+            resolver.Resolve("__SANEDTENANTSERVICECLUSTER__/__SANEDTENANTSERVICE__/__SERVICEPLATFORM__/__SANEDTENANTIDENTIFIER__/__SANEDTENANTID__/__SANEDTENANTGROUP__/__OTHER__"));
+        Assert.Equal("db-beta", resolver.Resolve(new Holder { Inner = new Holder { Text = "db-__SANEDTENANTIDENTIFIER__" } }).Inner!.Text);
     }
 
     private class Holder

@@ -42,10 +42,6 @@ internal static class TenantsHost
         return builder;
     }
 
-    public static async Task<T> InTenantAsync<T>(this IServiceProvider sp, string tenantId, Func<IServiceProvider, T> read)
-    {
-        var tenant = await sp.GetRequiredService<ILordezoTenantsService>().TryGetAsync(tenantId);
-        await using var scope = sp.CreateTenantAsyncScope(tenant!, userName: "bob", userId: "u-1");
-        return read(scope.ServiceProvider);
-    }
+    public static async Task<AsyncServiceScope> TenantScopeAsync(this IServiceProvider sp, string tenantId)
+        => sp.CreateTenantAsyncScope((await sp.GetRequiredService<ILordezoTenantsService>().TryGetAsync(tenantId))!, userName: "bob", userId: "u-1");
 }

@@ -4,6 +4,7 @@ using BuildingBlocks.Exceptions;
 using BuildingBlocks.Tenants;
 using BuildingBlocks.Web;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -66,6 +67,12 @@ public class GroupTenantsTests : IAsyncLifetime
         Assert.Equal(("north", "alpha", "beta"), (group.GetCurrentGroupId(), (await group.GetGroupHeadTenantAsync())?.Identifier, (await group.GetTenantAsync("id-b"))?.Identifier));
         await Assert.ThrowsAsync<CustomForbiddenException>(() => group.GetTenantAsync("id-c"));
 
+        var http = alpha.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
+        http.HttpContext = new DefaultHttpContext { Request = { Headers = { ["X-Group-Tenants"] = " ,id-b,id-a" } } };
+        Assert.Equal("beta", (await group.GetSelectedTenantAsync())?.Identifier);
+        http.HttpContext.Request.Headers["X-Group-Tenants"] = "id-c";
+        await Assert.ThrowsAsync<CustomForbiddenException>(() => group.GetSelectedTenantAsync());
+
         await using var gamma = await _app.Services.TenantScopeAsync("gamma");
         Assert.Equal("gamma", (await gamma.ServiceProvider.GetRequiredService<ICurrentGroupTenants>().GetGroupHeadTenantAsync())?.Identifier);
     }
@@ -101,5 +108,17 @@ public class GroupTenantsTests : IAsyncLifetime
         Assert.Equal((2, 2), await Counts());
         Assert.False((await DefaultGroupTenantsScopeTransactionV2.ExecuteTransactionalAsync(await Stage(4, 1), default)).Success);
         Assert.Equal((2, 2), await Counts());
+    }
+
+    [Fact]
+    public void Group_transaction_flag_holds_for_its_scope_and_refuses_nesting()
+    {
+        var flag = new GroupTenantsTransactionService();
+        using (flag.BeginScope())
+        {
+            Assert.True(flag.IsInGroupTenantsScopeTransaction());
+            Assert.Throws<InvalidOperationException>(() => flag.BeginScope());
+        }
+        Assert.False(flag.IsInGroupTenantsScopeTransaction());
     }
 }

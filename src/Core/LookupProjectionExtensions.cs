@@ -58,20 +58,20 @@ public static class LookupProjectionExtensions
 
         List<MemberBinding> coreBindings = new()
         {
-            Expression.Bind(textProp, EnsureString(textExpr)),
-            Expression.Bind(idProp, ConvertIfNeeded(idExpr, idProp.PropertyType))
+            Expression.Bind(textProp, OrEmpty(textExpr)),
+            Expression.Bind(idProp, OrEmpty(idExpr))
         };
 
         if (avatarAttr != null)
         {
             var avatarExpr = Expression.Property(param, avatarAttr); // nullable string? or string
-            coreBindings.Add(Expression.Bind(avatarProp, EnsureString(avatarExpr))); // keeps null as null
+            coreBindings.Add(Expression.Bind(avatarProp, OrEmpty(avatarExpr))); // null becomes "" (protobuf setters reject null)
         }
 
         if (codeAttr != null)
         {
             var codeExpr = Expression.Property(param, codeAttr);
-            coreBindings.Add(Expression.Bind(codeProp, EnsureString(codeExpr)));
+            coreBindings.Add(Expression.Bind(codeProp, OrEmpty(codeExpr)));
         }
 
 
@@ -184,6 +184,9 @@ public static class LookupProjectionExtensions
 
     private static Expression EnsureString(Expression expr)
         => expr.Type == typeof(string) ? expr : BuildNullableToString(expr);
+
+    private static Expression OrEmpty(Expression expr)
+        => Expression.Coalesce(EnsureString(expr), Expression.Constant(string.Empty));
 
     /// <summary>
     /// Equal types pass through unchanged, so no redundant Convert node appears in the tree.

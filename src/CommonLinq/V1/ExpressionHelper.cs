@@ -57,7 +57,7 @@ public static class ExpressionHelper
     /// Swaps one parameter for another expression by reference identity; other parameters are left
     /// unchanged.
     /// </summary>
-    private class ParameterReplacer : ExpressionVisitor
+    internal class ParameterReplacer : ExpressionVisitor
     {
         private readonly ParameterExpression _oldParam;
         private readonly Expression _newParam;

@@ -178,6 +178,8 @@ internal sealed class ProjectTransformHandler : IBuiltInTransformHandler
                 var path = CommonLinqQueryPipelineMemberPath.ResolveField(context, context.ElementType, field.From!);
                 list.Add((field.Name, CommonLinqQueryPipelineMemberPath.BuildPath(parameter, path)));
             }
+            else if (field.Expression is LambdaExpression lambda)
+                list.Add((field.Name, new ExpressionHelper.ParameterReplacer(lambda.Parameters[0], parameter).Visit(lambda.Body)));
             else if (field.Expression is not null)
                 list.Add((field.Name, field.Expression));
             else
@@ -374,7 +376,9 @@ internal sealed class UnwindTransformHandler : IBuiltInTransformHandler
             "SelectMany",
             [sourceType, itemType],
             context.Current,
-            Expression.Quote(Expression.Lambda(collectionPath, parameter)));
+            Expression.Quote(Expression.Lambda(
+                typeof(Func<,>).MakeGenericType(sourceType, typeof(IEnumerable<>).MakeGenericType(itemType)),
+                collectionPath, parameter)));
     }
 
     private static Type? GetItemType(Type type)

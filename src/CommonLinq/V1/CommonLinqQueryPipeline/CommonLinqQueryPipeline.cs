@@ -78,10 +78,13 @@ public sealed class CommonLinqQueryPipeline : ICommonLinqQueryPipeline
         ArgumentNullException.ThrowIfNull(context);
         options ??= new CommonLinqQueryPipelineBuildOptions();
 
-        // Sources backed by a concrete query are baked in as constants, so those builds are not cached.
+        // Sources backed by a concrete query are baked in as constants, so those builds are not cached;
+        // nor are prebuilt expressions, whose text hides captured values.
         var cacheable = !options.DisableCache && definition.Datasets.All(d =>
-            d.FromSource is null
-            || (context.Sources.TryGetValue(d.FromSource, out var source) && source.DefaultQuery is null));
+            (d.FromSource is null
+            || (context.Sources.TryGetValue(d.FromSource, out var source) && source.DefaultQuery is null))
+            && !d.Transforms.Any(t => t is FilterPredicateTransform
+                || t is ProjectTransform p && (p.Expression is not null || p.Fields.Any(f => f.Expression is not null))));
         var cacheKey = cacheable ? CommonLinqQueryPipelineDefinitionHasher.Compute(definition, context, options) : null;
         if (cacheKey is not null && _cache.TryGetValue(cacheKey, out var cached))
             return cached;
@@ -135,7 +138,7 @@ public sealed class CommonLinqQueryPipeline : ICommonLinqQueryPipeline
         var countExpression = Expression.Lambda(
             Expression.Call(typeof(Queryable), nameof(Queryable.Count), new[] {countOutput.ElementType},
                 countOutput.Expression!),
-            walk.RootParameters);
+            countWalk.RootParameters);
 
         var result = new CommonLinqQueryPipelineBuildResult
         {

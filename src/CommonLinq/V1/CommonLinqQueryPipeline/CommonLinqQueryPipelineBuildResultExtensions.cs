@@ -26,6 +26,7 @@ public static class CommonLinqQueryPipelineBuildResultExtensions {
 
     public static T ExecuteSingle<T>(
         this CommonLinqQueryPipelineBuildResult result,
+        object[] param,
         params IQueryable[] roots) {
 
         result.ValidateRoots(roots);
@@ -34,8 +35,9 @@ public static class CommonLinqQueryPipelineBuildResultExtensions {
                 "Pipeline produces rows; use Execute instead.");
         }
 
+        object[] args = [.. param, .. roots];
         return (T)result.Compile()
-            .DynamicInvoke(roots.Cast<object>().ToArray())!;
+            .DynamicInvoke(args)!;
     }
 
     public static int ExecuteCount(

@@ -28,6 +28,10 @@ internal static class CommonLinqQueryPipelineDefinitionHasher
 			.Append("|out:").Append(options.OutputType?.AssemblyQualifiedName)
 			.Append("|outputDs:").Append(definition.OutputDatasetId)
 			.Append('|');
+		foreach (var (name, parameter) in definition.Parameters ?? [])
+			sb.Append("param:").Append(name).Append('=').Append(parameter.Type.AssemblyQualifiedName).Append('|');
+		foreach (var (name, value) in definition.Constants ?? [])
+			sb.Append("const:").Append(name).Append('=').Append(value?.GetType().FullName).Append(':').Append(value).Append('|');
 
 		// Sources are sorted ordinally so the hash does not depend on dictionary enumeration
 		// order; datasets and transforms keep their declared order because that order changes the
@@ -90,12 +94,14 @@ internal static class CommonLinqQueryPipelineDefinitionHasher
 				break;
 			case ProjectTransform t:
 				sb.Append("project:").Append(string.Join(",",
-					t.Fields.Select(static f => f.Name + "=" + (f.From ?? f.Expr ?? f.Expression?.ToString()))));
+					t.Fields.Select(static f => f.Name + "=" + (f.From ?? f.Expr ?? f.Expression?.ToString()))))
+					.Append("|type:").Append(t.ProjectType);
 				break;
 			case GroupTransform t:
 				sb.Append("group:").Append(string.Join(",", t.Keys))
 					.Append("|agg:").Append(string.Join(",",
-						t.Aggregates.Select(static a => $"{a.Op}:{a.Field ?? a.Expr}:{a.As}:{a.Separator}")));
+						t.Aggregates.Select(static a => $"{a.Op}:{a.Field ?? a.Expr}:{a.As}:{a.Separator}")))
+					.Append("|types:").Append(t.GroupKeysType).Append(',').Append(t.GroupProjectType);
 				if (t.Having is not null)
 				{
 					sb.Append("|having:").Append(JsonFormatter.Default.Format(t.Having));

@@ -51,6 +51,7 @@ public sealed record GroupTransform : QueryTransformDefinition
 {
     public List<string> Keys { get; set; } = [];            // ["RequesterId","EventType"]
     public List<QueryAggregateField> Aggregates { get; set; } = [];
+    [System.Text.Json.Serialization.JsonConverter(typeof(FilterRuleSetJsonConverter))]
     public FilterRuleSet? Having { get; set; }              // optional
 
     // Alternative FE gửi nhanh:

@@ -5,5 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 public sealed record FilterTransform : QueryTransformDefinition {
+    [JsonConverter(typeof(FilterRuleSetJsonConverter))]
     public required FilterRuleSet Filter { get; init; }
 }

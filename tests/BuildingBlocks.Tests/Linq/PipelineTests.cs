@@ -261,6 +261,9 @@ public class PipelineTests
         Assert.Equal(["output-type-missing"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders").Build(),
             o: new() { OutputMode = CommonLinqQueryPipelineOutputMode.StronglyTyped }));
 
+        Assert.Equal(["group-aggregate-ef-only"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders")
+            .Group("o", ["Customer"], [new() { Op = "StDev", Field = "Amount", As = "S" }]).Build()));
+
         var allowlisted = Linq.Context(_sp, new(typeof(Order), AllowedFields: new HashSet<string> { "Id", "Amount" }));
         Assert.Equal(["field-not-allowed", "raw-expression-not-allowed"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders")
             .Sort("o", "Amount").Sort("o", "Customer").Project("o", null, new QueryProjectionField { Name = "T", Expr = "x.Amount + 1" }).Build(), allowlisted));

@@ -9,7 +9,7 @@ namespace BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 /// Reads and writes a <see cref="FilterRuleSet"/> in its protobuf JSON form: its get-only <c>Rules</c> and
 /// oneof members do not round-trip through System.Text.Json on their own.
 /// </summary>
-public sealed class FilterRuleSetJsonConverter : JsonConverter<FilterRuleSet>
+internal sealed class FilterRuleSetJsonConverter : JsonConverter<FilterRuleSet>
 {
     public override FilterRuleSet Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {

@@ -22,6 +22,18 @@ public abstract class AbstractCommonQueueWorkerTenantsBackgroundService<TBackgro
     protected readonly string _workerId;
 
     /// <summary>
+    /// The worker id is new per instance; it becomes LockedByWorker on the items this service claims.
+    /// </summary>
+    protected AbstractCommonQueueWorkerTenantsBackgroundService(IServiceScopeFactory serviceScopeFactory, ILogger logger,
+        IOptionsMonitor<CommonQueueWorkerSettings<TBackgroundService>> options, string queueId)
+        : base(serviceScopeFactory, logger, options)
+    {
+        _options = options;
+        _queueId = queueId;
+        _workerId = $"{Environment.MachineName}-{Guid.NewGuid():N}";
+    }
+
+    /// <summary>
     /// A configured value of zero or less means no limit, so Int32.MaxValue is returned.
     /// </summary>
     protected override int MaxParallelism

@@ -8,6 +8,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using System.Reflection;
 using BuildingBlocks.CommonQueueStores.Payload;
+using BuildingBlocks.Abstractions.Caching;
+using BuildingBlocks.Caching;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BuildingBlocks.CommonQueueStores;
 
@@ -66,6 +69,12 @@ public static class CommonQueueExtensions
         services.AddScoped<ICommonQueueStore, MongoCommonQueueStore>();
         // The store resolves the app lock in its constructor.
         services.AddCustomAppLock();
+        // Cancel signals travel over Redis pub/sub, on the app lock's connection, where
+        // ConnectionStrings:Redis is set; without it they stay in this process.
+        services.TryAddSingleton<IRedisPubSubService>(sp =>
+            sp.GetRequiredService<IConfiguration>().GetConnectionString("Redis") is null
+                ? null!
+                : ActivatorUtilities.CreateInstance<RedisPubSubService>(sp));
         // Forwards to the scoped store so index setup resolves the same instance as the queue.
         services.AddScoped<IHasNoSqlEnsureIndexes>(sp => sp.GetRequiredService<ICommonQueueStore>());
         services.AddScoped<ICommonQueueCancellationService, CommonQueueCancellationService>();

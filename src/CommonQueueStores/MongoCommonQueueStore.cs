@@ -920,7 +920,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
         ArgumentException.ThrowIfNullOrEmpty(itemId);
 
         var state = await _collection.Find(x => x.Id == itemId)
-            .Project(item => item.State)
+            .Project(item => (CommonQueueItemState?)item.State)
             .FirstOrDefaultAsync(cancellationToken);
 
         return state;
@@ -977,7 +977,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
         var cutoff = DateTime.UtcNow.Subtract(lockDuration);
 
         var filter = Builders<CommonQueueItem>.Filter.And(
-            Builders<CommonQueueItem>.Filter.Ne(x => x.LockId, workerId),
+            Builders<CommonQueueItem>.Filter.Ne(x => x.LockedByWorker, workerId),
             Builders<CommonQueueItem>.Filter.Eq(x => x.QueueId, queueId),
             Builders<CommonQueueItem>.Filter.Eq(x => x.State, CommonQueueItemState.Processing),
             Builders<CommonQueueItem>.Filter.Lt(x => x.ProcessingStartedAt, cutoff));
@@ -1226,7 +1226,9 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
 
         // First, update the item and get ProcessingStartedAt, then push the attempt.
         var filter = Builders<CommonQueueItem>.Filter.And(
-            Builders<CommonQueueItem>.Filter.Eq(x => x.Id, itemId));
+            Builders<CommonQueueItem>.Filter.Eq(x => x.Id, itemId),
+            Builders<CommonQueueItem>.Filter.Eq(x => x.LockId, lockId),
+            Builders<CommonQueueItem>.Filter.Eq(x => x.State, CommonQueueItemState.Processing));
 
         var update = Builders<CommonQueueItem>.Update
             .Set(x => x.State, CommonQueueItemState.Completed)
@@ -1263,7 +1265,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
         var completeAttempt = new CommonQueueAttempt(
             AttemptNumber: attemptNumber,
             StartedAt: startedAt,
-            CompletedAt: now,
+            FinishedAt: now,
             WorkerId: workerId,
             Success: true,
 
@@ -1303,7 +1305,9 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
 
         var now = DateTime.UtcNow;
         var filter = Builders<CommonQueueItem>.Filter.And(
-            Builders<CommonQueueItem>.Filter.Eq(x => x.Id, itemId));
+            Builders<CommonQueueItem>.Filter.Eq(x => x.Id, itemId),
+            Builders<CommonQueueItem>.Filter.Eq(x => x.LockId, lockId),
+            Builders<CommonQueueItem>.Filter.Eq(x => x.State, CommonQueueItemState.Processing));
 
         var update = Builders<CommonQueueItem>.Update
             .Set(x => x.State, CommonQueueItemState.Failed)
@@ -1338,7 +1342,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
             new CommonQueueAttempt(
                 AttemptNumber: attemptNumber,
                 StartedAt: startedAt,
-                CompletedAt: now,
+                FinishedAt: now,
                 WorkerId: workerId,
                 Success: false,
                 ErrorMessage: errorMessage,

@@ -4,8 +4,8 @@ using MongoDB.Bson.Serialization.Serializers;
 namespace BuildingBlocks.CommonQueueStores;
 
 /// <summary>
-/// Registers the driver's global serializers for object and Guid; call once at startup, before any
-/// serialization, since the driver rejects a second registration for the same type.
+/// Registers the driver's global serializers for object and Guid, before any serialization; a
+/// second call leaves the first registration in place.
 /// </summary>
 public static class MongoDbRegisterSerializer
 {
@@ -16,11 +16,11 @@ public static class MongoDbRegisterSerializer
         //https://stackoverflow.com/questions/63209030/asp-net-core-mongodb-driver-invalidoperationexception-when-using-object-as-any
         //https://github.com/mongodb/mongo-csharp-driver/blob/master/src/MongoDB.Bson/Serialization/RegisteredSerializerProvider.cs
         //https://github.com/mongodb/mongo-csharp-driver/blob/master/src/MongoDB.Bson/Serialization/Serializers/ObjectSerializer.cs
-        BsonSerializer.RegisterSerializer(new ObjectSerializer(type =>
+        BsonSerializer.TryRegisterSerializer(new ObjectSerializer(type =>
             ObjectSerializer.AllAllowedTypes(type) ||
             type.FullName is not null && type.FullName.StartsWith("Dapper")
         ));
         // Guids are stored as text, so existing documents and queries must use the string form.
-        BsonSerializer.RegisterSerializer(new GuidSerializer(MongoDB.Bson.BsonType.String));
+        BsonSerializer.TryRegisterSerializer(new GuidSerializer(MongoDB.Bson.BsonType.String));
     }
 }

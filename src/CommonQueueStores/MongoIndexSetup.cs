@@ -101,9 +101,12 @@ internal static class MongoIndexSetup
                 .Ascending(x => x.State)
                 .Ascending(x => x.EnqueuedAt);
 
-            // The model passes no Name, so the server derives the index name from the key fields.
             await collection.Indexes.CreateOneAsync(
-                new CreateIndexModel<CommonQueueItem>(claimNextIndex, new CreateIndexOptions { Background = true }),
+                new CreateIndexModel<CommonQueueItem>(claimNextIndex, new CreateIndexOptions
+                {
+                    Name = $"idx_{regex.Replace(collection.CollectionNamespace.CollectionName, "_")}_claim_next",
+                    Background = true
+                }),
                 cancellationToken: cancellationToken);
         
             // This name is recorded alongside the others and checked by ValidateIndexesAsync.

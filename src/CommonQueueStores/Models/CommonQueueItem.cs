@@ -2,6 +2,7 @@ using BuildingBlocks.CommonQueueStores.Payload;
 using BuildingBlocks.Grpcs;
 using BuildingBlocks.NoSql.Services;
 using BuildingBlocks.ServiceContracts.CommonQueueStores.Payload;
+using BuildingBlocks.Web;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization.Attributes;
 

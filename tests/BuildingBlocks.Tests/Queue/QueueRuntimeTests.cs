@@ -1,0 +1,89 @@
+using BuildingBlocks.CommonQueueStores;
+using BuildingBlocks.CommonQueueStores.Models;
+using BuildingBlocks.CommonQueueStores.Payload;
+using BuildingBlocks.Core.Event;
+using BuildingBlocks.EventBus.Attr;
+using BuildingBlocks.EventBus.QueueStores;
+using BuildingBlocks.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using Xunit;
+using static BuildingBlocks.Tests.Queue.QueueHost;
+
+namespace BuildingBlocks.Tests.Queue;
+
+public class QueueRuntimeTests
+{
+    [EventName("__SANEDTENANTSERVICE__.orders-created")]
+    public class OrdersCreated : IIntegrationEvent;
+
+    public class PlainEvent : IIntegrationEvent;
+
+    [Fact(Timeout = 30000)]
+    public async Task Queue_worker_service_drains_each_tenants_queue_through_the_processors()
+    {
+        var app = await AppAsync();
+        var store = await StoreAsync();
+        await store.EnqueueItemsAsync([new Job { Name = "d1" }, new Job { Name = "bad" }, new Job { Name = "d2" }, new Job { Name = "d3" }], "drain-q", "root");
+
+        var worker = app.Services.GetServices<IHostedService>().OfType<DrainWorker>().Single();
+        await worker.StartAsync(CancellationToken.None);
+        try
+        {
+            Assert.True(await EventuallyAsync(async () => (await store.GetStatisticsAsync("drain-q")) is { Completed: 3, Failed: 1, Pending: 0, Processing: 0 }));
+        }
+        finally
+        {
+            await worker.StopAsync(CancellationToken.None);
+        }
+        Assert.Equal(["d1", "d2", "d3"], JobProcessor.Seen.Where(s => s.Tenant == "id-a").Select(s => s.Name).Order());
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task Process_cancellation_cancels_in_process_without_redis_and_across_providers_through_redis()
+    {
+        await using var local = await StartAsync(withRedis: false);
+        var id = NewId();
+        var localToken = new DistributedProcessCancellationToken(id).GetOrCreateProcessCancellation(local.Services).Token;
+        await new DistributedProcessCancellationToken(id).CancelDistributedProcessAsync(local.Services);
+        Assert.True(localToken.IsCancellationRequested);
+
+        await using var other = await StartAsync(withRedis: true);
+        var shared = await AppAsync();
+        var (now, later) = (NewId(), NewId());
+        var otherToken = new DistributedProcessCancellationToken(now).GetOrCreateProcessCancellation(other.Services).Token;
+        var laterToken = new DistributedProcessCancellationToken(later).GetOrCreateProcessCancellation(other.Services).Token;
+
+        await new DistributedProcessCancellationToken(now).CancelDistributedProcessAsync(shared.Services);
+        await new DistributedProcessCancellationToken(later, TimeSpan.FromMilliseconds(300)).CancelDistributedProcessAsync(shared.Services);
+        Assert.True(await EventuallyAsync(() => Task.FromResult(otherToken.IsCancellationRequested)));
+        Assert.True(await EventuallyAsync(() => Task.FromResult(laterToken.IsCancellationRequested)));
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task Inbox_store_enqueues_into_its_own_collection()
+    {
+        var app = await AppAsync();
+        await using var scope = app.Services.CreateTenantAsyncScope(Alpha);
+        var inbox = scope.ServiceProvider.GetRequiredService<IEventBusInboxCommonQueueStore>();
+        var q = NewId();
+        await inbox.EnqueueItemAsync(new IntegrationEventQueueItemPayloadEnvelope { IsInbox = true, EventName = "orders", Message = "{}" }, q, "root");
+
+        var stored = await Collection("ie_inbox_queue_orders_web_production_id_a").Find(new BsonDocument("QueueId", q)).SingleAsync();
+        Assert.Equal(IntegrationEventQueueItemPayloadEnvelope.PAYLOAD_TYPE_NAME, stored["PayloadTypeName"].AsString);
+        Assert.Equal(0, (await scope.ServiceProvider.GetRequiredService<ICommonQueueStore>().GetStatisticsAsync(q)).Total);
+        var item = await inbox.ClaimNextAsync(q, "w", TimeSpan.FromMinutes(1));
+        var payload = (IntegrationEventQueueItemPayloadEnvelope)app.Services.GetRequiredService<CommonQueuePayloadTypeRegistry>().Deserialize(item!.PayloadTypeName, item.Payload);
+        Assert.Equal(("orders", true), (payload.EventName, payload.IsInbox));
+    }
+
+    [Fact]
+    public void Event_topic_key_is_the_event_name_with_the_service_filled_in_else_the_type_name()
+    {
+        var options = new AppOptions { Name = "svc" };
+        Assert.Equal("svc.orders-created", new OrdersCreated().GetEventTopicKey(options));
+        Assert.Equal(nameof(PlainEvent), typeof(PlainEvent).GetEventTopicKey(options));
+    }
+}

@@ -111,7 +111,7 @@ public static class CommonQueueExtensions
         Boolean ensureIndexes = false,
         params Assembly[] assemblies)
     {
-        // Trigger [PayloadType] scanning explicitly. Callers pass the assemblies
+        // Trigger [CommonQueueItemPayload] scanning explicitly. Callers pass the assemblies
         // that (transitively) contain their processor implementations.
         CommonQueuePayloadTypeRegistry.Instance.RegisterPayloadTypesUsingAttribute(assemblies);
 

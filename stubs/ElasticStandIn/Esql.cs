@@ -172,7 +172,7 @@ sealed partial class Esql(Store store, JsonObject body)
         do
         {
             string? name = null;
-            if (_tokens[_at + 1].Text == "=") { name = Name(Next()); Next(); }
+            if (Peek.Kind == 'i' && _tokens[_at + 1].Text == "=") { name = Name(Next()); Next(); }
             var start = Peek;
             if (!Word("COUNT") || !Accept("(")) throw Problem("verification_exception", start, "only COUNT is supported by this stand-in");
             long count;

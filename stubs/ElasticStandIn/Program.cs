@@ -23,7 +23,7 @@ app.Run(async ctx =>
     try
     {
         var body = await ReadBodyAsync(request);
-        var path = request.Path.Value!.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
+        var path = request.Path.ToUriComponent().Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
         lock (store) (status, reply) = Route(request.Method, path, request.Query, body);
     }
     catch (EsException e) { (status, reply) = (e.Status, e.ToReply()); }

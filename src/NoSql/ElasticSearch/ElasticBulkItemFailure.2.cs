@@ -3,7 +3,7 @@ namespace BuildingBlocks.NoSql.ElasticSearch;
 /// <summary>
 /// Elastic Bulk 操作中单个文档的失败明细.
 /// </summary>
-public sealed record ElasticBulkItemFailure(
+public sealed partial record ElasticBulkItemFailure(
     /// <summary>文档 Id.</summary>
     string Id,
     /// <summary>HTTP 风格的状态码.</summary>

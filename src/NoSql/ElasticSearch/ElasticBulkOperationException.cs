@@ -14,7 +14,8 @@ public sealed class ElasticBulkOperationException : ElasticSearchException
         // Keeps the whole result so callers can inspect which items succeeded as well as which
         // failed.
         Result = result;
-        Errors = result.Failures;
+        Errors = result.Failures.GroupBy(f => f.Id)
+            .ToDictionary(g => g.Key, g => g.Select(f => f.Reason ?? f.ErrorType ?? string.Empty).ToArray());
     }
 
     public ElasticBulkResult Result { get; }

@@ -7,7 +7,7 @@ namespace BuildingBlocks.NoSql.ElasticSearch;
 /// Distinguishes between items that were sent successfully and items
 /// that failed individually with proper error context.
 /// </summary>
-public sealed record ElasticBulkResult
+public sealed partial record ElasticBulkResult
 {
     /// <summary>
     /// Total number of items that were sent in the bulk request.

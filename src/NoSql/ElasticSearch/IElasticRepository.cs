@@ -50,3 +50,9 @@ public interface
     /// </summary>
     Task<long> DeleteAllAsync(CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// Repository over one search index keyed by a string id.
+/// </summary>
+public interface IElasticRepository<TEntity> : IElasticRepository<TEntity, string>
+    where TEntity : class, IElasticEntity<string>;

@@ -119,7 +119,7 @@ public class ElasticRepository<TEntity, TKey> : IElasticRepository<TEntity, TKey
     {
         var response = await Client.DeleteAsync(IndexName, IdOf(id), cancellationToken).ConfigureAwait(false);
 
-        if (response.IsValidResponse) return true;
+        if (response.IsValidResponse) return response.Result != Result.NotFound;
 
         // 404 means nothing was deleted; any other failure throws.
         if (response.ElasticsearchServerError?.Status == 404)

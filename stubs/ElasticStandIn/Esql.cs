@@ -1,7 +1,7 @@
 // Stand-in for an Elasticsearch server, written for this project's tests: the ES|QL subset that the library's
 // piped queries produce, run over the in-memory indices. Commands: FROM index | WHERE … | SORT … | LIMIT n |
-// RENAME a AS b | KEEP … | STATS [name =] COUNT(*|field). Expressions: ==, !=, <, <=, >, >=, AND, OR, NOT,
-// IS [NOT] NULL, [NOT] LIKE, [NOT] IN (…), TO_LOWER, TO_UPPER, literals and ?params.
+// RENAME a AS b | EVAL name = expr | KEEP … | STATS [name =] COUNT(*|field). Expressions: ==, !=, <, <=, >, >=,
+// AND, OR, NOT, IS [NOT] NULL, [NOT] LIKE, [NOT] IN (…), TO_LOWER, TO_UPPER, TRIM, literals and ?params.
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -47,6 +47,7 @@ sealed partial class Esql(Store store, JsonObject body)
                     break;
                 case "KEEP": Keep(); break;
                 case "RENAME": Rename(); break;
+                case "EVAL": Eval(); break;
                 case "STATS": Stats(); break;
                 default: throw Problem("parsing_exception", command, $"unknown or unsupported command [{command.Text}]");
             }
@@ -163,6 +164,25 @@ sealed partial class Esql(Store store, JsonObject body)
                 _columns.RemoveAt(shadowed);
                 _rows = _rows.Select(r => r.Where((_, i) => i != shadowed).ToArray()).ToList();
             }
+        } while (Accept(","));
+    }
+
+    /// <summary>Each `name = expr` adds a column computed per row, replacing a column of that name.</summary>
+    void Eval()
+    {
+        do
+        {
+            var name = Name(Next());
+            if (!Accept("=")) throw Problem("parsing_exception", Peek, "expected =");
+            var value = Or();
+            var cells = _rows.Select(r => value(r)).ToList();
+            var type = cells.FirstOrDefault(c => c is not null) switch
+            {
+                long => "long", double => "double", bool => "boolean", DateTimeOffset => "date", _ => "keyword"
+            };
+            var old = _columns.FindIndex(c => c.Name == name);
+            _columns = [.. _columns.Where((_, i) => i != old), (name, type)];
+            _rows = _rows.Select((r, n) => r.Where((_, i) => i != old).Append(cells[n]).ToArray()).ToList();
         } while (Accept(","));
     }
 
@@ -285,11 +305,11 @@ sealed partial class Esql(Store store, JsonObject body)
                     case "TRUE": return _ => true;
                     case "FALSE": return _ => false;
                     case "NULL": return _ => null;
-                    case "TO_LOWER" or "TO_UPPER" when Accept("("):
+                    case "TO_LOWER" or "TO_UPPER" or "TRIM" when Accept("("):
                         var argument = Or();
                         if (!Accept(")")) throw Problem("parsing_exception", Peek, "expected )");
-                        var upper = token.Text.Equals("TO_UPPER", StringComparison.OrdinalIgnoreCase);
-                        string Case(string s) => upper ? s.ToUpperInvariant() : s.ToLowerInvariant();
+                        var function = token.Text.ToUpperInvariant();
+                        string Case(string s) => function == "TRIM" ? s.Trim() : function == "TO_UPPER" ? s.ToUpperInvariant() : s.ToLowerInvariant();
                         return r => argument(r) switch
                         {
                             string s => Case(s),

@@ -356,7 +356,7 @@ public abstract class AbstractQueryableCommonStoreService<TEntity, TKey, TEntity
     }
 
     // Common Pageable
-    public IAsyncEnumerable<TProjection> StreamItemsPageAsync<TProjection>(CommonGetPageReqDto req,
+    public virtual IAsyncEnumerable<TProjection> StreamItemsPageAsync<TProjection>(CommonGetPageReqDto req,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // Same page-size rule as the paged list: only 1 to 499 is kept, anything else becomes 10,

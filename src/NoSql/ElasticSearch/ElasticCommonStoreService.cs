@@ -1,17 +1,18 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
 
 using BuildingBlocks.Abstractions.Persistence;
+using BuildingBlocks.EFCore.EFQuery;
 using BuildingBlocks.Exceptions;
 using BuildingBlocks.Grpcs;
 using BuildingBlocks.NoSql.ElasticSearch.Indexing;
 using BuildingBlocks.NoSql.ElasticSearch.Search;
-using BuildingBlocks.NoSql.Services;
 
 using Elastic.Clients.Elasticsearch;
 using Elastic.Clients.Elasticsearch.Core.Bulk;
 using Elastic.Clients.Elasticsearch.QueryDsl;
 using Elastic.Esql.Core;
 using Elastic.Esql.Extensions;
+using Elastic.Transport.Products.Elasticsearch;
 
 using Microsoft.Extensions.Logging;
 
@@ -117,7 +118,7 @@ public class ElasticCommonStoreService<TEntity>(
         var response = await Client.DeleteAsync(IndexName, IdOf(id), cancellationToken)
                                    .ConfigureAwait(false);
 
-        if (response.IsValidResponse) {
+        if (response.IsValidResponse && response.Result != Result.NotFound) {
             return true;
         }
 
@@ -125,7 +126,7 @@ public class ElasticCommonStoreService<TEntity>(
 
         // A 404 here also becomes NotFoundException, so deleting a missing id throws rather than
         // returning false.
-        return response.ElasticsearchServerError?.Status == 404
+        return response.Result == Result.NotFound || response.ElasticsearchServerError?.Status == 404
                    ? throw new NotFoundException(exception.Message, 404)
                    : throw exception;
     }
@@ -422,12 +423,51 @@ public class ElasticCommonStoreService<TEntity>(
     }
 
     protected override async Task<TProjection?> InternalFirstOrDefaultAsync<TProjection>(IQueryable<TProjection> query,
-        CancellationToken cancellationToken = default) {
+        CancellationToken cancellationToken = default) where TProjection : default {
         return await ((IEsqlQueryable<TProjection>)query).FirstOrDefaultAsync(cancellationToken);
     }
 
     public override IQueryable<TEntity> GetQuery() {
-        return Client.Esql.CreateQuery<TEntity>();
+        return Client.Esql.CreateQuery<TEntity>().From(IndexName);
+    }
+
+    /// <summary>
+    /// The id is also the text. Written as TRIM(id): a plain second use of the id renders a RENAME that
+    /// leaves no id column to keep.
+    /// </summary>
+    protected override IQueryable<CommonLookupResDto> QueryProjectToLookup(IQueryable<TEntity> query) =>
+        query.Select(e => new CommonLookupResDto { Id = e.Id, Text = e.Id.Trim() });
+
+    /// <summary>
+    /// ES|QL cannot translate the base's object.Equals, so the id is compared with ==.
+    /// </summary>
+    protected override Task<TProjection?> InternalGetByIdAsync<TProjection>(CommonActionByIdReqDto req,
+        CancellationToken cancellationToken = default) where TProjection : default {
+        var id = req.Id;
+        return InternalFirstOrDefaultAsync(QueryProjectToType<TProjection>(GetQuery().Where(e => e.Id == id)), cancellationToken);
+    }
+
+    /// <summary>
+    /// ES|QL has no Skip: the rows up to the end of the page are read (LIMIT) and the earlier pages
+    /// dropped here. Page size and index follow the base's rules.
+    /// </summary>
+    protected override async Task<TPageProjection> InternalGetPageAsync<TPageProjection, TProjection>(
+        CommonGetPageReqDto req, CancellationToken cancellationToken = default) {
+        var result = new TPageProjection();
+        var query = GetQuery().ApplyFilters(req.GetMergedFiltersV1NV3ToV3()).ApplyOrders(req.Orders, _logger);
+        result.TotalCount = await InternalCountAsync(QueryProjectToType<TProjection>(query), cancellationToken);
+        var (pageSize, pageIndex) = (req.PageSize is > 0 and < 500 ? req.PageSize : 10, req.PageIndex <= 0 ? 1 : req.PageIndex);
+        var items = await InternalToListAsync(QueryProjectToType<TProjection>(query.Take(pageIndex * pageSize)), cancellationToken);
+        result.Items.AddRange(items.Skip((pageIndex - 1) * pageSize));
+        return result;
+    }
+
+    public override IAsyncEnumerable<TProjection> StreamItemsPageAsync<TProjection>(CommonGetPageReqDto req,
+        CancellationToken cancellationToken = default) {
+        var (pageSize, pageIndex) = (req.PageSize is > 0 and < 500 ? req.PageSize : 10, req.PageIndex <= 0 ? 1 : req.PageIndex);
+        var query = GetQuery().ApplyFilters(req.GetMergedFiltersV1NV3ToV3()).ApplyOrders(req.Orders, _logger);
+        return InternalAsAsyncEnumerable(QueryProjectToType<TProjection>(query.Take(pageIndex * pageSize)), cancellationToken)
+            .Skip((pageIndex - 1) * pageSize);
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ public class QueueStoreTests
         Assert.NotNull(done.Attempts[0].FinishedAt);
         var failed = await store.GetByIdAsync(b.Id);
         Assert.Equal((CommonQueueItemState.Failed, "boom", false), (failed!.State, failed.LastError, failed.Attempts.Single().Success));
-        Assert.Equal(CommonQueueItemState.Canceled, await store.GetStateByItemIdAsync(c.Id));
+        Assert.Equal(CommonQueueItemState.Canceled, await store.GetStateByItemIdAsync(c!.Id));
     }
 
     [Fact(Timeout = 30000)]

@@ -110,9 +110,10 @@ namespace BuildingBlocks.EFCore
                 {
                     _logger.LogError(
                         "An Error on {Prefix} Executing the {MediatrRequest} request with Exception: {Exception}", nameof(EfTxV2Behavior<TRequest, TResponse>), typeof(TRequest).FullName, ex);
-                    // try to revert any transaction that might have started
-                    // due to an error or exception during execution
-                    await transaction.RollbackAsync(cancellationToken);
+                    // the request that began the transaction reverts it; an inner request leaves
+                    // that to the outer one, which sees this error
+                    if (!isInnerTransaction)
+                        await transaction.RollbackAsync(cancellationToken);
 
                     switch (ex)
                     {

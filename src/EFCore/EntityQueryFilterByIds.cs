@@ -2,9 +2,9 @@ using App.Grpc.Protobuf.Common.v1.DTO;
 
 namespace BuildingBlocks.EFCore;
 
-public class EntityQueryFilterByIdsService : IEntityQueryFilterByIds
+public partial class EntityQueryFilterByIdsService : IEntityQueryFilterByIds
 {
-    public Task<IQueryable<TEntity>> QueryFilterByIdsAsync<TEntity>(IQueryable<TEntity> query, string ids, CancellationToken cancellationToken = default)
+    public Task<IQueryable<TEntity>> QueryFilterByIdsAsync<TEntity>(IQueryable<TEntity> query, string ids, CancellationToken cancellationToken = default) where TEntity : class
     {
         // A null, empty or whitespace ids string returns the query unchanged.
         if (string.IsNullOrWhiteSpace(ids))
@@ -28,13 +28,13 @@ public class EntityQueryFilterByIdsService : IEntityQueryFilterByIds
     }
 }
 
-public static class EntityQueryFilterByIdsExtensions
+public static partial class EntityQueryFilterByIdsExtensions
 {
     extension(IServiceProvider sp)
     {
         // Uses the registered IEntityQueryFilterByIds if there is one, otherwise the default
         // service, so callers work without any registration.
-        public Task<IQueryable<TEntity>> QueryFilterByIdsAsync<TEntity>(IQueryable<TEntity> query, string ids, CancellationToken cancellationToken) =>
+        public Task<IQueryable<TEntity>> QueryFilterByIdsAsync<TEntity>(IQueryable<TEntity> query, string ids, CancellationToken cancellationToken) where TEntity : class =>
             (sp.GetService(typeof(IEntityQueryFilterByIds)) as IEntityQueryFilterByIds ?? new EntityQueryFilterByIdsService())
             .QueryFilterByIdsAsync(query, ids, cancellationToken);
 

@@ -3,7 +3,7 @@ using Mapster;
 
 namespace BuildingBlocks.EFCore;
 
-public class EntityQueryLookupMapperService : IEntityQueryLookupMapper
+public partial class EntityQueryLookupMapperService : IEntityQueryLookupMapper
 {
     /// <summary>
     /// ProjectToType builds a projection expression, so the mapping is part of the query itself and
@@ -15,7 +15,7 @@ public class EntityQueryLookupMapperService : IEntityQueryLookupMapper
     }
 }
 
-public static class EntityQueryLookupMapperExtensions
+public static partial class EntityQueryLookupMapperExtensions
 {
     extension(IServiceProvider sp)
     {

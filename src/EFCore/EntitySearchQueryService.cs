@@ -5,9 +5,9 @@ using BuildingBlocks.Core.Attributes;
 
 namespace BuildingBlocks.EFCore;
 
-public class EntitySearchQueryService : IEntitySearchQuery
+public partial class EntitySearchQueryService : IEntitySearchQuery
 {
-    public Task<IQueryable<TEntity>> ApplySearchQueryAsync<TEntity>(IQueryable<TEntity> query, string search, CancellationToken cancellationToken = default)
+    public Task<IQueryable<TEntity>> ApplySearchQueryAsync<TEntity>(IQueryable<TEntity> query, string search, CancellationToken cancellationToken = default) where TEntity : class
     {
         // A null, empty or whitespace search returns the query unchanged.
         if (string.IsNullOrWhiteSpace(search))
@@ -33,12 +33,12 @@ public class EntitySearchQueryService : IEntitySearchQuery
     }
 }
 
-public static class EntitySearchQueryExtensions
+public static partial class EntitySearchQueryExtensions
 {
     extension(IServiceProvider sp)
     {
         // Falls back to the default service when no IEntitySearchQuery is registered.
-        public Task<IQueryable<TEntity>> ApplySearchAsync<TEntity>(IQueryable<TEntity> query, string search, CancellationToken cancellationToken) =>
+        public Task<IQueryable<TEntity>> ApplySearchAsync<TEntity>(IQueryable<TEntity> query, string search, CancellationToken cancellationToken) where TEntity : class =>
             (sp.GetService(typeof(IEntitySearchQuery)) as IEntitySearchQuery ?? new EntitySearchQueryService())
             .ApplySearchQueryAsync(query, search, cancellationToken);
     }

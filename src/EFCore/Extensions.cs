@@ -26,6 +26,7 @@ using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.SqlServer.Infrastructure.Internal;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -65,7 +66,7 @@ public static class Extensions
 
                 var serviceDbOptions = sp.GetRequiredService<ServiceDbOptions<TContext>>();
 
-                Guard.Against.Null(options, nameof(serviceDbOptions));
+                Guard.Against.Null(serviceDbOptions, nameof(serviceDbOptions));
                 var appOptions = services.GetOptions<AppOptions>(nameof(AppOptions));
 
                 var connectionString = serviceDbOptions.ConnectionString.ReplaceTenantPropValue(appOptions);
@@ -96,6 +97,10 @@ public static class Extensions
         services.AddScoped<IDbContext>(provider => provider.GetRequiredService<TContext>());
         services.AddScoped<IDbFacadeResolver>(provider => provider.GetRequiredService<TContext>());
         services.AddScoped<IDomainEventContext>(provider => provider.GetRequiredService<TContext>());
+        // The request's domain events, filled on save and dequeued by the transaction behavior.
+        services.TryAddScoped<AggregatesDomainEventsRequestStorage>();
+        services.TryAddScoped<IAggregatesDomainEventsRequestStorage>(provider => provider.GetRequiredService<AggregatesDomainEventsRequestStorage>());
+        services.TryAddScoped<IDomainEventsAccessor>(provider => provider.GetRequiredService<AggregatesDomainEventsRequestStorage>());
         services.AddTransient<INotificationHandler<RequestForMigrateAndSeedDatabaseCreatedDomainEvent>, RequestFroMigrateAndSeedDatabaseCreatedNotificationHandler>();
         // One hosted service is registered per context type.
         services.AddHostedService<MigrationAndSeedDatabaseHostedService<TContext>>();
@@ -304,9 +309,8 @@ public static class Extensions
 
         var dbContextName = typeof(TContext).Name;
 
-        // Extract data source from connection string for lock key uniqueness
-        var connectionStringBuilder = new SqlConnectionStringBuilder(context.Database.GetConnectionString());
-        var databaseName = connectionStringBuilder.DataSource;
+        // The connection's data source (server, or file for SQLite) for lock key uniqueness
+        var databaseName = context.Database.GetDbConnection().DataSource;
 
         // Acquire lock per data source to prevent concurrent migrations on the same server
         await using var locker = await appLock.AcquireAsync($"DbMigration{databaseName}", TimeSpan.FromMinutes(10), cancellationToken);

@@ -11,7 +11,7 @@ namespace BuildingBlocks.EFCore;
 /// Unset option flags are read as false through GetValueOrDefault, so shared, apps-master and
 /// throw-on-error are all off unless configured.
 /// </summary>
-public class MigrationAndSeedDatabaseHostedService<TContext>(
+public partial class MigrationAndSeedDatabaseHostedService<TContext>(
     IServiceScopeFactory serviceScopeFactory,
     ILogger<MigrationAndSeedDatabaseHostedService<TContext>> logger,
     ServiceDbOptions<TContext> serviceDbOptions
@@ -47,7 +47,7 @@ public class MigrationAndSeedDatabaseHostedService<TContext>(
         CancellationToken cancellationToken)
     {
         _logger.LogInformation("Starting database migration tenant id:{tenantId}", tenant.Id);
-        await Extensions.__MigrateThenSeedDataForSingleTenantAsync<TContext>(scope.ServiceProvider, tenant, cancellationToken: cancellationToken);
+        await Extensions.__MigrateThenSeedDataForSingleTenantAsync<TContext>(scope.ServiceProvider, tenant, null, cancellationToken);
         _logger.LogInformation("Database migration completed.");
     }
 }

@@ -74,7 +74,7 @@ public abstract class AbstractDesignTimeDbContextFactory<TContext> where TContex
         var listOfApplicationTenantInfo =
             configuration.BindOptions<List<ApplicationTenantInfo>>("DevListOfApplicationTenantInfo") ?? [];
 
-        listOfApplicationTenantInfo.Prepend(ApplicationTenantInfo.CreateDefaultSharedInstance());
+        listOfApplicationTenantInfo = listOfApplicationTenantInfo.Prepend(ApplicationTenantInfo.CreateDefaultSharedInstance()).ToList();
         var currentApplicationTenantInfo = CurrentApplicationTenantInfo;
         if (currentApplicationTenantInfo == null)
         {

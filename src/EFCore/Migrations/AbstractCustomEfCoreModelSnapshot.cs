@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace BuildingBlocks.EFCore.Migrations;
 
-internal static class CustomEfCoreMigrationContext
+internal static partial class CustomEfCoreMigrationContext
 {
     /// <summary>
     /// AsyncLocal carries the current tenant down the async flow to snapshot code. It is null
@@ -16,7 +16,7 @@ internal static class CustomEfCoreMigrationContext
     public static AsyncLocal<(ApplicationTenantInfo ApplicationTenantInfo, ServiceDbOptions Options, AppOptions AppOptions)?> Current = new();
 }
 
-public abstract class AbstractCustomEfCoreModelSnapshot : ModelSnapshot
+public abstract partial class AbstractCustomEfCoreModelSnapshot : ModelSnapshot
 {
     protected string ReplaceArg(string str)
     {

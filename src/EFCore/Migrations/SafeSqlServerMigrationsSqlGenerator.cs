@@ -20,7 +20,7 @@ public class SafeSqlServerMigrationsSqlGenerator : SqlServerMigrationsSqlGenerat
 
     public override IReadOnlyList<MigrationCommand> Generate(
         IReadOnlyList<MigrationOperation> operations,
-        IModel model,
+        IModel? model,
         MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.Default)
         => base.Generate(Sanitize(operations, model), model, options);
 

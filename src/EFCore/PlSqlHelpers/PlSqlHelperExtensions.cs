@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace BuildingBlocks.EFCore.PlSqlHelpers;
 
-internal static class PlSqlHelperExtensions
+internal static partial class PlSqlHelperExtensions
 {
     // SqlServer
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
@@ -9,7 +10,7 @@ namespace BuildingBlocks.EFCore.TranslatorPlugins;
 /// Translates aggregate methods declared on AppDbContextBase
 /// into SQL Server aggregate function expressions.
 /// </summary>
-internal sealed class CustomEfFunctionsAggregateTranslator : IAggregateMethodCallTranslator
+internal sealed class CustomEfFunctionsAggregateTranslator(ISqlExpressionFactory sqlExpressionFactory) : IAggregateMethodCallTranslator
 {
     private static readonly Type _declaringType = typeof(AppDbContextBase);
     /// <summary>
@@ -40,16 +41,18 @@ internal sealed class CustomEfFunctionsAggregateTranslator : IAggregateMethodCal
         if (!_map.TryGetValue(method.Name, out var sqlFunctionName))
             return null;
 
-        // Get the column being aggregated
-        if (source.Selector is not SqlExpression column)
+        // Get the column being aggregated; a Where, Distinct or OrderBy on the group is not
+        // carried into these functions, so such calls are left untranslated
+        if (source.Selector is not SqlExpression column
+            || source.Predicate is not null || source.IsDistinct || source.Orderings.Count > 0)
             return null;
 
         // Compose SQL aggregate since EF expects the first argument to be the column
         var sqlArgs = new List<SqlExpression>(1 + arguments.Count) { column };
         // The aggregated column always comes first, followed by any extra method arguments in
         // their original order. For example, a call with one separator argument gives two SQL
-        // arguments.
-        sqlArgs.AddRange(arguments);
+        // arguments. Extra arguments such as the separator get their default type mapping.
+        sqlArgs.AddRange(arguments.Select(a => sqlExpressionFactory.ApplyDefaultTypeMapping(a)!));
 
         // Create SQL aggregate function manually (no local evaluation)
         return new SqlFunctionExpression(

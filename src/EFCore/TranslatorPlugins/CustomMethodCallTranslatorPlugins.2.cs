@@ -3,8 +3,6 @@ using BuildingBlocks.CommonLinq.SqlServer.MethodCallTranslatorPlugins;
 
 namespace BuildingBlocks.EFCore.TranslatorPlugins;
 
-public class CustomMethodCallTranslatorPlugins : IMethodCallTranslatorPlugin
+public partial class CustomMethodCallTranslatorPlugins : IMethodCallTranslatorPlugin
 {
-    public static readonly List<IMethodCallTranslator> MethodCallTranslators = [];
-    public IEnumerable<IMethodCallTranslator> Translators => MethodCallTranslators;
 }

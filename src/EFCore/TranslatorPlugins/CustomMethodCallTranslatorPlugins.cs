@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore.Query;
 
 namespace BuildingBlocks.EFCore.TranslatorPlugins;
 
-public class CustomMethodCallTranslatorPlugins : IMethodCallTranslatorPlugin
+public partial class CustomMethodCallTranslatorPlugins : IMethodCallTranslatorPlugin
 {
     #region Fields and Constructors
     public static readonly List<IMethodCallTranslator> MethodCallTranslators = [];

@@ -1,0 +1,83 @@
+using System.Net;
+using BuildingBlocks.Abstractions.Events;
+using BuildingBlocks.Core;
+using BuildingBlocks.EFCore;
+using BuildingBlocks.Exceptions;
+using BuildingBlocks.Web;
+using MediatR;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace BuildingBlocks.Tests.EFCore;
+
+// Behaviour on SQLite: AddCustomDbContext's registrations with the context's provider swapped.
+public class EfCoreSqliteTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("bb-efcore-").FullName;
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, true);
+    }
+
+    private ServiceProvider Provider(params (string, string?)[] settings) => EfCoreFixture.Services(settings)
+        .AddCustomDbContext<ShopDb>().UseSqlite<ShopDb>(_dir).AddCustomDataSeeders(typeof(ShopDb).Assembly)
+        .AddSingleton<RecordingDispatcher>().AddSingleton<IEventDispatcher>(sp => sp.GetRequiredService<RecordingDispatcher>())
+        .AddMediatR(c => c.RegisterServicesFromAssemblyContaining<AddItem>().AddOpenBehavior(typeof(EfTxV2Behavior<,>)))
+        .BuildServiceProvider();
+
+    private List<string> Rows(string tenant, string sql)
+    {
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(_dir, tenant + ".db")}");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        using var reader = command.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read()) rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
+        return rows;
+    }
+
+    [Fact]
+    public async Task Hosted_service_migrates_and_seeds_every_tenant_and_the_shared_one_then_opens_the_startup_gate()
+    {
+        await using var sp = Provider(("ServiceDbOptions:EnableShared", "true"));
+        var service = sp.GetServices<IHostedService>().OfType<MigrationAndSeedDatabaseHostedService<ShopDb>>().Single();
+        await service.StartAsync(CancellationToken.None);
+        await StartupGate.Completed.WaitAsync(TimeSpan.FromSeconds(60));
+
+        foreach (var tenant in new[] { "t1", "t2", "shared" })
+        {
+            Assert.Equal(["20260101000000_Init"], Rows(tenant, "SELECT MigrationId FROM __EFMigrationsHistory"));
+            Assert.Equal(["Alpha", "Beta", "Gamma"], Rows(tenant, "SELECT Name FROM Items ORDER BY Id"));
+        }
+    }
+
+    [Fact]
+    public async Task Transaction_behavior_commits_with_audit_and_events_and_rolls_back_a_failing_nested_command()
+    {
+        await using var sp = Provider();
+        var tenant = EfCoreFixture.Tenant("tx");
+        await using (var scope = sp.CreateTenantAsyncScope(tenant))
+            await scope.ServiceProvider.GetRequiredService<ShopDb>().Database.MigrateAsync();
+
+        async Task Send(AddItem command)
+        {
+            await using var scope = sp.CreateTenantAsyncScope(tenant, userId: "u1");
+            await scope.ServiceProvider.GetRequiredService<ISender>().Send(command);
+        }
+
+        await Send(new AddItem("Delta"));
+        Assert.Equal(["Delta|u1"], Rows("tx", "SELECT Name, CreatedBy FROM Items"));
+        Assert.Equal([new ItemAdded("Delta")], sp.GetRequiredService<RecordingDispatcher>().Sent);
+
+        var error = await Assert.ThrowsAsync<CustomException>(() => Send(new AddItem("Epsilon", Nested: true)));
+        Assert.Equal((HttpStatusCode.Conflict, 7), (error.StatusCode, error.Code));
+        Assert.Equal("boom", error.InnerException!.InnerException!.Message);
+        Assert.Equal(["Delta|u1"], Rows("tx", "SELECT Name, CreatedBy FROM Items"));
+    }
+}

@@ -1,4 +1,5 @@
 using App.Grpc.Protobuf.Common.v1.DTO;
+using BuildingBlocks.EFCore.EFQuery;
 
 namespace BuildingBlocks.EFCore;
 
@@ -24,7 +25,7 @@ public partial class EntityQueryFilterByIdsService : IEntityQueryFilterByIds
         };
         filterRuleSet.Rules.Add(new FilterRulesValue { Rule = filterRule1 });
         filterRuleSet.Rules.Add(new FilterRulesValue { Rule = filterRule2 });
-        return Task.FromResult(query);
+        return Task.FromResult(query.ApplyFilters(filterRuleSet));
     }
 }
 

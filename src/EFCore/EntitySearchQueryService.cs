@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Core.Attributes;
+using BuildingBlocks.EFCore.EFQuery;
 
 namespace BuildingBlocks.EFCore;
 
@@ -29,7 +30,7 @@ public partial class EntitySearchQueryService : IEntitySearchQuery
             };
             filterRuleSet.Rules.Add(new FilterRulesValue { Rule = filterRule });
         }
-        return Task.FromResult(query);
+        return Task.FromResult(query.ApplyFilters(filterRuleSet));
     }
 }
 

@@ -57,6 +57,7 @@ public static class LookupCommonEfExtensions
 		var query = (await DbContextScopedQueryableExtensions.GetScopedQueryableAsync<TEntity>(_sp, null, null, cancellationToken))
 						.ApplyFilters(filtersV3);
 		query = await EntitySearchQueryExtensions.ApplySearchAsync(_sp, query, search, cancellationToken);
+		query = await EntityQueryFilterByIdsExtensions.QueryFilterByIdsAsync(_sp, query, ids!, cancellationToken);
 
 		// With no orders the source order is kept.
 		if (orders is not null)

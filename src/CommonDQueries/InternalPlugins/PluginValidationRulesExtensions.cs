@@ -1,10 +1,8 @@
 using System.Reflection;
-using BuildingBlocks.Core.Attribute;
 using BuildingBlocks.Core.Event;
 using FluentValidation;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
-using BuildingBlocks.Core.Common.Service;
 namespace BuildingBlocks.CommonDQueries.InternalPlugins;
 internal static class PluginValidationRulesExtensions
 {

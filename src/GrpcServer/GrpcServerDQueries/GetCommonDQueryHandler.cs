@@ -70,39 +70,39 @@ public class GetCommonDQueryHandler
             throw errorResult;
         }
 
-        if (request.Selector.Fields.ContainsKey("groupBy"))
+        // The third test keeps (PageIndex - 1) * PageSize within int range for Skip. For
+        // example, PageSize 10 allows PageIndex up to 214748365, so Skip is at most
+        // 2147483640.
+        if (
+            request.PageSize < 1
+            || request.PageIndex < 1
+            || request.PageIndex - 1 > int.MaxValue / request.PageSize
+        )
         {
-            // The third test keeps (PageIndex - 1) * PageSize within int range for Skip. For
-            // example, PageSize 10 allows PageIndex up to 214748365, so Skip is at most
-            // 2147483640.
-            if (
-                request.PageSize < 1
-                || request.PageIndex < 1
-                || request.PageIndex - 1 > int.MaxValue / request.PageSize
+            throw new BadRequestException(
+                "Invalid paging parameters",
+                StatusCodes.Status400BadRequest,
+                null
             )
             {
-                throw new BadRequestException(
-                    "Invalid paging parameters",
-                    StatusCodes.Status400BadRequest,
-                    null
-                )
+                Errors = new Dictionary<string, string[]>()
                 {
-                    Errors = new Dictionary<string, string[]>()
                     {
+                        "paging",
+                        new[]
                         {
-                            "paging",
-                            new[]
-                            {
-                                "PageIndex and PageSize must be positive, got PageIndex "
-                                    + request.PageIndex
-                                    + " and PageSize "
-                                    + request.PageSize
-                            }
+                            "PageIndex and PageSize must be positive, got PageIndex "
+                                + request.PageIndex
+                                + " and PageSize "
+                                + request.PageSize
                         }
                     }
-                };
-            }
+                }
+            };
+        }
 
+        if (request.Selector.Fields.ContainsKey("groupBy"))
+        {
             var query = _context.CreateGroupByExpression(request.Selector, request.FiltersV3);
             // When no grouping expression can be built, the result is an empty list with default
             // page info, not an error.

@@ -165,7 +165,11 @@ namespace BuildingBlocks.GrpcServer.GrpcServerDQueries
             if (dic.TryGetValue("filters", out var filters))
             {
                 if (filters is string str)
+                {
                     request.Filters = str;
+                    // The handler filters by FiltersV3: the string is a FilterRuleSet in protobuf JSON.
+                    request.FiltersV3 = FilterRuleSet.Parser.ParseJson(str);
+                }
             }
 
             return request;

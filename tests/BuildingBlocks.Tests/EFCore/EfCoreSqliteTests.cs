@@ -48,7 +48,8 @@ public class EfCoreSqliteTests : IDisposable
         await using var sp = Provider(("ServiceDbOptions:EnableShared", "true"));
         var service = sp.GetServices<IHostedService>().OfType<MigrationAndSeedDatabaseHostedService<ShopDb>>().Single();
         await service.StartAsync(CancellationToken.None);
-        await StartupGate.Completed.WaitAsync(TimeSpan.FromSeconds(60));
+        await service.ExecuteTask!.WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.True(StartupGate.Completed.IsCompleted);
 
         foreach (var tenant in new[] { "t1", "t2", "shared" })
         {

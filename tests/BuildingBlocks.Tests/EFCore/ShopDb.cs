@@ -116,21 +116,23 @@ public static class EfCoreFixture
 
     public static ApplicationTenantInfo Tenant(string id) => new() { Id = id, Identifier = id, Name = id };
 
+    public static Dictionary<string, string?> Settings() => new()
+    {
+        ["ConnectionStrings:Redis"] = Environment.GetEnvironmentVariable("BB_TEST_REDIS") ?? "127.0.0.1:6379",
+        ["AppOptions:Name"] = "orders",
+        ["ServiceDbOptions:ConnectionString"] = "Server=127.0.0.1,1;Database=shop___SANEDTENANTSERVICE__;User Id=sa;Password=x;TrustServerCertificate=true",
+        ["ServiceDbOptions:ThrowIfError"] = "true",
+        ["DevListOfApplicationTenantInfo:0:id"] = "t1", ["DevListOfApplicationTenantInfo:0:identifier"] = "t1",
+        ["DevListOfApplicationTenantInfo:1:id"] = "t2", ["DevListOfApplicationTenantInfo:1:identifier"] = "t2",
+    };
+
     /// <summary>
     /// What a host gives the library: configuration (two tenants), AppOptions, the tenant catalogue
     /// and the current tenant and user.
     /// </summary>
     public static IServiceCollection Services(params (string Key, string? Value)[] settings)
     {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["ConnectionStrings:Redis"] = Environment.GetEnvironmentVariable("BB_TEST_REDIS") ?? "127.0.0.1:6379",
-            ["AppOptions:Name"] = "orders",
-            ["ServiceDbOptions:ConnectionString"] = "Server=127.0.0.1,1;Database=shop___SANEDTENANTSERVICE__;User Id=sa;Password=x;TrustServerCertificate=true",
-            ["ServiceDbOptions:ThrowIfError"] = "true",
-            ["DevListOfApplicationTenantInfo:0:id"] = "t1", ["DevListOfApplicationTenantInfo:0:identifier"] = "t1",
-            ["DevListOfApplicationTenantInfo:1:id"] = "t2", ["DevListOfApplicationTenantInfo:1:identifier"] = "t2",
-        }.Concat(settings.Select(s => KeyValuePair.Create(s.Key, s.Value)))).Build();
+        var config = new ConfigurationBuilder().AddInMemoryCollection(Settings().Concat(settings.Select(s => KeyValuePair.Create(s.Key, s.Value)))).Build();
         return new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(config)
             .AddValidateOptions<AppOptions>()
             .AddSingleton<ILordezoTenantsService, LordezoTenantsAppSettingsStore>()

@@ -110,6 +110,8 @@ public abstract class AbstractDesignTimeDbContextFactory<TContext> where TContex
 
         services.AddDbContext<TContext>();
 
+        // The app-settings store takes a logger.
+        services.AddLogging();
         services.AddScoped<ILordezoTenantsService, LordezoTenantsAppSettingsStore>();
 
         // Uses an empty Guid as the user id, because no user exists at design time.

@@ -3,7 +3,9 @@ using BuildingBlocks.Abstractions.Events;
 using BuildingBlocks.Abstractions.Persistence;
 using BuildingBlocks.Core;
 using BuildingBlocks.EFCore;
+using BuildingBlocks.EFCore.Design;
 using BuildingBlocks.EFCore.Interceptors;
+using BuildingBlocks.LordezoTenants;
 using BuildingBlocks.Web;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -121,5 +123,19 @@ public class EfCoreSqlServerTests
 
         await Migrate("dbo");
         Assert.Equal(3, server.Batches.Count);
+    }
+
+    private class ShopDesignTimeFactory : AbstractDesignTimeDbContextFactory<ShopDb>
+    {
+        public IServiceProvider Provider() => GetServiceCollection().BuildServiceProvider();
+    }
+
+    [Fact]
+    public async Task Design_time_factory_makes_the_context_and_lists_the_shared_tenant_with_the_development_ones()
+    {
+        var factory = new ShopDesignTimeFactory();
+        Assert.IsType<ShopDb>(factory.CreateDbContext(["--tenant", "t1"]));
+        var tenants = await factory.Provider().GetRequiredService<ILordezoTenantsService>().GetAllAsync();
+        Assert.Equal(["414aac6b-93b3-4c66-9fc7-907ecf4c4b0c", "__SANEDTENANTID__", "shared"], tenants.Select(t => t.Id).Order(StringComparer.Ordinal));
     }
 }

@@ -74,7 +74,7 @@ public abstract class AbstractDesignTimeDbContextFactory<TContext> where TContex
         var listOfApplicationTenantInfo =
             configuration.BindOptions<List<ApplicationTenantInfo>>("DevListOfApplicationTenantInfo") ?? [];
 
-        listOfApplicationTenantInfo.Prepend(ApplicationTenantInfo.CreateDefaultSharedInstance());
+        listOfApplicationTenantInfo = listOfApplicationTenantInfo.Prepend(ApplicationTenantInfo.CreateDefaultSharedInstance()).ToList();
         var currentApplicationTenantInfo = CurrentApplicationTenantInfo;
         if (currentApplicationTenantInfo == null)
         {
@@ -110,6 +110,8 @@ public abstract class AbstractDesignTimeDbContextFactory<TContext> where TContex
 
         services.AddDbContext<TContext>();
 
+        // The app-settings store takes a logger.
+        services.AddLogging();
         services.AddScoped<ILordezoTenantsService, LordezoTenantsAppSettingsStore>();
 
         // Uses an empty Guid as the user id, because no user exists at design time.

@@ -7,7 +7,7 @@ namespace BuildingBlocks.EFCore.EFQuery;
 /// Parses formula text such as <c>x.Amount * x.Line.Rate</c> into an expression over the given parameters
 /// (System.Linq.Dynamic.Core syntax).
 /// </summary>
-public static class ExpressionParserExtension
+public static partial class ExpressionParserExtension
 {
     /// <summary>
     /// Each parameter is addressed by its dictionary key; the keys of <paramref name="constantsKv"/> can be

@@ -1,5 +1,7 @@
 using BuildingBlocks.LordezoTenants;
+using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.Web;
+using Finbuckle.MultiTenant;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,7 +10,8 @@ namespace BuildingBlocks.Tests.Tenants;
 
 /// <summary>
 /// A web host as a user writes it: three tenants in configuration (alpha and beta in group
-/// "north", gamma alone), the app-settings catalogue, AddCustomMultiTenant.
+/// "north", gamma alone), the app-settings catalogue, AddCustomMultiTenant and the caller's
+/// further registrations on its builder.
 /// </summary>
 internal static class TenantsHost
 {
@@ -32,13 +35,14 @@ internal static class TenantsHost
         ["DevListOfApplicationTenantInfo:2:Identifier"] = "gamma",
     };
 
-    public static WebApplicationBuilder Builder()
+    public static WebApplicationBuilder Builder(Action<MultiTenantBuilder<ApplicationTenantInfo>>? multiTenant = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Configuration.AddInMemoryCollection(Settings);
         builder.Services.AddValidateOptions<AppOptions>();
         builder.Services.AddSingleton<ILordezoTenantsService, LordezoTenantsAppSettingsStore>();
-        builder.Services.AddCustomMultiTenant(builder.Configuration, builder.Environment);
+        var multiTenantBuilder = builder.Services.AddCustomMultiTenant(builder.Configuration, builder.Environment);
+        multiTenant?.Invoke(multiTenantBuilder);
         return builder;
     }
 

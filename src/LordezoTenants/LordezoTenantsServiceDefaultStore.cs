@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 
 namespace BuildingBlocks.LordezoTenants;
 
-internal class LordezoTenantsServiceDefaultStore : LordezoTenantsService 
+public class LordezoTenantsServiceDefaultStore : LordezoTenantsService 
 {
     public LordezoTenantsServiceDefaultStore(ILogger<LordezoTenantsServiceDefaultStore> logger, IServiceScopeFactory scopeFactory) : base(logger, scopeFactory)
     {

@@ -1,6 +1,8 @@
 using App.Grpc.Protobuf.LordezoTenantsStore.v0101.DTO;
 using BuildingBlocks.LordezoTenants;
+using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.Web;
+using Finbuckle.MultiTenant.Abstractions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -21,6 +23,22 @@ public class TenantStoreTests
         Assert.Equal("id-b", (await store.TryGetAsync("BETA"))?.Id);
         Assert.Equal("gamma", (await store.TryGetByIdentifierAsync("id-c"))?.Identifier);
         Assert.Null(await store.TryGetAsync("unknown"));
+    }
+
+    [Fact(Timeout = 20000)]
+    public async Task Default_store_serves_the_registered_stores_tenants_with_their_placeholders_filled()
+    {
+        await using var sp = new ServiceCollection().AddLogging()
+            .AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(TenantsHost.Settings).Build())
+            .AddSingleton<IMultiTenantStore<ApplicationTenantInfo>, LordezoTenantsAppSettingsStore>()
+            .AddSingleton<ILordezoTenantsService, LordezoTenantsServiceDefaultStore>()
+            .BuildServiceProvider();
+        var store = sp.GetRequiredService<ILordezoTenantsService>();
+
+        Assert.Equal(["alpha", "beta", "gamma"], (await store.GetAllAsync()).Select(t => t.Identifier).Order());
+        var beta = await store.TryGetAsync("BETA");
+        Assert.Equal(("Data Source=svc-beta.db", "id-b"), (beta?.ConnectionString, beta?.TenantId));
+        Assert.Null(await store.TryGetByIdentifierAsync("unknown"));
     }
 
     [Fact(Timeout = 20000)]

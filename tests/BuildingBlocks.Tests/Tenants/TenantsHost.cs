@@ -31,6 +31,7 @@ internal static class TenantsHost
         ["DevListOfApplicationTenantInfo:1:OpenIdConnectAuthority"] = "https://127.0.0.1:5443/b",
         ["DevListOfApplicationTenantInfo:1:OpenIdConnectClientId"] = "client-b",
         ["DevListOfApplicationTenantInfo:1:CustomFields:Group"] = "North",
+        ["DevListOfApplicationTenantInfo:1:ConnectionString"] = "Data Source=__SANEDTENANTSERVICE__-__SANEDTENANTIDENTIFIER__.db",
         ["DevListOfApplicationTenantInfo:2:Id"] = "id-c",
         ["DevListOfApplicationTenantInfo:2:Identifier"] = "gamma",
     };

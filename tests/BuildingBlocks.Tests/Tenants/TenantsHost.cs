@@ -1,5 +1,7 @@
 using BuildingBlocks.LordezoTenants;
+using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.Web;
+using Finbuckle.MultiTenant;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,7 +10,8 @@ namespace BuildingBlocks.Tests.Tenants;
 
 /// <summary>
 /// A web host as a user writes it: three tenants in configuration (alpha and beta in group
-/// "north", gamma alone), the app-settings catalogue, AddCustomMultiTenant.
+/// "north", gamma alone), the app-settings catalogue, AddCustomMultiTenant and the caller's
+/// further registrations on its builder.
 /// </summary>
 internal static class TenantsHost
 {
@@ -28,17 +31,19 @@ internal static class TenantsHost
         ["DevListOfApplicationTenantInfo:1:OpenIdConnectAuthority"] = "https://127.0.0.1:5443/b",
         ["DevListOfApplicationTenantInfo:1:OpenIdConnectClientId"] = "client-b",
         ["DevListOfApplicationTenantInfo:1:CustomFields:Group"] = "North",
+        ["DevListOfApplicationTenantInfo:1:ConnectionString"] = "Data Source=__SANEDTENANTSERVICE__-__SANEDTENANTIDENTIFIER__.db",
         ["DevListOfApplicationTenantInfo:2:Id"] = "id-c",
         ["DevListOfApplicationTenantInfo:2:Identifier"] = "gamma",
     };
 
-    public static WebApplicationBuilder Builder()
+    public static WebApplicationBuilder Builder(Action<MultiTenantBuilder<ApplicationTenantInfo>>? multiTenant = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Configuration.AddInMemoryCollection(Settings);
         builder.Services.AddValidateOptions<AppOptions>();
         builder.Services.AddSingleton<ILordezoTenantsService, LordezoTenantsAppSettingsStore>();
-        builder.Services.AddCustomMultiTenant(builder.Configuration, builder.Environment);
+        var multiTenantBuilder = builder.Services.AddCustomMultiTenant(builder.Configuration, builder.Environment);
+        multiTenant?.Invoke(multiTenantBuilder);
         return builder;
     }
 

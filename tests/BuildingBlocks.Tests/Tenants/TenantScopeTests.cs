@@ -76,4 +76,8 @@ public class TenantScopeTests
         Assert.Equal("svc.svc.plat.alpha.id-a.id-a", value.ReplaceTenantPropValue(options, "alpha", "id-a", " "));
         Assert.Equal("svc.svc.plat.__SANEDTENANTIDENTIFIER__.__SANEDTENANTID__.__SANEDTENANTGROUP__", value.ReplaceTenantPropValue(options));
     }
+
+    [Fact]
+    public void Only_the_spa_login_path_and_the_extra_urls_may_redirect_to_sign_in()
+        => Assert.Equal((true, true, false), ("/OAUTH/spalogin".UriAllowedToRedirectsToLogin(), "/api/Extra".UriAllowedToRedirectsToLogin(["/extra"]), "/api/x".UriAllowedToRedirectsToLogin(["/extra"])));
 }

@@ -57,8 +57,9 @@ public class TenantStoreTests
         Assert.Equal(("Data Source=svc-beta.db", "svc", "north"), (beta?.ConnectionString, beta?.OpenIdConnectClientId, beta?.CustomFields?["Group"]));
 
         var client = sp.GetRequiredService<IAppTenantsStoreGrpcClient>();
-        var byId = await client.TryGetAsync(new TryGetRequest { Id = beta!.Id });
-        Assert.Equal("beta", byId.Data.Identifier);
+        var request = new TryGetRequest { Id = beta!.Id, Context = { ["ArgsReplaceMode"] = "0" } };
+        Assert.Equal("beta", (await client.TryGetAsync(request)).Data.Identifier);
+        Assert.Equal(("0", true), (request.Context["ArgsReplaceMode"], request.Context["AppOptions"].Contains("\"Name\":\"svc\"")));
         Assert.Null((await client.TryGetByIdentifierAsync(new TryGetByIdentifierRequest { Identifier = "unknown" })).Data);
     }
 }

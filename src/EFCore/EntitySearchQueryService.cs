@@ -2,12 +2,13 @@ using System.Linq.Expressions;
 using System.Reflection;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Core.Attributes;
+using BuildingBlocks.EFCore.EFQuery;
 
 namespace BuildingBlocks.EFCore;
 
-public class EntitySearchQueryService : IEntitySearchQuery
+public partial class EntitySearchQueryService : IEntitySearchQuery
 {
-    public Task<IQueryable<TEntity>> ApplySearchQueryAsync<TEntity>(IQueryable<TEntity> query, string search, CancellationToken cancellationToken = default)
+    public Task<IQueryable<TEntity>> ApplySearchQueryAsync<TEntity>(IQueryable<TEntity> query, string search, CancellationToken cancellationToken = default) where TEntity : class
     {
         // A null, empty or whitespace search returns the query unchanged.
         if (string.IsNullOrWhiteSpace(search))
@@ -29,16 +30,16 @@ public class EntitySearchQueryService : IEntitySearchQuery
             };
             filterRuleSet.Rules.Add(new FilterRulesValue { Rule = filterRule });
         }
-        return Task.FromResult(query);
+        return Task.FromResult(query.ApplyFilters(filterRuleSet));
     }
 }
 
-public static class EntitySearchQueryExtensions
+public static partial class EntitySearchQueryExtensions
 {
     extension(IServiceProvider sp)
     {
         // Falls back to the default service when no IEntitySearchQuery is registered.
-        public Task<IQueryable<TEntity>> ApplySearchAsync<TEntity>(IQueryable<TEntity> query, string search, CancellationToken cancellationToken) =>
+        public Task<IQueryable<TEntity>> ApplySearchAsync<TEntity>(IQueryable<TEntity> query, string search, CancellationToken cancellationToken) where TEntity : class =>
             (sp.GetService(typeof(IEntitySearchQuery)) as IEntitySearchQuery ?? new EntitySearchQueryService())
             .ApplySearchQueryAsync(query, search, cancellationToken);
     }

@@ -1,17 +1,23 @@
 using BuildingBlocks.Abstractions.Events;
 using BuildingBlocks.Abstractions.Persistence;
 using BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
+using BuildingBlocks.CommonQueueStores;
+using BuildingBlocks.CommonQueueStores.Models;
+using BuildingBlocks.Core;
 using BuildingBlocks.Core.Event;
 using BuildingBlocks.EFCore;
 using BuildingBlocks.LordezoTenants;
 using BuildingBlocks.NoSql.ElasticSearch;
+using BuildingBlocks.NoSql.Services;
 using BuildingBlocks.Security;
+using BuildingBlocks.ServiceContracts.CommonQueueStores.Payload;
 using BuildingBlocks.Web;
 using Mapster;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Options;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -32,12 +38,24 @@ builder.Services.AddMapster();
 builder.Services.AddGrpc();
 builder.Services.AddCommonLinqQueryPipeline();
 builder.Services.AddCustomBBCommonDQuery([typeof(ExampleDb).Assembly]);
+// The work queue on MongoDB (a collection per tenant), one worker draining the "greetings" queue of every tenant.
+builder.Services.Configure<ObroLixNoSqlSettings>(builder.Configuration.GetSection(nameof(ObroLixNoSqlSettings)));
+builder.Services.AddCustomCommonQueue();
+builder.Services.AddHostedQueueWorkerService<GreetingsQueueWorker>(builder.Configuration, nameof(GreetingsQueueWorker));
+builder.Services.AddTransient<ICommonQueueItemProcessor, GreetingProcessor>();
+
 builder.Services.AddCustomElasticSearch(builder.Configuration);
 builder.AddCustomSecurityServices();
 
 var app = builder.Build();
 app.UseCustomMultiTenant();
 app.UseCustomBBCommonDQuery([typeof(ExampleDb).Assembly]);
+await app.UseCustomCommonQueueAsync(false, typeof(Greeting).Assembly);
+
+// One item for tenant alpha, processed by the worker once it runs.
+var alpha = await app.Services.GetRequiredService<ILordezoTenantsService>().TryGetByIdentifierAsync("alpha");
+await using (var scope = app.Services.CreateTenantAsyncScope(alpha!))
+    await scope.ServiceProvider.GetRequiredService<ICommonQueueStore>().EnqueueItemAsync(new Greeting { Text = "hello from the example" }, "greetings", "example");
 
 await app.RunAsync();
 
@@ -74,5 +92,26 @@ internal class ProductsSeeder(ExampleDb db, ICurrentTenantAndUserProvider curren
         if (await db.Products.AnyAsync(cancellationToken)) return;
         db.Products.AddRange(Enumerable.Range(1, 3).Select(i => new Product { Name = $"{current.GetCurrentTenantIdentifier()}-{i}", Price = i * 10 }));
         await db.SaveChangesAsync(cancellationToken);
+    }
+}
+
+[CommonQueueItemPayload("example-greeting")]
+internal class Greeting
+{
+    public string Text { get; set; } = "";
+}
+
+internal class GreetingsQueueWorker(IServiceScopeFactory factory, ILogger<GreetingsQueueWorker> logger, IOptionsMonitor<CommonQueueWorkerSettings<GreetingsQueueWorker>> options)
+    : AbstractCommonQueueWorkerTenantsBackgroundService<GreetingsQueueWorker>(factory, logger, options, "greetings");
+
+internal class GreetingProcessor(ILogger<GreetingProcessor> logger) : ICommonQueueItemProcessor
+{
+    public bool CanProcess<T>(string queueId, IContextService ctx, CommonQueueItem queueItem, T payload) => payload is Greeting;
+
+    public Task<CommonQueueItemProcessorResponse> ProcessAsync<T>(string queueId, string workerId, IContextService ctx,
+        CommonQueueItem queueItem, T payload, CancellationToken cancellationToken)
+    {
+        logger.LogInformation("Processed item {ItemId} of tenant {Tenant}: {Text}", queueItem.Id, ctx.GetCurrentTenant().Identifier, (payload as Greeting)!.Text);
+        return Task.FromResult(new CommonQueueItemProcessorResponse { Payload = payload, Item = queueItem });
     }
 }

@@ -38,6 +38,7 @@ builder.Services.AddMapster();
 builder.Services.AddGrpc();
 builder.Services.AddCommonLinqQueryPipeline();
 builder.Services.AddCustomBBCommonDQuery([typeof(ExampleDb).Assembly]);
+
 // The work queue on MongoDB (a collection per tenant), one worker draining the "greetings" queue of every tenant.
 builder.Services.Configure<ObroLixNoSqlSettings>(builder.Configuration.GetSection(nameof(ObroLixNoSqlSettings)));
 builder.Services.AddCustomCommonQueue();

@@ -1,6 +1,7 @@
 using App.Grpc.Protobuf.Common.v1;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using Google.Protobuf;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace BuildingBlocks.Tests.Grpc;
@@ -49,5 +50,15 @@ public class GrpcSchemaTests
         Assert.Equal(lookup, back);
         Assert.Null(back.Avatar);
         Assert.Equal("ne", CommonCondOpValue.Ne.ToString().ToLowerInvariant());
+    }
+
+    [Fact]
+    public void Lookups_client_is_the_hosts_registration_under_its_name()
+    {
+        var services = new ServiceCollection();
+        Assert.Null(services.BuildServiceProvider().GetCommonLookupsServiceClient("lookups"));
+
+        services.AddGrpcClient<CommonServiceLookupsService.CommonServiceLookupsServiceClient>("lookups", o => o.Address = new Uri("http://127.0.0.1:1"));
+        Assert.NotNull(services.BuildServiceProvider().GetCommonLookupsServiceClient("lookups"));
     }
 }

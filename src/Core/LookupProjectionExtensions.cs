@@ -65,13 +65,13 @@ public static class LookupProjectionExtensions
         if (avatarAttr != null)
         {
             var avatarExpr = Expression.Property(param, avatarAttr); // nullable string? or string
-            coreBindings.Add(Expression.Bind(avatarProp, OrEmpty(avatarExpr))); // null becomes "" (protobuf setters reject null)
+            coreBindings.Add(Expression.Bind(avatarProp, EnsureString(avatarExpr))); // keeps null as null
         }
 
         if (codeAttr != null)
         {
             var codeExpr = Expression.Property(param, codeAttr);
-            coreBindings.Add(Expression.Bind(codeProp, OrEmpty(codeExpr)));
+            coreBindings.Add(Expression.Bind(codeProp, EnsureString(codeExpr)));
         }
 
 

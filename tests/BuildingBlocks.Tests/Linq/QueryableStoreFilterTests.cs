@@ -112,10 +112,10 @@ public class QueryableStoreFilterTests
         var reply = await _store.LookupGetAllAsync(new CommonGetAllReqDto { FiltersV3 = Set("AND", Rule("Score", "lte", "20")) });
         var lookups = reply.Data.Items.ToDictionary(i => i.Id);
         Assert.Equal(("Alpha", "R1", "red"), (lookups["1"].Text, lookups["1"].Code, lookups["1"].Kv["Tag"]));
-        Assert.Equal(("beta", "", 0), (lookups["2"].Text, lookups["2"].Code, lookups["2"].Kv.Count));
+        Assert.Equal(("beta", null, 0), (lookups["2"].Text, lookups["2"].Code, lookups["2"].Kv.Count));
 
         var bySelectors = LookupProjectionExtensions.BuildLookupProjection<Item>(x => x.Name.ToUpper(), x => x.Score).Compile();
         var lookup = bySelectors(new Item { Name = "beta", Score = 20 });
-        Assert.Equal(("BETA", "20", ""), (lookup.Text, lookup.Id, lookup.Code));
+        Assert.Equal(("BETA", "20", null), (lookup.Text, lookup.Id, lookup.Code));
     }
 }

@@ -53,9 +53,11 @@ public static class LookupCommonEfExtensions
 		where TEntity : class
 	{
 		// Records are read within the caller's data scope first, so rule filters and search only
-		// ever narrow that scoped set.
+		// ever narrow that scoped set. The V1 map filters are ANDed with the V3 rule set.
+		var req = new CommonGetAllReqDto { FiltersV3 = filtersV3 };
+		if (filters is not null) req.Filters.Add(filters);
 		var query = (await DbContextScopedQueryableExtensions.GetScopedQueryableAsync<TEntity>(_sp, null, null, cancellationToken))
-						.ApplyFilters(filtersV3);
+						.ApplyFilters(req.GetMergedFiltersV1NV3ToV3());
 		query = await EntitySearchQueryExtensions.ApplySearchAsync(_sp, query, search, cancellationToken);
 		query = await EntityQueryFilterByIdsExtensions.QueryFilterByIdsAsync(_sp, query, ids!, cancellationToken);
 

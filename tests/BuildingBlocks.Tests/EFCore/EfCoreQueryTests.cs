@@ -1,11 +1,21 @@
+using System.Net;
+using App.Grpc.Protobuf.Common.v1;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.EFCore;
+using BuildingBlocks.GrpcClient;
 using BuildingBlocks.Lookups;
 using BuildingBlocks.Web;
+using Grpc.Core;
 using Mapster;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace BuildingBlocks.Tests.EFCore;
@@ -65,5 +75,38 @@ public class EfCoreQueryTests : IAsyncLifetime
         Assert.Equal([("3", "Gamma", "C3"), ("2", "Beta", "B2")], all.AsEnumerable().Select(l => (l.Id, l.Text, l.Code)));
         Assert.Equal(["Beta"], all.Skip(1).Take(1).Select(l => l.Text));
         Assert.Equal(["Beta"], (await Sp.GetCommonLookupsQueryableByTypeAsync(typeof(Item), ids: "1,2"))!.Select(l => l.Text));
+        var v1 = new Dictionary<string, CommonPropFilterItemDto> { ["Name"] = new() { ConOp = CommonCondOpValue.Ne, Value = "Beta" } };
+        Assert.Equal(["Gamma"], (await Sp.GetCommonLookupsQueryableAsync<Item>(filters: v1)).Select(l => l.Text));
+    }
+}
+
+// The lookup client handed out for a name calls the address configured under that name.
+public class LookupClientTests
+{
+    private class Lookups : CommonServiceLookupsService.CommonServiceLookupsServiceBase
+    {
+        public override Task<CommonLookupResDtoMessage> LookupGetById(CommonActionByIdReqDto request, ServerCallContext context)
+            => Task.FromResult(new CommonLookupResDtoMessage { Data = new CommonLookupResDto { Id = request.Id, Text = "found" } });
+    }
+
+    [Fact]
+    public async Task Client_for_a_name_calls_the_service_at_that_names_address()
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.Protocols = HttpProtocols.Http2));
+        builder.Services.AddGrpc();
+        await using var app = builder.Build();
+        app.MapGrpcService<Lookups>();
+        await app.StartAsync();
+        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single();
+
+        var services = new ServiceCollection();
+        services.AddCustomTenantlessGrpcClient<CommonServiceLookupsService.CommonServiceLookupsServiceClient>("lookups", (_, o) => o.Address = new Uri(address));
+        services.AddCustomTenantlessGrpcClient<CommonServiceLookupsService.CommonServiceLookupsServiceClient>("other", (_, o) => o.Address = new Uri("http://127.0.0.1:1"));
+        var client = services.BuildServiceProvider().GetCommonLookupsServiceClient("lookups");
+
+        var reply = await client.LookupGetByIdAsync(new CommonActionByIdReqDto { Id = "7" }, deadline: DateTime.UtcNow.AddSeconds(30));
+        Assert.Equal(("7", "found"), (reply.Data.Id, reply.Data.Text));
     }
 }

@@ -1,5 +1,5 @@
 using static App.Grpc.Protobuf.Common.v1.CommonServiceLookupsService;
-using BuildingBlocks.GrpcClient;
+using Grpc.Net.ClientFactory;
 using Microsoft.Extensions.Configuration;
 using Serilog;
 using System;
@@ -14,10 +14,9 @@ public static class LookupCommonSPExtensions
         this IServiceProvider sp,
         string grpcClientName)
     {
-        // When no URI is configured under the name, the name itself is used as the base address.
-        string baseAddress = sp.GetGrpcClientUri(grpcClientName) ?? grpcClientName;
-        // Returns null when no client is registered, since the null-conditional skips WithHost.
-        return sp.GetService<CommonServiceLookupsServiceClient>()
-            ?.WithHost(baseAddress);
+        // The client registered under the name, with the address configured for it (WithHost
+        // only sets the :authority header, which Grpc.Net.Client does not route by). Returns null
+        // when no gRPC client is registered at all.
+        return sp.GetService<GrpcClientFactory>()?.CreateClient<CommonServiceLookupsServiceClient>(grpcClientName);
     }
 }

@@ -6,6 +6,7 @@ using BuildingBlocks.EFCore;
 using BuildingBlocks.GrpcServer.GrpcServerDQueries;
 using BuildingBlocks.LordezoTenants;
 using BuildingBlocks.Web;
+using FluentValidation;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Grpc.Net.Client;
@@ -106,6 +107,15 @@ public class DQueryTests(DQueryHost host) : IClassFixture<DQueryHost>
             var error = await Assert.ThrowsAsync<RpcException>(() => client.GetCommonDQueryAsync(bad, new Metadata { { "TenantId", "t1" } }).ResponseAsync);
             Assert.Equal(StatusCode.InvalidArgument, error.StatusCode);
         }
+    }
+
+    [Fact]
+    public void Registered_validator_refuses_an_empty_let()
+    {
+        using var scope = _app.Services.CreateScope();
+        var validator = scope.ServiceProvider.GetRequiredService<IValidator<GetCommonDQueryRequest>>();
+        Assert.True(validator.Validate(GetCommonDQueryRequest.Of(Selector(nameof(Item)))).IsValid);
+        Assert.Equal(["Let"], validator.Validate(GetCommonDQueryRequest.Of(Selector(""))).Errors.Select(e => e.PropertyName));
     }
 
     [Fact]

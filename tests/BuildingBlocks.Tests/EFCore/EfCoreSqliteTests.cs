@@ -5,6 +5,7 @@ using BuildingBlocks.EFCore;
 using BuildingBlocks.Exceptions;
 using BuildingBlocks.Web;
 using MediatR;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,6 +57,27 @@ public class EfCoreSqliteTests : IDisposable
             Assert.Equal(["20260101000000_Init"], Rows(tenant, "SELECT MigrationId FROM __EFMigrationsHistory"));
             Assert.Equal(["Alpha", "Beta", "Gamma"], Rows(tenant, "SELECT Name FROM Items ORDER BY Id"));
         }
+    }
+
+    [Fact]
+    public async Task On_demand_migration_of_all_tenants_blocks_until_each_is_migrated_and_seeded()
+    {
+        await using var sp = Provider();
+        new ApplicationBuilder(sp).UseCustomMigrationsWithSeederForAllTenant<ShopDb>(useBackgroundService: false);
+        foreach (var tenant in new[] { "t1", "t2" })
+            Assert.Equal(["Alpha", "Beta", "Gamma"], Rows(tenant, "SELECT Name FROM Items ORDER BY Id"));
+    }
+
+    [Fact]
+    public async Task Follow_up_commands_run_in_order_past_a_failing_one()
+    {
+        var ran = new List<int>();
+        var pipe = new NulledAdditionalTxPipeContext();
+        pipe.AddCommand(() => { ran.Add(1); return Task.FromResult(1); });
+        pipe.AddCommand<int>(() => throw new InvalidOperationException());
+        pipe.AddCommand(() => { ran.Add(3); return Task.FromResult(3); });
+        await pipe.ApplyAllAsync(CancellationToken.None);
+        Assert.Equal([1, 3], ran);
     }
 
     [Fact]

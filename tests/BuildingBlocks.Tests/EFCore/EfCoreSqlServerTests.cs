@@ -1,6 +1,7 @@
 using System.Data.Common;
 using BuildingBlocks.Abstractions.Events;
 using BuildingBlocks.Abstractions.Persistence;
+using BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline;
 using BuildingBlocks.Core;
 using BuildingBlocks.EFCore;
 using BuildingBlocks.EFCore.Design;
@@ -64,6 +65,25 @@ public class EfCoreSqlServerTests
         // A filtered group is not folded into STDEV over every row: EF is left to bring the rows back.
         Assert.DoesNotContain("STDEV", items.GroupBy(i => i.Code)
             .Select(g => new { g.Key, S = AppDbContextBase.StDev(g.Where(x => x.Qty > 1).Select(x => x.Val)) }).ToQueryString());
+    }
+
+    [Fact]
+    public async Task Pipeline_group_with_the_ef_only_aggregates_becomes_sql_server_functions()
+    {
+        using var scope = Shop.CreateScope();
+        var pipelineServices = Linq.Linq.Services();
+        QueryAggregateField Agg(string op, string field) => new() { Op = op, Field = field, As = op, Separator = "; " };
+        var definition = new CommonLinqQueryPipelineBuilder().Source("i", "items")
+            .Group("i", ["Code"], [Agg("StDev", "Val"), Agg("VarP", "Qty"), Agg("ChecksumAgg", "Qty"), Agg("StringAgg", "Name")]).Build();
+        var context = new Linq.BuildContext(new Dictionary<string, CommonLinqQueryPipelineSource> { ["items"] = new(typeof(Item)) },
+            pipelineServices, CommonLinqQueryPipelineTarget.EntityFramework);
+
+        var result = await pipelineServices.GetRequiredService<ICommonLinqQueryPipeline>().BuildExpressionAsync(definition, context);
+        var sql = result.Execute([], scope.ServiceProvider.GetRequiredService<ShopDb>().Items).ToQueryString();
+        Assert.Contains("STDEV([i].[Val])", sql);
+        Assert.Contains("VARP(CAST([i].[Qty] AS float))", sql);
+        Assert.Contains("CHECKSUM_AGG([i].[Qty])", sql);
+        Assert.Contains("STRING_AGG([i].[Name], N'; ')", sql);
     }
 
     [Fact]

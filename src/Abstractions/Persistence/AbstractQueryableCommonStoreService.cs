@@ -89,13 +89,17 @@ public abstract class AbstractQueryableCommonStoreService<TEntity, TKey, TEntity
     /// <param name="query">The projected IQueryable</param>
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>Async enumerable of projected items</returns>
-    protected virtual IAsyncEnumerable<TProjection> InternalAsAsyncEnumerable<TProjection>(
+    protected virtual async IAsyncEnumerable<TProjection> InternalAsAsyncEnumerable<TProjection>(
         IQueryable<TProjection> query,
-        CancellationToken cancellationToken = default)
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // Nothing runs here; the query executes only when the caller starts enumerating, and the
-        // cancellation token is not applied at this point.
-        return query.ToAsyncEnumerable();
+        // cancellation token is checked between items.
+        await foreach (var item in query.ToAsyncEnumerable().WithCancellation(cancellationToken))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            yield return item;
+        }
     }
 
     /// <summary>

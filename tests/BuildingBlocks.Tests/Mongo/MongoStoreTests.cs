@@ -111,6 +111,7 @@ public class MongoStoreTests
         Assert.Equal((3L, 2), (lookups.Data.TotalCount, lookups.Data.Items.Count));
 
         Assert.Equal(3, (await store.StreamItemsAllAsync<Note>(new CommonGetAllReqDto()).ToListAsync()).Count);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () => await store.StreamItemsAllAsync<Note>(new CommonGetAllReqDto(), new CancellationToken(true)).ToListAsync());
         var streamed = await store.StreamLookupsPageAsync(new CommonGetPageReqDto { PageIndex = 2, PageSize = 2, Orders = { ["Rank"] = CommonPropOrderValue.Desc } }).ToListAsync();
         Assert.Equal(ids[1], streamed.Single().Id);
     }

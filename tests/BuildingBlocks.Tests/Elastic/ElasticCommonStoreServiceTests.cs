@@ -37,6 +37,10 @@ public class ElasticCommonStoreServiceTests
         page.PageIndex = 1;
         Assert.Equal(["3", "4", "1"], (await store.LookupGetPageAsync(page)).Data.Items.Select(l => l.Id));
 
+        Assert.Equal(200, (await store.UpdateAsync(new ProductDocument { Id = "2", Name = "Hammer" })).Status);
+        Assert.Equal("Hammer", (await store.GetByIdAsync(new CommonActionByIdReqDto { Id = "2" })).Data.Name);
+        Assert.Equal(404, (await store.UpdateAsync(new ProductDocument { Id = "9" })).Status);
+
         Assert.Equal(200, (await store.DeleteAsync(new CommonActionByIdReqDto { Id = "1" })).Status);
         Assert.Equal(404, (await store.DeleteAsync(new CommonActionByIdReqDto { Id = "1" })).Status);
         Assert.Equal(3, (await store.GetAllAsync(new CommonGetAllReqDto())).Data.Items.Count);

@@ -4,6 +4,7 @@ using BuildingBlocks.CommonQueueStores.Payload;
 using BuildingBlocks.Core.Event;
 using BuildingBlocks.EventBus.Attr;
 using BuildingBlocks.EventBus.QueueStores;
+using BuildingBlocks.NoSql.Services;
 using BuildingBlocks.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -77,6 +78,14 @@ public class QueueRuntimeTests
         var item = await inbox.ClaimNextAsync(q, "w", TimeSpan.FromMinutes(1));
         var payload = (IntegrationEventQueueItemPayloadEnvelope)app.Services.GetRequiredService<CommonQueuePayloadTypeRegistry>().Deserialize(item!.PayloadTypeName, item.Payload);
         Assert.Equal(("orders", true), (payload.EventName, payload.IsInbox));
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task Queue_store_is_enabled_only_with_a_configured_connection_string()
+    {
+        await using var scope = (await AppAsync()).Services.CreateTenantAsyncScope(Alpha);
+        Assert.True(scope.ServiceProvider.IsCommonQueueStoreEnabled());
+        Assert.False(new ServiceCollection().Configure<ObroLixNoSqlSettings>(_ => { }).BuildServiceProvider().IsCommonQueueStoreEnabled());
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using BuildingBlocks.CommonQueueStores;
 using BuildingBlocks.CommonQueueStores.Models;
 using BuildingBlocks.CommonQueueStores.Payload;
 using BuildingBlocks.LordezoTenants.Models;
+using BuildingBlocks.Web;
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -217,6 +218,21 @@ public class QueueStoreTests
     }
 
     [Fact(Timeout = 30000)]
+    public async Task Cancellation_service_cancels_imports_and_steps_and_tells_a_canceled_root()
+    {
+        await using var scope = (await AppAsync()).Services.CreateTenantAsyncScope(Alpha);
+        var (store, cancel) = (scope.ServiceProvider.GetRequiredService<ICommonQueueStore>(), scope.ServiceProvider.GetRequiredService<ICommonQueueCancellationService>());
+        var (r1, r2, r3) = (NewId(), NewId(), NewId());
+        foreach (var r in new[] { r1, r2, r3 })
+            await store.EnqueueItemAsync(new Job(), $"{r}-q", r);
+        Assert.False(await cancel.IsCanceledAsync(r1));
+
+        await cancel.CancelImportAsync($"{r1},{r2}");
+        await cancel.CancelStepExecutionAsync($"{r3}-q");
+        Assert.True(await cancel.IsCanceledAsync(r1) && await cancel.IsCanceledAsync(r2) && await cancel.IsCanceledAsync(r3));
+    }
+
+    [Fact(Timeout = 30000)]
     public async Task Counts_states_by_queue_root_and_filter_and_reads_items()
     {
         var store = await StoreAsync();
@@ -244,8 +260,12 @@ public class QueueStoreTests
         await store.EnsureIndexesAsync();
         await store.EnsureIndexesAsync();
 
-        var names = (await Collection("common_queue_svc_production_idx_tenant").Indexes.List().ToListAsync()).Select(i => i["name"].AsString).ToList();
+        var indexes = (await Collection("common_queue_svc_production_idx_tenant").Indexes.List().ToListAsync()).ToDictionary(i => i["name"].AsString);
+        var names = indexes.Keys.ToList();
         Assert.Equal(18, names.Count);
+        Assert.Equal(0, indexes["ExpiresAt_1"]["expireAfterSeconds"].ToDouble());
+        Assert.True(indexes["idx_common_queue_svc_production_idx_tenant_lock_id"]["sparse"].AsBoolean);
+        Assert.Equal(new BsonDocument("State", 1), indexes["idx_common_queue_svc_production_idx_tenant_stale_lock_recovery"]["partialFilterExpression"]);
         Assert.Contains("idx_common_queue_svc_production_idx_tenant_claim_next", names);
         Assert.Contains("idx_pt_common_queue_svc_production_idx_tenant_queue", names);
     }

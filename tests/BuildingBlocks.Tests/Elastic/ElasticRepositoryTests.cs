@@ -64,6 +64,15 @@ public class ElasticRepositoryTests
     private class ProductSearch;
 
     [Fact]
+    public void Settings_prefer_the_api_key_need_credentials_for_the_cloud_and_mask_secrets()
+    {
+        var settings = new ElasticSearchSettings { Url = ElasticTest.Url, Username = "u", Password = "pw-secret", ApiKey = "key-secret" };
+        Assert.IsType<global::Elastic.Transport.ApiKey>(settings.CreateClient().ElasticsearchClientSettings.Authentication);
+        Assert.DoesNotContain("secret", settings.ToString());
+        Assert.Throws<InvalidOperationException>(() => new ElasticSearchSettings { CloudId = "c:Y2xvdWQ=" }.CreateClient());
+    }
+
+    [Fact]
     public async Task Documents_are_created_read_updated_upserted_and_deleted()
     {
         using var sp = ElasticTest.Provider();

@@ -209,9 +209,6 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
         return res;
     }
 
-    /// <summary>
-    /// Cancellation is not passed on: the token is dropped and GetAllAsync runs with the default.
-    /// </summary>
     public Task<TListEntityResMessage> GetAllByIdsAsync(CommonActionByIdsReqDto req, CancellationToken cancellationToken = default)
     {
         // Rewrites the id list as one "id" In filter on a comma-joined string, for example ids a,
@@ -366,7 +363,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
 
     /// <summary>
     /// Same rewrite as GetAllByIdsAsync: one "id" In filter over the comma-joined ids, sent to
-    /// LookupGetAllAsync without the cancellation token.
+    /// LookupGetAllAsync.
     /// </summary>
     public virtual Task<CommonLookupListResDtoMessage> LookupGetAllByIdsAsync(CommonActionByIdsReqDto req, CancellationToken cancellationToken = default)
     {

@@ -32,6 +32,13 @@ public class MongoStoreTests
     public class NoteStore(ILogger<NoteStore> logger, IServiceProvider sp, IOptions<ObroLixNoSqlSettings> options, ICurrentTenantAndUserProvider tenant)
         : AbstractMongoDbCommonStoreService<Note>(logger, sp, options.Value, tenant, 200);
 
+    public class NoteAdd { public string? Name { get; set; } public int? Rank { get; set; } }
+
+    public class NoteRename : IHasIdProp<string> { public string Id { get; set; } = ""; public string? Name { get; set; } }
+
+    public class MappedNoteStore(ILogger<MappedNoteStore> logger, IServiceProvider sp, IOptions<ObroLixNoSqlSettings> options, ICurrentTenantAndUserProvider tenant)
+        : AbstractMongoDbCommonStoreService<Note, string, Note, NoteAdd, NoteRename>(logger, sp, options.Value, tenant, 200);
+
     public class TenantNotes(IServiceProvider sp, IOptions<ObroLixNoSqlSettings> options, ICurrentTenantAndUserProvider tenant)
         : EllaTixNoSqlService<Note>(sp, options, tenant, true)
     {
@@ -54,7 +61,7 @@ public class MongoStoreTests
         return services.AddLogging()
             .Configure<ObroLixNoSqlSettings>(o => (o.ConnectionString, o.DatabaseName) = (Mongo, $"bb_{Guid.NewGuid():N}"))
             .AddScoped<ICurrentTenantAndUserProvider, CurrentTenantAndUserProvider>()
-            .AddScoped<NoteStore>().AddScoped<TenantNotes>().AddScoped<SharedNotes>()
+            .AddScoped<NoteStore>().AddScoped<MappedNoteStore>().AddScoped<TenantNotes>().AddScoped<SharedNotes>()
             .BuildServiceProvider();
     }
 
@@ -82,6 +89,17 @@ public class MongoStoreTests
 
         Assert.Equal(200, (await store.DeleteAsync(new CommonActionByIdReqDto { Id = id })).Status);
         Assert.Equal(404, (await store.GetByIdAsync(new CommonActionByIdReqDto { Id = id })).Status);
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task Store_maps_an_add_request_to_the_entity_and_updates_from_another_request_type()
+    {
+        await using var sp = Provider();
+        var store = InTenant<MappedNoteStore>(sp, "t-1");
+        var added = await store.AddAsync(new NoteAdd { Name = "m", Rank = 2 });
+        Assert.Equal((200, "m", 2, "user-1"), (added.Status, added.Data.Name, added.Data.Rank, added.Data.CreatedBy));
+        var updated = await store.UpdateAsync(new NoteRename { Id = added.Data.Id, Name = "n" });
+        Assert.Equal((200, "n", 2), (updated.Status, updated.Data.Name, updated.Data.Rank));
     }
 
     [Fact(Timeout = 30000)]

@@ -20,5 +20,5 @@ public static class ServiceCollectionOptionsExtensions
     /// The section bound to T; null when the section is absent.
     /// </summary>
     public static T? BindOptions<T>(this IConfiguration configuration, string section)
-        => configuration.GetSection(section).Get<T>();
+        => configuration.GetOptions<T>(section);
 }

@@ -24,7 +24,7 @@ public static class LogPropsExtensions
         catch
         {
             // If a push throws, undo the ones already made so no property outlives the request.
-            foreach (var d in Enumerable.Reverse(disposables)) d.Dispose();
+            new CompositeDisposable(disposables).Dispose();
             throw;
         }
     }

@@ -189,12 +189,6 @@ public static class LookupProjectionExtensions
         => Expression.Coalesce(EnsureString(expr), Expression.Constant(string.Empty));
 
     /// <summary>
-    /// Equal types pass through unchanged, so no redundant Convert node appears in the tree.
-    /// </summary>
-    private static Expression ConvertIfNeeded(Expression expr, Type target)
-        => expr.Type == target ? expr : Expression.Convert(expr, target);
-
-    /// <summary>
     /// Nullable-aware port of ToString that returns null (not string.Empty) when the source is null.
     ///
     /// Cases:

@@ -1,5 +1,6 @@
 using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
+using BuildingBlocks.CommonLinq.V1;
 
 namespace BuildingBlocks.EFCore.EFQuery;
 
@@ -26,14 +27,7 @@ public static partial class ExpressionParserExtension
             constantsKv is null ? [] : [constantsKv]).Body;
 
         // Parameters keyed under another name were parsed through a renamed copy; put the caller's back.
-        var map = named.Zip(parameters.Values).Where(p => p.First != p.Second)
-            .ToDictionary(p => p.First, p => (Expression)p.Second);
-        return map.Count == 0 ? body : new ParameterReplacer(map).Visit(body);
-    }
-
-    private sealed class ParameterReplacer(Dictionary<ParameterExpression, Expression> map) : ExpressionVisitor
-    {
-        protected override Expression VisitParameter(ParameterExpression node)
-            => map.TryGetValue(node, out var replacement) ? replacement : node;
+        return named.Zip(parameters.Values).Where(p => p.First != p.Second)
+            .Aggregate(body, (current, p) => new ExpressionHelper.ParameterReplacer(p.First, p.Second).Visit(current));
     }
 }

@@ -18,7 +18,7 @@ public class LordezoTenantsServiceDefaultStore : LordezoTenantsService
         // A new scope is created for each call because the store is resolved as a scoped service
         // while this instance outlives any single scope.
         using var scope = _scopeFactory.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<IMultiTenantStore<ApplicationTenantInfo>>();
+        var db = scope.ServiceProvider.GetServices<IMultiTenantStore<ApplicationTenantInfo>>().Last(s => s != this);
         var data = await db.GetAllAsync();
         return data.Select(Map);
     }
@@ -42,7 +42,7 @@ public class LordezoTenantsServiceDefaultStore : LordezoTenantsService
         }
 
         using var scope = _scopeFactory.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<IMultiTenantStore<ApplicationTenantInfo>>();
+        var db = scope.ServiceProvider.GetServices<IMultiTenantStore<ApplicationTenantInfo>>().Last(s => s != this);
 
         // The value is tried as an identifier first, then as an id, so one string can match either
         // key.

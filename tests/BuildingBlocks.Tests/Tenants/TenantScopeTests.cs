@@ -42,9 +42,21 @@ public class TenantScopeTests
         using (var shared = alpha.ServiceProvider.GetSharedServiceProvider())
         {
             var p = shared.GetSharedRequiredService<ICurrentTenantAndUserProvider>();
-            Assert.Equal(("shared", "shared", "u-1"), (p.GetCurrentTenantId(), p.GetCurrentApplicationTenantInfo()?.Name, p.GetCurrentUserId()));
+            Assert.Equal(("shared", "shared", "u-1", "bob"), (p.GetCurrentTenantId(), p.GetCurrentApplicationTenantInfo()?.Name, p.GetCurrentUserId(), p.GetCurrentUserName()));
         }
         Assert.Equal("id-a", alpha.ServiceProvider.GetRequiredService<ICurrentTenantAndUserProvider>().GetCurrentTenantId());
+    }
+
+    [Fact(Timeout = 20000)]
+    public async Task The_shared_service_provider_names_the_user_unknown_when_the_caller_has_none()
+    {
+        var builder = TenantsHost.Builder();
+        builder.Services.AddCustomSharedServiceProvider();
+        await using var app = builder.Build();
+        await using var caller = app.Services.CreateAsyncScope();
+
+        using var shared = caller.ServiceProvider.GetSharedServiceProvider();
+        Assert.Equal("Unknown", shared.GetSharedRequiredService<ICurrentTenantAndUserProvider>().GetCurrentUserName());
     }
 
     [Fact(Timeout = 20000)]

@@ -3,6 +3,7 @@ using BuildingBlocks.LordezoTenants;
 using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.Web;
 using Finbuckle.MultiTenant.Abstractions;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -39,6 +40,23 @@ public class TenantStoreTests
         var beta = await store.TryGetAsync("BETA");
         Assert.Equal(("Data Source=svc-beta.db", "id-b"), (beta?.ConnectionString, beta?.TenantId));
         Assert.Null(await store.TryGetByIdentifierAsync("unknown"));
+    }
+
+    [Fact(Timeout = 20000)]
+    public async Task Default_store_as_the_hosts_catalogue_reads_the_hosts_store_and_not_itself()
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Configuration.AddInMemoryCollection(TenantsHost.Settings);
+        builder.Services.AddValidateOptions<AppOptions>();
+        builder.Services.AddSingleton<IMultiTenantStore<ApplicationTenantInfo>, LordezoTenantsAppSettingsStore>();
+        builder.Services.AddSingleton<ILordezoTenantsService, LordezoTenantsServiceDefaultStore>();
+        builder.Services.AddCustomMultiTenantWithoutAuth(builder.Configuration, builder.Environment);
+        await using var app = builder.Build();
+        var store = app.Services.GetRequiredService<IMultiTenantStore<ApplicationTenantInfo>>();
+        var wait = TimeSpan.FromSeconds(5);
+
+        Assert.Null(await store.TryGetAsync("unknown").WaitAsync(wait));
+        Assert.Equal(["alpha", "beta", "gamma"], (await store.GetAllAsync().WaitAsync(wait)).Select(t => t.Identifier).Order());
     }
 
     [Fact(Timeout = 20000)]

@@ -207,9 +207,9 @@ public sealed class CommonQueueWorker : IAsyncDisposable
     /// </summary>
     private IEnumerable<CancellationToken> CancelTokens(CommonQueueItem item)
     {
-        var ids = new List<string> { $"common-queue:root-queue:{item.RootQueueId}", $"common-queue:queue:{item.QueueId}" };
+        var ids = new List<string> { $"common-queue:{_appTenantInfo.Id}:root-queue:{item.RootQueueId}", $"common-queue:{_appTenantInfo.Id}:queue:{item.QueueId}" };
         if (item.ParentQueueId is not null)
-            ids.Add($"common-queue:parent-queue:{item.RootQueueId}:{item.ParentQueueId}");
+            ids.Add($"common-queue:{_appTenantInfo.Id}:parent-queue:{item.RootQueueId}:{item.ParentQueueId}");
         return ids.Select(id => new DistributedProcessCancellationToken(id).GetOrCreateProcessCancellation(_scopeProv).Token);
     }
 

@@ -96,7 +96,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
         // so they abort gracefully instead of discovering the cancellation on their next DB read.
         // Each id in rootQueueId gets its own cancellation token.
         var tasks = rootQueueId.Select(id =>
-            new DistributedProcessCancellationToken($"common-queue:root-queue:{id}").CancelDistributedProcessAsync(_sp));
+            new DistributedProcessCancellationToken($"common-queue:{_currentTenantAndUserProvider.Value.GetCurrentTenantId()}:root-queue:{id}").CancelDistributedProcessAsync(_sp));
         // The signals run concurrently. If any of them throws, the exception surfaces after the
         // database update has already committed, and no count is returned.
         await Task.WhenAll(tasks);
@@ -142,7 +142,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
         // so they abort gracefully instead of discovering the cancellation on their next DB read.
         // Each id in queueId gets its own cancellation token.
         var tasks = queueId.Select(id =>
-            new DistributedProcessCancellationToken($"common-queue:queue:{id}").CancelDistributedProcessAsync(_sp));
+            new DistributedProcessCancellationToken($"common-queue:{_currentTenantAndUserProvider.Value.GetCurrentTenantId()}:queue:{id}").CancelDistributedProcessAsync(_sp));
         await Task.WhenAll(tasks);
 
         // 3. Return the modified count.
@@ -187,7 +187,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
         // so they abort gracefully instead of discovering the cancellation on their next DB read.
         // Each id in parentQueueId gets its own cancellation token.
         var tasks = parentQueueId.Select(id =>
-            new DistributedProcessCancellationToken($"common-queue:parent-queue:{rootQueueId}:{id}").CancelDistributedProcessAsync(_sp));
+            new DistributedProcessCancellationToken($"common-queue:{_currentTenantAndUserProvider.Value.GetCurrentTenantId()}:parent-queue:{rootQueueId}:{id}").CancelDistributedProcessAsync(_sp));
         await Task.WhenAll(tasks);
 
         // 3. Return the modified count.

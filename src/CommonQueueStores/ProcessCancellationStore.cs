@@ -225,12 +225,12 @@ public class ProcessCancellationStore : IProcessCancellationStore, IDisposable
     /// </summary>
     private void CleanupExpired(object? state)
     {
-        var cutoff = DateTime.UtcNow.AddHours(-1);
+        var cutoff = DateTime.UtcNow.AddHours(1);
         // Iterating a snapshot lets entries be removed during the loop without disturbing
         // enumeration.
         foreach (var kvp in _store.ToArray())
         {
-            if (kvp.Value.RegisteredAt <= cutoff || kvp.Value.Cts.Token.IsCancellationRequested)
+            if (kvp.Value.RegisteredAt >= cutoff || kvp.Value.Cts.Token.IsCancellationRequested)
             {
                 if (_store.TryRemove(kvp.Key, out var record))
                 {

@@ -28,11 +28,14 @@ public class Job : IHasCommonQueueItemAttemptProperties
 }
 
 /// <summary>
-/// Processes Job payloads, recording the tenant it ran in; a job named "bad" throws.
+/// Processes Job payloads, recording the tenant it ran in; a job named "bad" throws, one named
+/// "hold" counts itself in Holding and waits for Release or its token, recording a cancel.
 /// </summary>
 public class JobProcessor : ICommonQueueItemProcessor
 {
     public static readonly ConcurrentQueue<(string? Tenant, string Name)> Seen = new();
+    public static readonly SemaphoreSlim Holding = new(0);
+    public static readonly TaskCompletionSource Release = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public bool CanProcess<T>(string queueId, IContextService ctx, CommonQueueItem queueItem, T payload) => payload is Job;
 
@@ -42,8 +45,26 @@ public class JobProcessor : ICommonQueueItemProcessor
         var job = (Job)(object)payload!;
         if (job.Name == "bad")
             throw new InvalidOperationException("bad job");
+        if (job.Name == "hold")
+            return HoldAsync(ctx, job, queueItem, cancellationToken);
         Seen.Enqueue((ctx.GetCurrentTenant().Id, job.Name));
         return Task.FromResult(new CommonQueueItemProcessorResponse { Payload = job, Item = queueItem });
+    }
+
+    private static async Task<CommonQueueItemProcessorResponse> HoldAsync(IContextService ctx, Job job, CommonQueueItem queueItem, CancellationToken cancellationToken)
+    {
+        Holding.Release();
+        try
+        {
+            await Release.Task.WaitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            Seen.Enqueue((ctx.GetCurrentTenant().Id, "hold canceled"));
+            throw;
+        }
+        Seen.Enqueue((ctx.GetCurrentTenant().Id, job.Name));
+        return new CommonQueueItemProcessorResponse { Payload = job, Item = queueItem };
     }
 }
 
@@ -51,7 +72,7 @@ public class DrainWorker(IServiceScopeFactory factory, ILogger<DrainWorker> logg
     : AbstractCommonQueueWorkerTenantsBackgroundService<DrainWorker>(factory, logger, options, "drain-q");
 
 /// <summary>
-/// A web host as a user writes it: app options, one tenant (alpha) in the app-settings catalogue,
+/// A web host as a user writes it: app options, three tenants (alpha, north, south) in the app-settings catalogue,
 /// the NoSql settings on a database of its own, Redis, AddCustomCommonQueue, a queue worker, the inbox
 /// store; then UseCustomCommonQueueAsync with the assemblies holding the payload classes.
 /// </summary>
@@ -60,6 +81,8 @@ internal static class QueueHost
     public static readonly string Mongo = Environment.GetEnvironmentVariable("BB_TEST_MONGO") ?? "mongodb://127.0.0.1:27017";
     public static readonly string Database = $"bb_queue_{Guid.NewGuid():N}";
     public static readonly ApplicationTenantInfo Alpha = new() { Id = "id-a", Identifier = "alpha" };
+    public static readonly ApplicationTenantInfo North = new() { Id = "id-n", Identifier = "north" };
+    public static readonly ApplicationTenantInfo South = new() { Id = "id-s", Identifier = "south" };
 
     private static readonly Lazy<Task<WebApplication>> Shared = new(() => StartAsync(withRedis: true));
 
@@ -73,8 +96,13 @@ internal static class QueueHost
             ["AppOptions:Name"] = "svc",
             ["DevListOfApplicationTenantInfo:0:Id"] = Alpha.Id,
             ["DevListOfApplicationTenantInfo:0:Identifier"] = Alpha.Identifier,
+            ["DevListOfApplicationTenantInfo:1:Id"] = North.Id,
+            ["DevListOfApplicationTenantInfo:1:Identifier"] = North.Identifier,
+            ["DevListOfApplicationTenantInfo:2:Id"] = South.Id,
+            ["DevListOfApplicationTenantInfo:2:Identifier"] = South.Identifier,
             ["ConnectionStrings:Redis"] = withRedis ? Environment.GetEnvironmentVariable("BB_TEST_REDIS") ?? "127.0.0.1:6379" : null,
             ["DrainWorker:StartDelayFromMilliseconds"] = "0",
+            ["DrainWorker:MaxParallelism"] = "3",
             ["DrainWorker:QueueMaxConcurrentTasksPerTenant"] = "2",
             ["DrainWorker:QueueMaxClaimItemsPerTenant"] = "2",
             ["EventBusQueueStoreOptions:UseIsolatedInboxStore"] = "true",

@@ -4,6 +4,7 @@ using BuildingBlocks.CommonQueueStores.Payload;
 using BuildingBlocks.Core.Event;
 using BuildingBlocks.EventBus.Attr;
 using BuildingBlocks.EventBus.QueueStores;
+using BuildingBlocks.LordezoTenants.Models;
 using BuildingBlocks.NoSql.Services;
 using BuildingBlocks.Web;
 using Microsoft.Extensions.DependencyInjection;
@@ -40,6 +41,32 @@ public class QueueRuntimeTests
             await worker.StopAsync(CancellationToken.None);
         }
         Assert.Equal(["d1", "d2", "d3"], JobProcessor.Seen.Where(s => s.Tenant == "id-a").Select(s => s.Name).Order());
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task A_cancel_in_one_tenant_leaves_another_tenants_running_item_of_the_same_queue_to_complete()
+    {
+        await using var app = await StartAsync(withRedis: true);
+        ICommonQueueStore Store(ApplicationTenantInfo tenant) => app.Services.CreateTenantAsyncScope(tenant).ServiceProvider.GetRequiredService<ICommonQueueStore>();
+        var (north, south) = (Store(North), Store(South));
+        await north.EnqueueItemAsync(new Job { Name = "hold" }, "drain-q", "root");
+        await south.EnqueueItemAsync(new Job { Name = "hold" }, "drain-q", "root");
+
+        var worker = app.Services.GetServices<IHostedService>().OfType<DrainWorker>().Single();
+        await worker.StartAsync(CancellationToken.None);
+        try
+        {
+            Assert.True(await JobProcessor.Holding.WaitAsync(10000) && await JobProcessor.Holding.WaitAsync(10000));
+            Assert.Equal(1, await south.CancelByQueueIdAsync(["drain-q"]));
+            Assert.True(await EventuallyAsync(() => Task.FromResult(JobProcessor.Seen.Contains((South.Id, "hold canceled")))));
+            JobProcessor.Release.SetResult();
+            Assert.True(await EventuallyAsync(async () => (await north.GetStatisticsAsync("drain-q")) is { Completed: 1, Failed: 0, Processing: 0 }));
+        }
+        finally
+        {
+            await worker.StopAsync(CancellationToken.None);
+        }
+        Assert.True(await south.GetStatisticsAsync("drain-q") is { Canceled: 1, Completed: 0 });
     }
 
     [Fact(Timeout = 30000)]

@@ -205,7 +205,7 @@ public class QueueStoreTests
         await store.ClaimNextAsync($"{r1}-q", "w", Lock);
 
         CancellationToken Token(string id) => new DistributedProcessCancellationToken(id).GetOrCreateProcessCancellation(app.Services).Token;
-        var tokens = new[] { Token($"common-queue:root-queue:{r1}"), Token($"common-queue:queue:{r2}-q"), Token($"common-queue:parent-queue:{r3}:p1") };
+        var tokens = new[] { Token($"common-queue:{Alpha.Id}:root-queue:{r1}"), Token($"common-queue:{Alpha.Id}:queue:{r2}-q"), Token($"common-queue:{Alpha.Id}:parent-queue:{r3}:p1") };
 
         Assert.Equal(1, await store.CancelByRootQueueIdAsync([r1]));
         Assert.Equal(2, await store.CancelByQueueIdAsync([$"{r2}-q"]));

@@ -18,10 +18,16 @@ public class LordezoTenantsServiceDefaultStore : LordezoTenantsService
         // A new scope is created for each call because the store is resolved as a scoped service
         // while this instance outlives any single scope.
         using var scope = _scopeFactory.CreateScope();
-        var db = scope.ServiceProvider.GetServices<IMultiTenantStore<ApplicationTenantInfo>>().Last(s => s != this);
+        var db = HostStore(scope);
         var data = await db.GetAllAsync();
         return data.Select(Map);
     }
+
+    /// <summary>
+    /// The host's store: the last one registered that is not this catalogue itself.
+    /// </summary>
+    private IMultiTenantStore<ApplicationTenantInfo> HostStore(IServiceScope scope)
+        => scope.ServiceProvider.GetServices<IMultiTenantStore<ApplicationTenantInfo>>().Last(s => s != this);
 
     public override async Task<IEnumerable<ApplicationTenantInfo>> GetAllAsync()
     {
@@ -42,7 +48,7 @@ public class LordezoTenantsServiceDefaultStore : LordezoTenantsService
         }
 
         using var scope = _scopeFactory.CreateScope();
-        var db = scope.ServiceProvider.GetServices<IMultiTenantStore<ApplicationTenantInfo>>().Last(s => s != this);
+        var db = HostStore(scope);
 
         // The value is tried as an identifier first, then as an id, so one string can match either
         // key.

@@ -52,8 +52,8 @@ public class CurrentTenantAndUserProvider(IServiceProvider sp) : ICurrentTenantA
         items.TryAdd("TenantIdentifier", GetCurrentTenantIdentifier());
         items.TryAdd("CorrelationId", HttpContext?.TraceIdentifier);
         items.TryAdd("RequestHostDomain", HttpContext?.Request.Host.Host);
-        if (GetCurrentUserName() is null) items.Remove("UserName");
-        else items.TryAdd("UserName", GetCurrentUserName());
+        if (GetCurrentUserName() is { } userName) items.TryAdd("UserName", userName);
+        else items.Remove("UserName");
         items.TryAdd("UserId", GetCurrentUserId());
         return items;
     }

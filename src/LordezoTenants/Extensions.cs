@@ -201,7 +201,8 @@ public static partial class Extensions
             opts.TokenValidationParameters = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
             {
                  ValidateIssuer = true,
-                ValidateAudience = false,
+                ValidateAudience = true,
+                ValidAudience = tenantInfo.OpenIdConnectClientId,
                 ValidateLifetime = true,
                  ValidateIssuerSigningKey = true
                 

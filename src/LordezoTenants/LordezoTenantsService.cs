@@ -113,8 +113,8 @@ public class LordezoTenantsService : ILordezoTenantsService, IMultiTenantStore<A
         try {
             if (_initialized) return;
             var tenants = await LoadWithRetry();
-            foreach (var t in tenants) AddToCache(t);
-            _initialized = true;
+            foreach (var t in tenants ?? []) AddToCache(t);
+            _initialized = tenants != null;
         }
         finally {
             _initLock.Release();
@@ -128,15 +128,15 @@ public class LordezoTenantsService : ILordezoTenantsService, IMultiTenantStore<A
         await _initLock.WaitAsync();
         try {
             var tenants = await LoadWithRetry();
-            foreach (var t in tenants) AddToCache(t);
-            if (!_initialized) _initialized = true;
+            foreach (var t in tenants ?? []) AddToCache(t);
+            if (!_initialized) _initialized = tenants != null;
         }
         finally {
             _initLock.Release();
         }
     }
 
-    private async Task<IEnumerable<ApplicationTenantInfo>> LoadWithRetry() {
+    private async Task<IEnumerable<ApplicationTenantInfo>?> LoadWithRetry() {
         // With the defaults of 20 attempts and a 5 second delay, with no wait after the last
         // attempt, failures can add up to 19 × 5 = 95 seconds of waiting.
         for (int retries = RetryCount, i = 0; i < retries; i++) {
@@ -146,8 +146,9 @@ public class LordezoTenantsService : ILordezoTenantsService, IMultiTenantStore<A
                 if (i < retries - 1) await Task.Delay(TimeSpan.FromSeconds(RetryDelay));
             }
         }
-        // After every attempt fails, an empty list is returned rather than an exception.
-        return [];
+        // After every attempt fails, null is returned rather than an exception, and the next lookup
+        // loads again.
+        return null;
     }
 
     private async Task<IEnumerable<ApplicationTenantInfo>> FetchAllTenants() {

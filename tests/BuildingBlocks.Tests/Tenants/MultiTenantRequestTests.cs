@@ -45,7 +45,7 @@ public class MultiTenantRequestTests
     }
 
     [Fact(Timeout = 20000)]
-    public async Task A_bearer_token_is_accepted_only_for_the_tenant_whose_authority_issued_it()
+    public async Task A_bearer_token_is_accepted_only_for_the_tenant_whose_authority_issued_it_for_its_client()
     {
         // The identity provider, on HTTPS as the options require: per tenant path ("a", "b") a
         // discovery document with that tenant's issuer, and the signing key.
@@ -78,21 +78,24 @@ public class MultiTenantRequestTests
         app.MapGet("/", () => "ok").RequireAuthorization();
         await app.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
-        var token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+        string Token(string audience) => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
         {
             Issuer = authority + "/a",
+            Audience = audience,
             Claims = new Dictionary<string, object> { ["sub"] = "bob" },
             Expires = DateTime.UtcNow.AddMinutes(5),
             SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.RsaSha256),
         });
 
-        async Task<HttpStatusCode> Get(string tenantId)
+        async Task<HttpStatusCode> Get(string tenantId, string audience = "client-a")
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, "/") { Headers = { { "TenantId", tenantId }, { "Authorization", "Bearer " + token } } };
+            var request = new HttpRequestMessage(HttpMethod.Get, "/") { Headers = { { "TenantId", tenantId }, { "Authorization", "Bearer " + Token(audience) } } };
             return (await http.SendAsync(request)).StatusCode;
         }
 
         Assert.Equal(HttpStatusCode.OK, await Get("id-a"));
         Assert.Equal(HttpStatusCode.Unauthorized, await Get("id-b"));
+        // Issued by the tenant's authority, but for another client application.
+        Assert.Equal(HttpStatusCode.Unauthorized, await Get("id-a", "other-app"));
     }
 }

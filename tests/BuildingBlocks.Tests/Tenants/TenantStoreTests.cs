@@ -80,4 +80,25 @@ public class TenantStoreTests
         Assert.Equal(("0", true), (request.Context["ArgsReplaceMode"], request.Context["AppOptions"].Contains("\"Name\":\"svc\"")));
         Assert.Null((await client.TryGetByIdentifierAsync(new TryGetByIdentifierRequest { Identifier = "unknown" })).Data);
     }
+
+    [Fact(Timeout = 20000)]
+    public async Task A_catalogue_whose_first_load_failed_loads_again_on_the_next_lookup()
+    {
+        await using var sp = new ServiceCollection().AddLogging().BuildServiceProvider();
+        var store = new FlakyStore(sp.GetRequiredService<IServiceScopeFactory>());
+
+        Assert.Null(await store.TryGetAsync("alpha"));
+        Assert.Equal("id-a", (await store.TryGetAsync("alpha"))?.Id);
+    }
+
+    /// <summary>A catalogue with one load attempt whose store is unreachable the first time.</summary>
+    private sealed class FlakyStore(IServiceScopeFactory scopeFactory)
+        : LordezoTenantsService(Microsoft.Extensions.Logging.Abstractions.NullLogger<LordezoTenantsService>.Instance, scopeFactory)
+    {
+        private int _loads;
+        protected override int RetryCount { get; set; } = 1;
+        protected override DelegateGetAllTenant DelegateGetAll => _ => ++_loads == 1
+            ? throw new HttpRequestException("unreachable")
+            : Task.FromResult<IEnumerable<ApplicationTenantInfo>>([new() { Id = "id-a", Identifier = "alpha" }]);
+    }
 }

@@ -107,7 +107,7 @@ public abstract class AbstractCommonQueueWorkerTenantsBackgroundService<TBackgro
         // otherwise.
         if ((_recoverExpiredLocks != null && _recoverExpiredLocks.Value.TotalSeconds > 0) || _enableRetry)
         {
-            var queueInfo = await _store.GetStatisticsAsync(_queueId, cancellationToken);
+            var queueInfo = await _store.GetStatisticsAsync(QueueId, cancellationToken);
 
             if (_recoverExpiredLocks != null)
             {
@@ -122,13 +122,13 @@ public abstract class AbstractCommonQueueWorkerTenantsBackgroundService<TBackgro
                 // Retry runs only on an idle queue, so retried items never compete with live
                 // pending or processing work.
                 if (queueInfo.Processing == 0 && queueInfo.Pending == 0)
-                    await _store.RetryQueueItemsAsync(_queueId, true, _maxRetry, cancellationToken);
+                    await _store.RetryQueueItemsAsync(QueueId, true, _maxRetry, cancellationToken);
             }
         }
 
         // Statistics are read again because recovery or retry may have moved items back to
         // pending.
-        var queueInfo2 = await _store.GetStatisticsAsync(_queueId, cancellationToken);
+        var queueInfo2 = await _store.GetStatisticsAsync(QueueId, cancellationToken);
 
         // Nothing pending means no worker is built for this tenant on this pass.
         if (queueInfo2.Pending == 0)
@@ -153,12 +153,12 @@ public abstract class AbstractCommonQueueWorkerTenantsBackgroundService<TBackgro
             taskWorker.ItemProcessed += (s, e) =>
             {
                 _logger.LogInformation("✅ Completed: [Worker: {Worker}] [Queue: {Queue}] [Item:{Item}]",
-                    _workerId, _queueId, e.Item.Id);
+                    _workerId, QueueId, e.Item.Id);
             };
             taskWorker.ItemFailed += (s, e) =>
             {
                 _logger.LogWarning(e.Exception, "Failed: [Worker: {Worker}] [Queue: {Queue}] [Item:{Item}]",
-                    _workerId, _queueId, e.Item.Id);
+                    _workerId, QueueId, e.Item.Id);
             };
 
             // Returns once the worker finishes its run; the short StopAsync then gives in-flight

@@ -9,6 +9,8 @@ using BuildingBlocks.NoSql.Services;
 using BuildingBlocks.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Xunit;
@@ -22,6 +24,16 @@ public class QueueRuntimeTests
     public class OrdersCreated : IIntegrationEvent;
 
     public class PlainEvent : IIntegrationEvent;
+
+    /// <summary>
+    /// Names its queue by overriding QueueId, passing no queue id to the base.
+    /// </summary>
+    public class NamedQueueWorker(IServiceScopeFactory factory, ILogger<NamedQueueWorker> logger, IOptionsMonitor<CommonQueueWorkerSettings<NamedQueueWorker>> options)
+        : AbstractCommonQueueWorkerTenantsBackgroundService<NamedQueueWorker>(factory, logger, options, null!)
+    {
+        public static readonly string Queue = NewId();
+        protected override string QueueId => Queue;
+    }
 
     [Fact(Timeout = 30000)]
     public async Task Queue_worker_service_drains_each_tenants_queue_through_the_processors()
@@ -41,6 +53,25 @@ public class QueueRuntimeTests
             await worker.StopAsync(CancellationToken.None);
         }
         Assert.Equal(["d1", "d2", "d3"], JobProcessor.Seen.Where(s => s.Tenant == "id-a").Select(s => s.Name).Order());
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task A_worker_that_overrides_its_queue_id_drains_that_queue()
+    {
+        var app = await AppAsync();
+        var store = await StoreAsync();
+        await store.EnqueueItemsAsync([new Job { Name = "n1" }, new Job { Name = "n2" }], NamedQueueWorker.Queue, "root");
+
+        var worker = ActivatorUtilities.CreateInstance<NamedQueueWorker>(app.Services);
+        await worker.StartAsync(CancellationToken.None);
+        try
+        {
+            Assert.True(await EventuallyAsync(async () => (await store.GetStatisticsAsync(NamedQueueWorker.Queue)) is { Completed: 2, Pending: 0 }));
+        }
+        finally
+        {
+            await worker.StopAsync(CancellationToken.None);
+        }
     }
 
     [Fact(Timeout = 30000)]

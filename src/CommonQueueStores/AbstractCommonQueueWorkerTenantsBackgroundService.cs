@@ -111,10 +111,9 @@ public abstract class AbstractCommonQueueWorkerTenantsBackgroundService<TBackgro
 
             if (_recoverExpiredLocks != null)
             {
-                // The recovery call passes a fixed ten-minute span; the configured value only
-                // decides whether recovery runs.
+                // The recovery call passes the configured span as the lock expiry.
                 if (_recoverExpiredLocks.Value.TotalSeconds > 0 && queueInfo.Processing > 0)
-                    await _store.RecoverExpiredLocksAsync(TimeSpan.FromMinutes(10), cancellationToken);
+                    await _store.RecoverExpiredLocksAsync(_recoverExpiredLocks.Value, cancellationToken);
             }
 
             if (_enableRetry)

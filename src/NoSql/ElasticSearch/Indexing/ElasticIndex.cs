@@ -29,8 +29,10 @@ public class ElasticIndex<TEntity> : IElasticIndex<TEntity>
         // e.g. OrderDocument gives "order".
         var indexName = overriddenIndexName ?? typeName.ToLowerInvariant();
 
-        // The prefix is applied to overrides too.
-        IndexName = settings.Value.IndexPrefix + indexName;
+        // The prefix is applied to overrides too, joined by a hyphen unless it already ends in one,
+        // e.g. app-staging gives "app-staging-order".
+        var prefix = settings.Value.IndexPrefix;
+        IndexName = string.IsNullOrEmpty(prefix) || prefix.EndsWith('-') ? prefix + indexName : $"{prefix}-{indexName}";
     }
 
     public string IndexName { get; }

@@ -243,7 +243,11 @@ internal static class BBEfCoreQueryableExtensions
                         expressions.Add(filterExpression1);
                 }
             }
-            catch (Exception ex)
+            // A rule on an unknown field or with an unconvertible value is left out (filter by ids rests on
+            // it); a field or value expression that fails to parse or build fails the whole filter.
+            catch (Exception ex) when (item.ValueCase != FilterRulesValue.ValueOneofCase.RuleSet
+                                       && string.IsNullOrEmpty(item.Rule?.FieldExpression)
+                                       && string.IsNullOrEmpty(item.Rule?.ValueExpression))
             {
                 Log.Logger.Warning("ApplyGroupFilter ex {msg} {trace}", ex.Message, ex.StackTrace);
             }

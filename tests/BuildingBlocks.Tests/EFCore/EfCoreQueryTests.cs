@@ -78,6 +78,16 @@ public class EfCoreQueryTests : IAsyncLifetime
         var v1 = new Dictionary<string, CommonPropFilterItemDto> { ["Name"] = new() { ConOp = CommonCondOpValue.Ne, Value = "Beta" } };
         Assert.Equal(["Gamma"], (await Sp.GetCommonLookupsQueryableAsync<Item>(filters: v1)).Select(l => l.Text));
     }
+
+    [Fact]
+    public async Task A_filter_formula_that_fails_to_parse_fails_the_read_instead_of_being_left_out()
+    {
+        static FilterRuleSet Set(string fieldExpr) => new() { Condition = "AND", Rules = { new FilterRulesValue { RuleSet = new FilterRuleSet
+            { Condition = "AND", Rules = { new FilterRulesValue { Rule = new FilterRule { FieldExpression = fieldExpr, Operator = "gte", Value = "3" } } } } } } };
+        Assert.Equal(["Gamma"], (await Sp.GetCommonLookupsQueryableAsync<Item>(filtersV3: Set("x.Qty + 0"))).Select(l => l.Text));
+        foreach (var bad in new[] { "x.Qtty + 0", "x.Qty +" })
+            await Assert.ThrowsAnyAsync<Exception>(() => Sp.GetCommonLookupsQueryableAsync<Item>(filtersV3: Set(bad)));
+    }
 }
 
 // The lookup client handed out for a name calls the address configured under that name.

@@ -50,7 +50,7 @@ public static class Extensions
         where TContext : DbContext, IDbContext, IDbFacadeResolver, IDomainEventContext, IDbContextHasEfCoreCustomModelCacheKey
     {
 
-        if (services.BuildServiceProvider().GetService<ServiceDbOptions>() == null)
+        if (services.All(d => d.ServiceType != typeof(ServiceDbOptions)))
             services.AddValidateOptions<ServiceDbOptions>();
 
         services.AddValidateOptions<ServiceDbOptions<TContext>>(optionsSectionName ?? "ServiceDbOptions");
@@ -67,7 +67,7 @@ public static class Extensions
                 var serviceDbOptions = sp.GetRequiredService<ServiceDbOptions<TContext>>();
 
                 Guard.Against.Null(serviceDbOptions, nameof(serviceDbOptions));
-                var appOptions = services.GetOptions<AppOptions>(nameof(AppOptions));
+                var appOptions = sp.GetRequiredService<IConfiguration>().GetOptions<AppOptions>(nameof(AppOptions)) ?? new AppOptions();
 
                 var connectionString = serviceDbOptions.ConnectionString.ReplaceTenantPropValue(appOptions);
 

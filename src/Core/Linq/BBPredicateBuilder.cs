@@ -450,17 +450,23 @@ internal static class BBPredicateBuilder
                     {
                         right = Expression.Convert(right, valueType);
                     }
-                    // enum vs string
+                    // enum vs string: expression trees have no enum-to-string conversion, so the
+                    // enum's name is compared through ToString
                     else if (valueType.IsEnum && rightType == typeof(string))
                     {
-                        left = Expression.Convert(left, rightType);
+                        left = Expression.Call(left, "ToString", Type.EmptyTypes);
+                    }
+                    // When the property types differ, a narrower numeric left side is converted
+                    // to the right's type and otherwise the right side to the left's, each keeping
+                    // its own nullability, e.g. an int property against a long? property becomes
+                    // Convert(left, long), lifted to long? by the final MakeBinary.
+                    else if (valueType.IsPrimitive && !rightType.IsEnum && Type.GetTypeCode(rightType) > Type.GetTypeCode(valueType))
+                    {
+                        left = Expression.Convert(left, left.Type.IsNullableType() ? typeof(Nullable<>).MakeGenericType(rightType) : rightType);
                     }
                     else
                     {
-                        // When the property types differ, the right side is converted to the
-                        // left's full type, e.g. an int property against a long? property becomes
-                        // Convert(right, long?).
-                        right = Expression.Convert(right, left.Type);
+                        right = Expression.Convert(right, right.Type.IsNullableType() ? typeof(Nullable<>).MakeGenericType(valueType) : valueType);
                     }
                 }
 
@@ -495,8 +501,8 @@ internal static class BBPredicateBuilder
     }
 
     /// <summary>
-    /// Unlike MakeComparison, the value is already an expression. Only the left side is lowered for
-    /// the string operators, and the value is used as given.
+    /// Unlike MakeComparison, the value is already an expression. For the string operators both
+    /// sides are lowered.
     /// </summary>
     public static Expression MakeComparisonV2(Expression left, Expression value, string comparison)
     {
@@ -515,17 +521,17 @@ internal static class BBPredicateBuilder
             "<=" or "lte" or "less than or equal" or "LessThanOrEqual" =>
                 MakeBinaryV2(ExpressionType.LessThanOrEqual, left, value),
             "co" or "Contains" or "contains" or "c" =>
-                Expression.Call(MakeString(left), "Contains", Type.EmptyTypes, value),
+                Expression.Call(MakeString(left), "Contains", Type.EmptyTypes, MakeString(value)),
             "!c" or "!co" or "notContains" or "not contains" =>
-                Expression.Not(Expression.Call(MakeString(left), "Contains", Type.EmptyTypes, value)),
+                Expression.Not(Expression.Call(MakeString(left), "Contains", Type.EmptyTypes, MakeString(value))),
             "sw" or "starts with" or "StartsWith" or "startsWith" or "s" =>
-                Expression.Call(MakeString(left), "StartsWith", Type.EmptyTypes, value),
+                Expression.Call(MakeString(left), "StartsWith", Type.EmptyTypes, MakeString(value)),
             "!s" or "!sw" or "notStartsWith" or "not starts with" or "not startsWith" =>
-                Expression.Not(Expression.Call(MakeString(left), "StartsWith", Type.EmptyTypes, value)),
+                Expression.Not(Expression.Call(MakeString(left), "StartsWith", Type.EmptyTypes, MakeString(value))),
             "ew" or "ends with" or "endsWith" or "EndsWith" or "e" =>
-                Expression.Call(MakeString(left), "EndsWith", Type.EmptyTypes, value),
+                Expression.Call(MakeString(left), "EndsWith", Type.EmptyTypes, MakeString(value)),
             "!e" or "!ew" or "not ends with" or "notEndsWith" or "not endsWith" =>
-                Expression.Not(Expression.Call(MakeString(left), "EndsWith", Type.EmptyTypes, value)),
+                Expression.Not(Expression.Call(MakeString(left), "EndsWith", Type.EmptyTypes, MakeString(value))),
             "in" or "In" => MakeList(left, value),
             "nin" or "NIn" or "nIn" => Expression.Not(MakeList(left, value)),
             _ => throw new NotSupportedException($"Invalid comparison operator '{comparison}'.")
@@ -542,8 +548,8 @@ internal static class BBPredicateBuilder
         }
 
         // A constant of another type, usually a string from the request, is converted into the
-        // property's type. A non-constant value gets an Expression.Convert to the full left type
-        // instead.
+        // property's type. A non-constant value is matched to the left side as MakeBinary does for
+        // two properties.
         if (left.Type != value.Type && left.Type != typeof(string))
         {
             if (safeValue != null)
@@ -563,7 +569,7 @@ internal static class BBPredicateBuilder
             }
             else
             {
-                value = Expression.Convert(value, left.Type);
+                return MakeBinary(type, left, null, provider, value);
             }
         }
         else if (left.Type == typeof(string))
@@ -597,7 +603,7 @@ internal static class BBPredicateBuilder
         }
 
         var result = new List<object>();
-        if (safeVal is string str && str.Contains(','))
+        if (safeVal is string str)
         {
             // Entries are trimmed, empty entries are dropped, and one pair of matching single or
             // double quotes is stripped. For example, "'a', \"b\",,c" gives a, b and c.
@@ -719,7 +725,7 @@ internal static class BBPredicateBuilder
         }
 
         var result = new List<object>();
-        if (safeVal is string str && str.Contains(','))
+        if (safeVal is string str)
         {
             foreach (var v in str.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {

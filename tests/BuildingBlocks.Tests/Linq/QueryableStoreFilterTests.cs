@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using App.Grpc.Protobuf.Common.v1.DTO;
 using BuildingBlocks.Abstractions.Persistence;
 using BuildingBlocks.Core;
@@ -24,16 +25,20 @@ public class QueryableStoreFilterTests
         public int? Rank { get; set; }
         [EntityCodeProp] public string? Ref { get; set; }
         [AdditionalLookupKv] public string Tag { get; set; } = "";
+        public long? Big { get; set; }
+        public Letter Kind { get; set; }
     }
+
+    public enum Letter { Alpha, Beta }
 
     private class Store() : AbstractGenericQueryableCommonStoreService<Item>(NullLogger.Instance, new ServiceCollection().BuildServiceProvider())
     {
         public override IQueryable<Item> GetQuery() => new List<Item>
         {
-            new() { Id = "1", Name = "Alpha", Score = 10, Ref = "R1", Tag = "red" },
-            new() { Id = "2", Name = "beta", Score = 20, Rank = 2 },
-            new() { Id = "3", Name = "Gamma", Score = 30, Rank = 3, Ref = "R3", Tag = "blue" },
-            new() { Id = "4", Name = "delta", Score = 20, Rank = 4, Ref = "R4", Tag = "x" },
+            new() { Id = "1", Name = "Alpha", Score = 10, Ref = "R1", Tag = "red", Big = 10 },
+            new() { Id = "2", Name = "beta", Score = 20, Rank = 2, Kind = Letter.Beta },
+            new() { Id = "3", Name = "Gamma", Score = 30, Rank = 3, Ref = "R3", Tag = "blue", Big = (1L << 32) + 30 },
+            new() { Id = "4", Name = "delta", Score = 20, Rank = 4, Ref = "R4", Tag = "x", Big = 20 },
         }.AsQueryable();
 
         protected override IQueryable<CommonLookupResDto> QueryProjectToLookup(IQueryable<Item> query)
@@ -104,6 +109,31 @@ public class QueryableStoreFilterTests
             { ["Score"] = CommonPropOrderValue.Desc, ["Name"] = CommonPropOrderValue.Asec })));
         Assert.Equal("4,3,2,1", await Ids(null, r => r.Orders.Add(new Dictionary<string, CommonPropOrderValue>
             { ["nope"] = CommonPropOrderValue.Asec, ["Id"] = CommonPropOrderValue.Desc })));
+    }
+
+    [Fact]
+    public async Task Properties_of_other_types_compare_without_narrowing_or_throwing()
+    {
+        // int against long?: a null or a value past int's range matches nothing.
+        Assert.Equal("1,4", await Ids(Set("AND", Rule("Score", "eq", "", valueExpr: "x.Big"))));
+        // enum against string: the enum's name is compared.
+        Assert.Equal("1", await Ids(Set("AND", Rule("Kind", "eq", "", valueExpr: "x.Name"))));
+    }
+
+    [Theory]
+    [InlineData("Name", "in", "beta", "2")]
+    [InlineData("Score", "in", "20", "2,4")]
+    [InlineData("Name", "contains", "ET", "2")]
+    [InlineData("Name", "sw", "G", "3")]
+    [InlineData("Name", "!e", "HA", "2,3,4")]
+    public void Value_expression_filters_take_the_whole_value_and_ignore_case(string field, string op, string value, string expected)
+    {
+        var makeComparison = typeof(LookupProjectionExtensions).Assembly
+            .GetType("BuildingBlocks.Core.Linq.BBPredicateBuilder")!.GetMethod("MakeComparisonV2")!;
+        var x = Expression.Parameter(typeof(Item), "x");
+        var body = (Expression)makeComparison.Invoke(null, [Expression.Property(x, field), Expression.Constant(value), op])!;
+        var filter = Expression.Lambda<Func<Item, bool>>(body, x);
+        Assert.Equal(expected, string.Join(",", _store.GetQuery().Where(filter).Select(i => i.Id)));
     }
 
     [Fact]

@@ -29,15 +29,15 @@ public static class LookupProjectionExtensions
         // The selector's own parameter is swapped for the shared one so every part of the body
         // refers to the single lambda parameter. Otherwise the lambda would hold an unbound
         // parameter.
-        Expression textExpr = textSelector != null
-            ? new ParameterReplacer(textSelector.Parameters[0], param)
-                .Visit(textSelector.Body)!
-            : BuildDefaultText(param, entityType);
-
         Expression idExpr = idSelector != null
             ? new ParameterReplacer(idSelector.Parameters[0], param)
                 .Visit(idSelector.Body)!
             : Expression.Property(param, RequireId(entityType));
+
+        Expression textExpr = textSelector != null
+            ? new ParameterReplacer(textSelector.Parameters[0], param)
+                .Visit(textSelector.Body)!
+            : BuildDefaultText(param, entityType, idExpr);
 
         // A property marked with the attribute wins over one named Avatar. When several are
         // marked, the first in reflection order is used.
@@ -161,16 +161,16 @@ public static class LookupProjectionExtensions
            throw new InvalidOperationException($"Type '{t.Name}' has no 'Id' property.");
 
     /// <summary>
-    /// Default projection (Text) when not provided:
-    /// string Name (or Title) → Name ?? Id.ToString()
-    /// otherwise              → Id.ToString()
+    /// Default projection (Text) when not provided, where id is the given idSelector or the Id:
+    /// string Name (or Title) → Name ?? id.ToString()
+    /// otherwise              → id.ToString()
     /// </summary>
-    private static Expression BuildDefaultText(ParameterExpression param, Type entityType)
+    private static Expression BuildDefaultText(ParameterExpression param, Type entityType, Expression idExpr)
     {
         PropertyInfo? nameProp = entityType.GetProperty("Name", BindingFlags.Public | BindingFlags.Instance)
                         ?? entityType.GetProperty("Title", BindingFlags.Public | BindingFlags.Instance);
 
-        Expression idStr = BuildNullableToString(Expression.Property(param, RequireId(entityType)));
+        Expression idStr = BuildNullableToString(idExpr);
         // A Name that is not a string falls back to the Id text without trying Title. A null Name
         // also yields the Id text.
         if (nameProp is not null && nameProp.PropertyType == typeof(string))

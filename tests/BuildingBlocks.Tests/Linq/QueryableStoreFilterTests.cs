@@ -31,6 +31,11 @@ public class QueryableStoreFilterTests
 
     public enum Letter { Alpha, Beta }
 
+    public class Keyed
+    {
+        public int Key { get; set; }
+    }
+
     private class Store() : AbstractGenericQueryableCommonStoreService<Item>(NullLogger.Instance, new ServiceCollection().BuildServiceProvider())
     {
         public override IQueryable<Item> GetQuery() => new List<Item>
@@ -134,6 +139,13 @@ public class QueryableStoreFilterTests
         var body = (Expression)makeComparison.Invoke(null, [Expression.Property(x, field), Expression.Constant(value), op])!;
         var filter = Expression.Lambda<Func<Item, bool>>(body, x);
         Assert.Equal(expected, string.Join(",", _store.GetQuery().Where(filter).Select(i => i.Id)));
+    }
+
+    [Fact]
+    public void Lookup_projection_takes_the_default_text_from_the_id_selector()
+    {
+        var lookup = LookupProjectionExtensions.BuildLookupProjection<Keyed>(idSelector: x => x.Key).Compile()(new Keyed { Key = 7 });
+        Assert.Equal(("7", "7"), (lookup.Text, lookup.Id));
     }
 
     [Fact]

@@ -267,6 +267,12 @@ public class PipelineTests
         var allowlisted = Linq.Context(_sp, new(typeof(Order), AllowedFields: new HashSet<string> { "Id", "Amount" }));
         Assert.Equal(["field-not-allowed", "raw-expression-not-allowed"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders")
             .Sort("o", "Amount").Sort("o", "Customer").Project("o", null, new QueryProjectionField { Name = "T", Expr = "x.Amount + 1" }).Build(), allowlisted));
+        Assert.Equal(["raw-expression-not-allowed"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders")
+            .Group("o", ["Id"], [new() { Op = "Max", Expr = "x.Customer.Length", As = "L" }]).Build(), allowlisted));
+
+        // A warning from the option check does not stop the dataset and output checks.
+        Assert.Equal(["output-mode-not-translatable", "sort-field-not-found"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders")
+            .Sort("o", "Nope").Build(), Linq.Context(_sp, target: CommonLinqQueryPipelineTarget.EntityFramework), Dictionaries));
 
         var unknown = new CommonLinqQueryPipelineBuilder().Source("o", "orders").Custom("o", "nope").Build();
         var error = await Assert.ThrowsAsync<CommonLinqQueryPipelineBuildException>(() => Pipeline.BuildExpressionAsync(unknown, Linq.Context(_sp)));

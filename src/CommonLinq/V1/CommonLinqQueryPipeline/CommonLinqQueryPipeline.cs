@@ -385,8 +385,9 @@ public sealed class CommonLinqQueryPipeline : ICommonLinqQueryPipeline
         }
 
         // Ordering stops early on empty or duplicate ids, because the lookups below assume each id
-        // maps to exactly one dataset.
-        if (issues.Count > 0)
+        // maps to exactly one dataset. Warnings already in the list, such as those of the option
+        // check, do not stop it.
+        if (issues.Any(i => i.Severity == CommonLinqQueryPipelineIssueSeverity.Error))
             return null;
 
         foreach (var dataset in definition.Datasets)
@@ -469,7 +470,7 @@ public sealed class CommonLinqQueryPipeline : ICommonLinqQueryPipeline
             if (referencedIds.Contains(d.Id) && EndsWithSingle(d))
                 issues.Add(new CommonLinqQueryPipelineIssue("dataset-scalar-referenced",
                     $"Dataset '{d.Id}' ends with first/last and cannot be referenced by other datasets.", d.Id));
-        if (issues.Count > 0)
+        if (issues.Any(i => i.Severity == CommonLinqQueryPipelineIssueSeverity.Error))
             return null;
 
         var ordered = new List<QueryDatasetDefinition>(byId.Count);

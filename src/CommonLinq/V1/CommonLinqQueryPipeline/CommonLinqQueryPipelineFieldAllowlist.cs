@@ -119,6 +119,7 @@ internal static class CommonLinqQueryPipelineFieldAllowlist
 	{
 		FilterTransform t => HasRawExpressions(t.Filter),
 		ProjectTransform t => t.Fields.Any(static f => !string.IsNullOrWhiteSpace(f.Expr) || f.Expression is not null),
+		GroupTransform t => t.Aggregates.Any(static a => !string.IsNullOrWhiteSpace(a.Expr)),
 		_ => false
 	};
 

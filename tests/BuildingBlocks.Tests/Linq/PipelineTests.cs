@@ -235,6 +235,15 @@ public class PipelineTests
     }
 
     [Fact]
+    public async Task Sort_on_a_clone_leaves_the_source_builder_and_its_definitions()
+    {
+        var source = new CommonLinqQueryPipelineBuilder().Source("o", "orders").Sort("o", "Customer");
+        var built = source.Build();
+        source.Clone().Sort("o", "Amount", descending: true);
+        Assert.Equal([1, 3, 2, 4], (await Run<Order>(built)).Select(o => o.Id));
+    }
+
+    [Fact]
     public async Task Cache_keeps_definitions_with_other_captured_predicates_apart_and_binds_prebuilt_fields()
     {
         static Expression<Func<Order, bool>> Over(double min) => o => o.Amount > min;

@@ -18,14 +18,15 @@ public sealed class CommonLinqQueryPipelineBuilder
 
     /// <summary>
     /// Datasets and their Dimensions and Transforms lists are copied, and each transform is
-    /// shallow-copied with a with expression, so nested lists such as sort Fields stay shared with
-    /// the source builder; parameter and constant values are shared too.
+    /// shallow-copied with a with expression. A sort's Fields list is copied too, because Sort adds
+    /// to it; other nested lists stay shared with the source builder, and parameter and constant
+    /// values are shared too.
     /// </summary>
     public CommonLinqQueryPipelineBuilder Clone()
     {
         var reClone = new CommonLinqQueryPipelineBuilder();
         foreach (var dataset in _datasets)
-            reClone._datasets.Add(dataset with { Dimensions = dataset.Dimensions is not null ? [.. dataset.Dimensions] : null, Transforms = [.. dataset.Transforms.Select(f => f with { })] });
+            reClone._datasets.Add(dataset with { Dimensions = dataset.Dimensions is not null ? [.. dataset.Dimensions] : null, Transforms = [.. dataset.Transforms.Select(f => f is SortTransform sort ? sort with { Fields = [.. sort.Fields] } : f with { })] });
         foreach (var kvp in _parameters)
             reClone._parameters.Add(kvp.Key, kvp.Value);
         foreach (var kvp in _constants)

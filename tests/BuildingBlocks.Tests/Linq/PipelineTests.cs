@@ -243,6 +243,24 @@ public class PipelineTests
         Assert.Equal([1, 3, 2, 4], (await Run<Order>(built)).Select(o => o.Id));
     }
 
+    [Theory]
+    [InlineData(0)]
+    [InlineData(9)]
+    public void Key_types_past_the_hash_combine_overloads_hash_by_value(int count)
+    {
+        var create = typeof(ICommonLinqQueryPipeline).Assembly
+            .GetType("BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline.CommonLinqQueryPipelineKeyType")!.GetMethod("Create")!;
+        var type = (Type)create.Invoke(null, [Enumerable.Range(0, count).Select(i => ($"P{i}", typeof(int))).ToList()])!;
+        object Key(int value)
+        {
+            var key = Activator.CreateInstance(type)!;
+            foreach (var property in type.GetProperties())
+                property.SetValue(key, value);
+            return key;
+        }
+        Assert.Equal(count == 0 ? 1 : 2, new[] { Key(1), Key(1), Key(2) }.Distinct().Count());
+    }
+
     [Fact]
     public async Task Cache_keeps_definitions_with_other_captured_predicates_apart_and_binds_prebuilt_fields()
     {

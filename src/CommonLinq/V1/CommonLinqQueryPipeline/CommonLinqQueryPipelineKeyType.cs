@@ -96,14 +96,21 @@ internal static class CommonLinqQueryPipelineKeyType
 
 		var combine = typeof(HashCode).GetMethods(BindingFlags.Public | BindingFlags.Static)
 			.FirstOrDefault(m => m.Name == "Combine" && m.IsGenericMethodDefinition && m.GetGenericArguments().Length == fields.Count && m.GetParameters().Length == fields.Count);
-		// Combine only exists for one to eight arguments; with zero or more than eight fields this
-		// returns before the override is defined.
+		// Combine only exists for one to eight arguments; with no fields the hash is 0, and more than
+		// eight are folded two at a time from the last value back.
 		if (combine is null)
 		{
-			return;
+			var pair = typeof(HashCode).GetMethods(BindingFlags.Public | BindingFlags.Static)
+				.First(static m => m.Name == "Combine" && m.GetGenericArguments().Length == 2);
+			if (fields.Count == 0)
+				gen.Emit(OpCodes.Ldc_I4_0);
+			for (var i = fields.Count - 2; i >= 0; i--)
+				gen.Emit(OpCodes.Call, pair.MakeGenericMethod(fields[i].FieldType, i == fields.Count - 2 ? fields[^1].FieldType : typeof(int)));
 		}
-
-		gen.Emit(OpCodes.Call, combine.MakeGenericMethod([.. fields.Select(static f => f.FieldType)]));
+		else
+		{
+			gen.Emit(OpCodes.Call, combine.MakeGenericMethod([.. fields.Select(static f => f.FieldType)]));
+		}
 		gen.Emit(OpCodes.Ret);
 
 		typeBuilder.DefineMethodOverride(method, typeof(object).GetMethod("GetHashCode")!);

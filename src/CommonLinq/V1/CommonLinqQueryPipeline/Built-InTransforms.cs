@@ -108,9 +108,9 @@ internal sealed class ProjectTransformHandler : IBuiltInTransformHandler
 
         // The cast assumes the concrete stage context; Check updates ElementType and Dimensions so
         // later steps are checked against the projected row shape, but only when every field
-        // passed.
+        // passed and there is at least one, since BuildAsync leaves the rows as they are otherwise.
         var mutable = (CommonLinqQueryPipelineStageContext)context;
-        if (valid)
+        if (valid && project.Fields.Count > 0)
         {
             var parameter = Expression.Parameter(context.ElementType, "x");
             var bodies = ComputeBodies(context, project, parameter, null);

@@ -212,7 +212,7 @@ public sealed class CommonLinqQueryPipeline : ICommonLinqQueryPipeline
                     issues.Add(new CommonLinqQueryPipelineIssue("transform-not-implemented",
                         $"Transform '{transform.GetType().Name}' is not implemented yet.", dataset.Id, index));
                 else if (build)
-                    stage.Current = await handler.BuildAsync(transform, stage, default);
+                    stage.Current = await handler.BuildAsync(transform, stage, cancellationToken);
                 else
                 {
                     // In check mode every built-in transform passes the field allowlist before its

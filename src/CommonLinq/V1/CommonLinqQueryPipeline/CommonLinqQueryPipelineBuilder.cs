@@ -22,8 +22,8 @@ public sealed record CommonLinqQueryPipelineCheckResult
 
 public sealed record CommonLinqQueryPipelineBuildResult
 {
-    public required LambdaExpression Expression { get; init; }
-    public required LambdaExpression CountExpression { get; init; }
+    public required LambdaExpression Expression { get; init { field = value; _compiled = null; } }
+    public required LambdaExpression CountExpression { get; init { field = value; _compiledCount = null; } }
     public required IReadOnlyList<CommonLinqQueryPipelineRoot> Roots { get; init; }
     public required Type OutputElementType { get; init; }
     public required IReadOnlyList<string> OutputDimensions { get; init; }
@@ -35,8 +35,8 @@ public sealed record CommonLinqQueryPipelineBuildResult
 
     /// <summary>
     /// Concurrent first calls may each compile, but only one delegate is stored and every caller
-    /// gets that one. A `with` copy also copies the cached delegates, so a copy with a changed
-    /// expression still runs the old compiled one.
+    /// gets that one. A `with` copy also copies the cached delegates, but setting an expression
+    /// drops its cached delegate, so a copy with a changed expression compiles its own.
     /// </summary>
     public Delegate Compile() => LazyInitializer.EnsureInitialized(ref _compiled, () => Expression.Compile());
     public Delegate CompileCount() => LazyInitializer.EnsureInitialized(ref _compiledCount, () => CountExpression.Compile());

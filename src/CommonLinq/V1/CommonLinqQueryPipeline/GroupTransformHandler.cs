@@ -407,10 +407,10 @@ internal sealed class GroupTransformHandler : IBuiltInTransformHandler
 
     /// <summary>
     /// Matching ignores case, so "sum" and "SUM" both parse. Enum.TryParse also accepts numeric
-    /// strings.
+    /// strings, so only a value that names a defined op counts.
     /// </summary>
     private static bool TryParseOp(string? op, out QueryAggregateOp parsed)
-        => Enum.TryParse(op, ignoreCase: true, out parsed);
+        => Enum.TryParse(op, ignoreCase: true, out parsed) && Enum.IsDefined(parsed);
 
     /// <summary>
     /// SQL Server's NUMERIC type class: the set accepted by STDEV/STDEVP/VAR/

@@ -235,6 +235,33 @@ public class PipelineTests
     }
 
     [Fact]
+    public async Task Sort_on_a_clone_leaves_the_source_builder_and_its_definitions()
+    {
+        var source = new CommonLinqQueryPipelineBuilder().Source("o", "orders").Sort("o", "Customer");
+        var built = source.Build();
+        source.Clone().Sort("o", "Amount", descending: true);
+        Assert.Equal([1, 3, 2, 4], (await Run<Order>(built)).Select(o => o.Id));
+    }
+
+    [Theory]
+    [InlineData(0)]
+    [InlineData(9)]
+    public void Key_types_past_the_hash_combine_overloads_hash_by_value(int count)
+    {
+        var create = typeof(ICommonLinqQueryPipeline).Assembly
+            .GetType("BuildingBlocks.CommonLinq.V1.CommonLinqQueryPipeline.CommonLinqQueryPipelineKeyType")!.GetMethod("Create")!;
+        var type = (Type)create.Invoke(null, [Enumerable.Range(0, count).Select(i => ($"P{i}", typeof(int))).ToList()])!;
+        object Key(int value)
+        {
+            var key = Activator.CreateInstance(type)!;
+            foreach (var property in type.GetProperties())
+                property.SetValue(key, value);
+            return key;
+        }
+        Assert.Equal(count == 0 ? 1 : 2, new[] { Key(1), Key(1), Key(2) }.Distinct().Count());
+    }
+
+    [Fact]
     public async Task Cache_keeps_definitions_with_other_captured_predicates_apart_and_binds_prebuilt_fields()
     {
         static Expression<Func<Order, bool>> Over(double min) => o => o.Amount > min;
@@ -267,6 +294,12 @@ public class PipelineTests
         var allowlisted = Linq.Context(_sp, new(typeof(Order), AllowedFields: new HashSet<string> { "Id", "Amount" }));
         Assert.Equal(["field-not-allowed", "raw-expression-not-allowed"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders")
             .Sort("o", "Amount").Sort("o", "Customer").Project("o", null, new QueryProjectionField { Name = "T", Expr = "x.Amount + 1" }).Build(), allowlisted));
+        Assert.Equal(["raw-expression-not-allowed"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders")
+            .Group("o", ["Id"], [new() { Op = "Max", Expr = "x.Customer.Length", As = "L" }]).Build(), allowlisted));
+
+        // A warning from the option check does not stop the dataset and output checks.
+        Assert.Equal(["output-mode-not-translatable", "sort-field-not-found"], await Codes(new CommonLinqQueryPipelineBuilder().Source("o", "orders")
+            .Sort("o", "Nope").Build(), Linq.Context(_sp, target: CommonLinqQueryPipelineTarget.EntityFramework), Dictionaries));
 
         var unknown = new CommonLinqQueryPipelineBuilder().Source("o", "orders").Custom("o", "nope").Build();
         var error = await Assert.ThrowsAsync<CommonLinqQueryPipelineBuildException>(() => Pipeline.BuildExpressionAsync(unknown, Linq.Context(_sp)));

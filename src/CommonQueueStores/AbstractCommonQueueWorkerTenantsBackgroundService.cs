@@ -127,10 +127,10 @@ public abstract class AbstractCommonQueueWorkerTenantsBackgroundService<TBackgro
 
         // Statistics are read again because recovery or retry may have moved items back to
         // pending.
-        var queueInfo2 = await _store.GetStatisticsAsync(QueueId, cancellationToken);
+        var latestQueueInfo = await _store.GetStatisticsAsync(QueueId, cancellationToken);
 
         // Nothing pending means no worker is built for this tenant on this pass.
-        if (queueInfo2.Pending == 0)
+        if (latestQueueInfo.Pending == 0)
             return;
 
         // The context carries the tenant and store so processors can reach them through the

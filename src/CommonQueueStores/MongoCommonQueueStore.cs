@@ -1497,7 +1497,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
 
         // The lock is checked again, so a recovery or cancel that ran after the read makes
         // MatchedCount zero instead of requeueing an item this worker no longer holds.
-        var option1Filter = Builders<CommonQueueItem>.Filter.And(
+        var requeueFilter = Builders<CommonQueueItem>.Filter.And(
             Builders<CommonQueueItem>.Filter.Eq(x => x.Id, itemId),
             Builders<CommonQueueItem>.Filter.Eq(x => x.LockedByWorker, workerId),
             Builders<CommonQueueItem>.Filter.Eq(x => x.LockId, lockId)
@@ -1505,7 +1505,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
 
         // The requeue resets EnqueuedAt, which sends the item to the back of the queue. It also
         // sets the waiting flag and counts the requeue toward the cap.
-        var option1Update = Builders<CommonQueueItem>.Update
+        var requeueUpdate = Builders<CommonQueueItem>.Update
             .Set(x => x.State, CommonQueueItemState.Pending)
             .Set(x => x.EnqueuedAt, DateTime.UtcNow)
             .Set(x => x.LockId, null)
@@ -1515,7 +1515,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
             .Inc(x => x.ParentDependencyRequeueCount, 1)
             .Inc(x => x.Version, 1);
 
-        var result = await _collection.UpdateOneAsync(option1Filter, option1Update, cancellationToken: cancellationToken);
+        var result = await _collection.UpdateOneAsync(requeueFilter, requeueUpdate, cancellationToken: cancellationToken);
 
         if (result.MatchedCount == 0)
         {

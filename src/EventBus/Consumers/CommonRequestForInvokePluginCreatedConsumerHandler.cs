@@ -20,10 +20,10 @@ class CommonRequestForInvokePluginCreatedConsumerHandler(ILogger<CommonRequestFo
 
         // The keyed lookup uses the plugin name as the key. When no service is registered under
         // that name, the event is logged and then skipped without raising an error.
-        var invokePluginDow = _sp.GetKeyedService<IInvokePluginDRPC>(request.PluginName);
-        if (invokePluginDow is not null)
+        var invokePlugin = _sp.GetKeyedService<IInvokePluginDRPC>(request.PluginName);
+        if (invokePlugin is not null)
         {
-            await invokePluginDow.InvokePluginAsync(request.ParsePayLoad(), cancellationToken);
+            await invokePlugin.InvokePluginAsync(request.ParsePayLoad(), cancellationToken);
         }
     }
 }

@@ -59,7 +59,7 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
 
             // Start time for the timer recorded in finally, which runs whether processing succeeds
             // or throws.
-            var st = DateTime.UtcNow;
+            var startedAt = DateTime.UtcNow;
             try
             {
                 string faildReason;
@@ -122,7 +122,7 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
             }
             finally
             {
-                record.TimerTrackers.Add(CommonQueueItemTimerTracker.Create("EventProcessor", st));
+                record.TimerTrackers.Add(CommonQueueItemTimerTracker.Create("EventProcessor", startedAt));
             }
 
             // On success the same record is returned, now carrying the EventProcessor timer.

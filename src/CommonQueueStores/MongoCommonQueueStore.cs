@@ -479,8 +479,7 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
 
 
         // Create Expression
-        var expr = group.ApplyGroupFilter<CommonQueueItem>() ?? (f => true);
-        return expr;
+        return group.ApplyGroupFilter<CommonQueueItem>() ?? (f => true);
     }
 
     /// <summary>
@@ -919,11 +918,9 @@ public class MongoCommonQueueStore : EllaTixNoSqlService<CommonQueueItem>, IComm
     {
         ArgumentException.ThrowIfNullOrEmpty(itemId);
 
-        var state = await _collection.Find(x => x.Id == itemId)
+        return await _collection.Find(x => x.Id == itemId)
             .Project(item => (CommonQueueItemState?)item.State)
             .FirstOrDefaultAsync(cancellationToken);
-
-        return state;
     }
 
     /// <summary>

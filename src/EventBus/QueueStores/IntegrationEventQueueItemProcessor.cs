@@ -62,8 +62,6 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
             var startedAt = DateTime.UtcNow;
             try
             {
-                string faildReason;
-
                 try
                 {
                     await _messageEnvelopeProcessor.Value
@@ -85,7 +83,7 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
                         record.Properties.TryAdd("InnerExceptionStackTrace", e.InnerException?.StackTrace);
                     }
 
-                    record.FailureReason = faildReason = e.GetType().Name;
+                    record.FailureReason = e.GetType().Name;
                     // Processing exceptions are rethrown unchanged, keeping their own state and
                     // status code.
                     throw;
@@ -94,7 +92,7 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
                 {
                     _logger.LogError(ex, "Error while processing event [{EventName}]", record.EventName);
 
-                    record.FailureReason = faildReason = ex.GetType().Name;
+                    record.FailureReason = ex.GetType().Name;
 
                     record.Properties.TryAdd("Exception", ex.GetType().Name);
                     record.Properties.TryAdd("ExceptionMsg", ex.Message);

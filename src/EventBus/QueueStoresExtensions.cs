@@ -72,7 +72,7 @@ internal static class QueueStoresExtensions
 
         // TryAdd keeps an existing entry, so calling this twice does not throw or replace the
         // mapping of "integration-events".
-        CommonQueuePayloadTypeRegistry._typeMap.TryAdd("integration-events", typeof(IntegrationEventQueueItemPayloadEnvelope));
+        CommonQueuePayloadTypeRegistry._typeMap.TryAdd(IntegrationEventQueueItemPayloadEnvelope.PAYLOAD_TYPE_NAME, typeof(IntegrationEventQueueItemPayloadEnvelope));
 
 
         return services;

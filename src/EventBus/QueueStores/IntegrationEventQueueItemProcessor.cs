@@ -59,11 +59,9 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
 
             // Start time for the timer recorded in finally, which runs whether processing succeeds
             // or throws.
-            var st = DateTime.UtcNow;
+            var startedAt = DateTime.UtcNow;
             try
             {
-                string faildReason;
-
                 try
                 {
                     await _messageEnvelopeProcessor.Value
@@ -85,7 +83,7 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
                         record.Properties.TryAdd("InnerExceptionStackTrace", e.InnerException?.StackTrace);
                     }
 
-                    record.FailureReason = faildReason = e.GetType().Name;
+                    record.FailureReason = e.GetType().Name;
                     // Processing exceptions are rethrown unchanged, keeping their own state and
                     // status code.
                     throw;
@@ -94,7 +92,7 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
                 {
                     _logger.LogError(ex, "Error while processing event [{EventName}]", record.EventName);
 
-                    record.FailureReason = faildReason = ex.GetType().Name;
+                    record.FailureReason = ex.GetType().Name;
 
                     record.Properties.TryAdd("Exception", ex.GetType().Name);
                     record.Properties.TryAdd("ExceptionMsg", ex.Message);
@@ -122,7 +120,7 @@ class IntegrationEventQueueItemProcessor : ICommonQueueItemProcessor
             }
             finally
             {
-                record.TimerTrackers.Add(CommonQueueItemTimerTracker.Create("EventProcessor", st));
+                record.TimerTrackers.Add(CommonQueueItemTimerTracker.Create("EventProcessor", startedAt));
             }
 
             // On success the same record is returned, now carrying the EventProcessor timer.

@@ -53,9 +53,9 @@ namespace BuildingBlocks.Tenants {
             StringValues value = default;
             // The result is null when there is no HttpContext. GetValueOrDefault then treats it
             // like an absent header, and the current tenant stays selected.
-            var tenantId = _sp.GetService<IHttpContextAccessor>()?.HttpContext?.Request?.Headers?.TryGetValue("X-Group-Tenants", out value);
+            var hasHeader = _sp.GetService<IHttpContextAccessor>()?.HttpContext?.Request?.Headers?.TryGetValue("X-Group-Tenants", out value);
 
-            if (tenantId.GetValueOrDefault()) {
+            if (hasHeader.GetValueOrDefault()) {
                 // Takes the first non-blank header value, then its first non-blank comma item,
                 // untrimmed. Example: " ,b,c" gives "b".
                 var tenantFromHeader = value.FirstOrDefault(f => !string.IsNullOrWhiteSpace(f))?.Split(",").FirstOrDefault(f => !string.IsNullOrWhiteSpace(f));

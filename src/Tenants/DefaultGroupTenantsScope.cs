@@ -60,9 +60,9 @@ namespace BuildingBlocks.Tenants {
                     // the first check, and duplicate ids in the input are skipped here.
                     if (!TenantsScope.Value.TryGetValue(tenant.Id, out _)) {
                         // CreateTenantAsync on this service makes sure the ServiceProvider and DbContext are created for this tenant.
-                        AsyncServiceScope scopeExists = _sp.CreateTenantAsyncScope(tenant);
+                        AsyncServiceScope scope = _sp.CreateTenantAsyncScope(tenant);
 
-                        TenantsScope.Value.TryAdd(tenant.Id, scopeExists);
+                        TenantsScope.Value.TryAdd(tenant.Id, scope);
                     }
                 }
             } finally {
@@ -75,29 +75,29 @@ namespace BuildingBlocks.Tenants {
 
             // Lock-free fast path. On a miss, the check repeats under the semaphore so only one
             // scope is created per id.
-            if (TenantsScope.Value.TryGetValue(tenantId, out var scopeExists)) {
-                return scopeExists;
+            if (TenantsScope.Value.TryGetValue(tenantId, out var scope)) {
+                return scope;
             }
 
             await semaphore.WaitAsync(cancellationToken);
             try {
 
-                if (!TenantsScope.Value.TryGetValue(tenantId, out scopeExists)) {
+                if (!TenantsScope.Value.TryGetValue(tenantId, out scope)) {
                     var tenant = await _currentGroupTenants.GetTenantAsync(tenantId, cancellationToken);
 
                     if (tenant == null) {
                         throw new InvalidOperationException("tenant id not found with id " + tenantId);
                     }
 
-                    if (!TenantsScope.Value.TryGetValue(tenant.Id, out scopeExists)) {
+                    if (!TenantsScope.Value.TryGetValue(tenant.Id, out scope)) {
                         // CreateTenantAsync on this service makes sure the ServiceProvider and DbContext are created for this tenant.
-                        scopeExists = _sp.CreateTenantAsyncScope(tenant);
+                        scope = _sp.CreateTenantAsyncScope(tenant);
 
-                        TenantsScope.Value.TryAdd(tenant.Id, scopeExists);
+                        TenantsScope.Value.TryAdd(tenant.Id, scope);
                     }
                 }
 
-                return scopeExists;
+                return scope;
             } finally {
                 // Make sure that the semaphore is always released.
                 semaphore.Release();
@@ -106,9 +106,9 @@ namespace BuildingBlocks.Tenants {
 
         public virtual async Task<IServiceProvider> GetTenantServiceProviderAsync(string tenantId, CancellationToken cancellationToken) {
 
-            AsyncServiceScope scopeExists = await GetOrCreateTenantScope(tenantId, cancellationToken);
+            AsyncServiceScope scope = await GetOrCreateTenantScope(tenantId, cancellationToken);
 
-            return scopeExists.ServiceProvider;
+            return scope.ServiceProvider;
         }
 
         /// <summary>

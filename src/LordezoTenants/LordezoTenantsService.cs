@@ -161,9 +161,7 @@ public class LordezoTenantsService : ILordezoTenantsService, IMultiTenantStore<A
         if (client == null) return [];
 
         var tenants = await client.GetAllAsync(new GetAllRequest { Service = _appOptions.Name });
-        var items = tenants.Data.Items.Select(Map);
-
-        return items;
+        return tenants.Data.Items.Select(Map);
     }
 
     public virtual async Task<IEnumerable<ApplicationTenantInfo>> GetAllAsync() {

@@ -91,7 +91,7 @@ public class LordezoTenantsServiceDefaultStore : LordezoTenantsService
 
         // A new instance is built rather than editing the stored one, and missing custom or secret
         // field maps become empty.
-        var t = new ApplicationTenantInfo
+        return new ApplicationTenantInfo
         {
             Id = f.Id,
             Identifier = f.Identifier,
@@ -113,6 +113,5 @@ public class LordezoTenantsServiceDefaultStore : LordezoTenantsService
             TenantId = f.Id,
             IsTenantGroupHead = f.IsTenantGroupHead,
         };
-        return t;
     }
 }

@@ -64,7 +64,7 @@ public class ElasticCommonStoreService<TEntity>(
         // Index writes the whole document under its id, replacing any existing version.
         var response = await Client.IndexAsync(
                                        entity,
-                                       (IndexName)IndexName,
+                                       IndexName,
                                        IdOf(entity),
                                        cancellationToken)
                                    .ConfigureAwait(false);
@@ -81,7 +81,7 @@ public class ElasticCommonStoreService<TEntity>(
         // and this method throws.
         var response = await Client.CreateAsync(
                                        entity,
-                                       (IndexName)IndexName,
+                                       IndexName,
                                        IdOf(entity),
                                        cancellationToken)
                                    .ConfigureAwait(false);
@@ -389,7 +389,7 @@ public class ElasticCommonStoreService<TEntity>(
     /// <summary>
     /// Blank ids are rejected before any request so every call addresses a real document id.
     /// </summary>
-    protected static string IdOf(string id) => string.IsNullOrWhiteSpace(id?.ToString())
+    protected static string IdOf(string id) => string.IsNullOrWhiteSpace(id)
         ? throw new ArgumentException("Document id cannot be null or empty.", nameof(id))
         : id!;
 

@@ -15,11 +15,11 @@ namespace BuildingBlocks.NoSql.Services
         {
             // Text and Id are bound at runtime, so an item with no Id member throws here, outside
             // any catch.
-            dynamic item0 = item;
+            dynamic dynamicItem = item;
             var lookupDto = new CommonLookupResDto
             {
-                Text = item0.ToString(),
-                Id = item0.Id
+                Text = dynamicItem.ToString(),
+                Id = dynamicItem.Id
             };
 
             // Only properties carrying exactly this attribute type feed Kv.

@@ -314,8 +314,8 @@ public sealed class CommonLinqQueryPipeline : ICommonLinqQueryPipeline
             stage.Current = await handler.BuildAsync(custom, stage, cancellationToken);
         else
         {
-            var descriptor = await handler.CanBuildAsync(custom, stage, cancellationToken);
-            foreach (var issue in descriptor.Issues)
+            var check = await handler.CanBuildAsync(custom, stage, cancellationToken);
+            foreach (var issue in check.Issues)
                 issues.Add(Stamp(issue, stage.Dataset.Id, index));
         }
     }

@@ -24,16 +24,16 @@ public sealed class CommonLinqQueryPipelineBuilder
     /// </summary>
     public CommonLinqQueryPipelineBuilder Clone()
     {
-        var reClone = new CommonLinqQueryPipelineBuilder();
+        var clone = new CommonLinqQueryPipelineBuilder();
         foreach (var dataset in _datasets)
-            reClone._datasets.Add(dataset with { Dimensions = dataset.Dimensions is not null ? [.. dataset.Dimensions] : null, Transforms = [.. dataset.Transforms.Select(f => f is SortTransform sort ? sort with { Fields = [.. sort.Fields] } : f with { })] });
+            clone._datasets.Add(dataset with { Dimensions = dataset.Dimensions is not null ? [.. dataset.Dimensions] : null, Transforms = [.. dataset.Transforms.Select(f => f is SortTransform sort ? sort with { Fields = [.. sort.Fields] } : f with { })] });
         foreach (var kvp in _parameters)
-            reClone._parameters.Add(kvp.Key, kvp.Value);
+            clone._parameters.Add(kvp.Key, kvp.Value);
         foreach (var kvp in _constants)
-            reClone._constants.Add(kvp.Key, kvp.Value);
-        reClone._name = _name;
-        reClone._outputDatasetId = _outputDatasetId;
-        return reClone;
+            clone._constants.Add(kvp.Key, kvp.Value);
+        clone._name = _name;
+        clone._outputDatasetId = _outputDatasetId;
+        return clone;
     }
     public CommonLinqQueryPipelineBuilder Named(string name)
     {

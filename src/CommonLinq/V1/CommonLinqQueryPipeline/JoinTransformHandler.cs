@@ -62,11 +62,11 @@ internal sealed class JoinTransformHandler : IBuiltInTransformHandler
         var stageContext = (CommonLinqQueryPipelineStageContext)context;
         // Must match the shape BuildAsync computes, since both derive the row type from the same
         // dataset id and field list.
-        var fieldsm = ComputeShape(join,context.ElementType,joined.ElementType);
+        var fields = ComputeShape(join,context.ElementType,joined.ElementType);
         stageContext.ElementType = CommonLinqQueryPipelineRuntimeType.Create(
             context.Dataset.Id + "_join",
-            fieldsm.Select(f => (f.Name, f.Type)));
-        stageContext.Dimensions = fieldsm.Select(f => f.Name).ToList();
+            fields.Select(f => (f.Name, f.Type)));
+        stageContext.Dimensions = fields.Select(f => f.Name).ToList();
     }
 
     public async Task<Expression> BuildAsync(

@@ -50,11 +50,11 @@ internal sealed class ProjectTransformHandler : IBuiltInTransformHandler
 
             var hasPath = !string.IsNullOrWhiteSpace(field.From);
             var hasExpr = !string.IsNullOrWhiteSpace(field.Expr);
-            var hasExpr2 = field.Expression != null;
+            var hasExpression = field.Expression != null;
             // A field carrying a prebuilt Expression may leave both From and Expr empty; otherwise
             // exactly one of From or Expr must be set, and setting both is rejected even when
             // Expression is present.
-            if (!hasExpr2 || hasExpr || hasPath)
+            if (!hasExpression || hasExpr || hasPath)
             {
                 if (hasPath == hasExpr)
                 {
@@ -80,7 +80,7 @@ internal sealed class ProjectTransformHandler : IBuiltInTransformHandler
                     valid = false;
                 }
             }
-            else if (!hasExpr2)
+            else if (!hasExpression)
             {
                 string? issue = null;
                 try

@@ -208,7 +208,7 @@ internal sealed class GroupTransformHandler : IBuiltInTransformHandler
                 : Type.GetType(group.GroupKeysType)!;
             keyBody = Expression.MemberInit(
                 Expression.New(keyType),
-                keys.Select((k, i) => (MemberBinding)Expression.Bind(keyType.GetProperty(k.Name)!, keyMembers[i])));
+                keys.Select((k, i) => Expression.Bind(keyType.GetProperty(k.Name)!, keyMembers[i])));
         }
 
         // The key selector is quoted because Queryable.GroupBy takes an expression tree, not a
@@ -230,7 +230,7 @@ internal sealed class GroupTransformHandler : IBuiltInTransformHandler
             var keyMember = Expression.Property(groupParameter, nameof(IGrouping<object, object>.Key));
             // This must agree with keyBody above. A single key is the grouping key itself, while
             // several keys are properties of the composite key.
-            var keyValue = keys.Count == 1 ? (Expression)keyMember : Expression.Property(keyMember, keys[i].Name);
+            var keyValue = keys.Count == 1 ? keyMember : Expression.Property(keyMember, keys[i].Name);
             bindings.Add(Expression.Bind(projectType.GetProperty(keys[i].Name)!, keyValue));
         }
 

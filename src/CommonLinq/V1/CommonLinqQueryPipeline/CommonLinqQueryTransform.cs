@@ -30,7 +30,7 @@ public sealed record ProjectTransform : QueryTransformDefinition
 }
 
 // =========================
-// 2) GROUP BY + AGGREGATE (+ HAVING)
+// GROUP BY + AGGREGATE (+ HAVING)
 // =========================
 
 public sealed record QueryAggregateField
@@ -62,7 +62,7 @@ public sealed record GroupTransform : QueryTransformDefinition
 }
 
 // =========================
-// 3) JOIN(TABLE/VIEW/IN-MEMORY LIST) WITH SAME DB
+// JOIN(TABLE/VIEW/IN-MEMORY LIST) WITH SAME DB
 // =========================
 
 public sealed record JoinTransform : QueryTransformDefinition
@@ -78,7 +78,7 @@ public sealed record JoinTransform : QueryTransformDefinition
 }
 
 // =========================
-// 4) PAGE
+// PAGE
 // =========================
 
 public sealed record PageTransform : QueryTransformDefinition
@@ -92,7 +92,7 @@ public sealed record PageTransform : QueryTransformDefinition
 }
 
 // =========================
-// 4) DISTINCT
+// DISTINCT
 // =========================
 
 public sealed record DistinctTransform : QueryTransformDefinition
@@ -106,7 +106,7 @@ public sealed record DistinctTransform : QueryTransformDefinition
 }
 
 // =========================
-// 5) CUSTOMIZED (open-ended)
+// CUSTOMIZED (open-ended)
 // =========================
 public sealed record CustomTransform : QueryTransformDefinition
 {

@@ -22,8 +22,6 @@ public class AppLockPipelineBehavior<TRequest, TResponse>(ILogger<AppLockPipelin
         // while the lock is held.
         await using var commandLock = await cacheServ.AcquireByOptionsAsync(lockOptions, cancellationToken);
 
-        var response= await next();
-
-        return response;
+        return await next();
     }
 }

@@ -19,9 +19,7 @@ public static partial class AppLockExtensions
     {
         // GetRequiredService throws InvalidOperationException when no IAppLock is registered,
         // rather than returning null.
-        var result = sp.GetRequiredService<IAppLock>();
-
-        return result;
+        return sp.GetRequiredService<IAppLock>();
     }
 
     /// <summary>

@@ -31,9 +31,7 @@ public static class SharedServiceProviderExtensinos
     {
         var scopedProvider = sp.GetSharedServiceProvider();
 
-        // Cast needed because the generic GetService extensions target IServiceProvider, not
-        // ISharedServiceProvider.
-        return ((IServiceProvider)scopedProvider).GetService<TService>();
+        return scopedProvider.GetService<TService>();
     }
 
     public static TService GetSharedRequiredService<TService>(this IServiceProvider sp)
@@ -41,6 +39,6 @@ public static class SharedServiceProviderExtensinos
     {
         var scopedProvider = sp.GetSharedServiceProvider();
 
-        return ((IServiceProvider)scopedProvider).GetRequiredService<TService>();
+        return scopedProvider.GetRequiredService<TService>();
     }
 }

@@ -76,9 +76,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
 
         try
         {
-            var entityRes = await InternalAddAsync(req, cancellationToken);
-
-            res.Data = entityRes;
+            res.Data = await InternalAddAsync(req, cancellationToken);
 
         }
         catch (CustomException e)
@@ -86,9 +84,8 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
             var customExceptionDetails = e.GetExceptionDetails();
             res.Status = customExceptionDetails.StatusCode;
             res.Title = customExceptionDetails.Title;
-            // Cast because the generic reply type only promises Errors through its interface; the
-            // field errors are added to the reply's existing map.
-            customExceptionDetails.AddErrorsToMapField((Google.Protobuf.Collections.MapField<string, string[]>?)res.Errors);
+            // The field errors are added to the reply's existing map.
+            customExceptionDetails.AddErrorsToMapField(res.Errors);
         }
         catch (Exception e)
         {
@@ -151,9 +148,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
 
         try
         {
-            var entityRes = await InternalUpdateAsync(req, cancellationToken);
-
-            res.Data = entityRes;
+            res.Data = await InternalUpdateAsync(req, cancellationToken);
 
         }
         catch (CustomException e)
@@ -161,7 +156,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
             var customExceptionDetails = e.GetExceptionDetails();
             res.Status = customExceptionDetails.StatusCode;
             res.Title = customExceptionDetails.Title;
-            customExceptionDetails.AddErrorsToMapField((Google.Protobuf.Collections.MapField<string, string[]>?)res.Errors);
+            customExceptionDetails.AddErrorsToMapField(res.Errors);
         }
         catch (Exception e)
         {
@@ -195,7 +190,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
             var customExceptionDetails = e.GetExceptionDetails();
             res.Status = customExceptionDetails.StatusCode;
             res.Title = customExceptionDetails.Title;
-            customExceptionDetails.AddErrorsToMapField((Google.Protobuf.Collections.MapField<string, string[]>?)res.Errors);
+            customExceptionDetails.AddErrorsToMapField(res.Errors);
         }
         catch (Exception e)
         {
@@ -275,7 +270,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
             var customExceptionDetails = e.GetExceptionDetails();
             res.Status = customExceptionDetails.StatusCode;
             res.Title = customExceptionDetails.Title;
-            customExceptionDetails.AddErrorsToMapField((Google.Protobuf.Collections.MapField<string, string[]>?)res.Errors);
+            customExceptionDetails.AddErrorsToMapField(res.Errors);
         }
         catch (Exception e)
         {
@@ -302,9 +297,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
         {
             // Data is left unset before this call, so a CustomException leaves the page reply
             // without Data, unlike the list replies.
-            var data = await InternalGetPageAsync(req, cancellationToken);
-
-            res.Data = data;
+            res.Data = await InternalGetPageAsync(req, cancellationToken);
 
             return res;
         }
@@ -313,7 +306,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
             var customExceptionDetails = e.GetExceptionDetails();
             res.Status = customExceptionDetails.StatusCode;
             res.Title = customExceptionDetails.Title;
-            customExceptionDetails.AddErrorsToMapField((Google.Protobuf.Collections.MapField<string, string[]>?)res.Errors);
+            customExceptionDetails.AddErrorsToMapField(res.Errors);
         }
         catch (Exception e)
         {
@@ -452,9 +445,7 @@ public abstract class AbstractCommonStoreService<TEntity, TKey, TEntityResData, 
 
         try
         {
-            var data = await InternalLookupGetPageAsync(req, cancellationToken);
-
-            res.Data = data;
+            res.Data = await InternalLookupGetPageAsync(req, cancellationToken);
 
             return res;
         }

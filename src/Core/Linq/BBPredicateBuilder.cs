@@ -694,12 +694,10 @@ internal static class BBPredicateBuilder
             {
                 // When there are no entries, "in" becomes a null test, with the left side lifted
                 // to nullable; an empty list on an int Age gives (int?)x.Age == null.
-                object? v = null;
-
                 if (Nullable.GetUnderlyingType(left.Type) is null)
                     left = Expression.Convert(left, typeof(Nullable<>).MakeGenericType(left.Type));
 
-                return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(v, left.Type), left.Type));
+                return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(null, left.Type), left.Type));
             }
         }
 
@@ -827,12 +825,10 @@ internal static class BBPredicateBuilder
             }
 
 
-            string? v = null;
-
             if (Nullable.GetUnderlyingType(left.Type) is null)
                 left = Expression.Convert(left, typeof(Nullable<>).MakeGenericType(left.Type));
 
-            return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(v, left.Type), left.Type));
+            return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(null, left.Type), left.Type));
         }
 
         // Trim removes every leading and trailing quote, not just one matching pair, so "''a''"

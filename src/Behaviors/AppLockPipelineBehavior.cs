@@ -13,14 +13,14 @@ public class AppLockPipelineBehavior<TRequest, TResponse>(ILogger<AppLockPipelin
 {
     public async Task<TResponse> Handle(TRequest request, RequestHandlerDelegate<TResponse> next, CancellationToken cancellationToken)
     {
-        var cacheServ = _sp.GetRequiredAppLockService();
+        var appLock = _sp.GetRequiredAppLockService();
         var lockOptions = await request.GetAppLockOptionsAsync(_sp, cancellationToken);
 
         _logger.LogInformation("----- AppLockPipelineBehavior command {CommandName} {AppLockKey}", request.GetType().Name, lockOptions.Key);
 
         // Disposed when Handle exits, after next() completes or throws, so the whole handler runs
         // while the lock is held.
-        await using var commandLock = await cacheServ.AcquireByOptionsAsync(lockOptions, cancellationToken);
+        await using var commandLock = await appLock.AcquireByOptionsAsync(lockOptions, cancellationToken);
 
         return await next();
     }

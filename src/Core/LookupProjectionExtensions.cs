@@ -41,11 +41,11 @@ public static class LookupProjectionExtensions
 
         // A property marked with the attribute wins over one named Avatar. When several are
         // marked, the first in reflection order is used.
-        PropertyInfo? avatarAttr = entityType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+        PropertyInfo? avatarSource = entityType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                                        .FirstOrDefault(p => p.GetCustomAttribute<LookupAvatarPropAttribute>() != null)
                                    ?? entityType.GetProperty("Avatar");
 
-        PropertyInfo? codeAttr = entityType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+        PropertyInfo? codeSource = entityType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                                      .FirstOrDefault(p => p.GetCustomAttribute<EntityCodePropAttribute>() != null)
                                  ?? entityType.GetProperty("Code");
 
@@ -62,15 +62,15 @@ public static class LookupProjectionExtensions
             Expression.Bind(idProp, OrEmpty(idExpr))
         };
 
-        if (avatarAttr != null)
+        if (avatarSource != null)
         {
-            var avatarExpr = Expression.Property(param, avatarAttr); // nullable string? or string
+            var avatarExpr = Expression.Property(param, avatarSource); // nullable string? or string
             coreBindings.Add(Expression.Bind(avatarProp, EnsureString(avatarExpr))); // keeps null as null
         }
 
-        if (codeAttr != null)
+        if (codeSource != null)
         {
-            var codeExpr = Expression.Property(param, codeAttr);
+            var codeExpr = Expression.Property(param, codeSource);
             coreBindings.Add(Expression.Bind(codeProp, EnsureString(codeExpr)));
         }
 
@@ -232,9 +232,9 @@ public static class LookupProjectionExtensions
         var isNotNull = Expression.NotEqual(access, Expression.Constant(null, t));
         // Interfaces do not expose ToString through GetMethod, and non-overriding classes inherit
         // object's. Both are called through an object conversion, which yields the type name.
-        var mi2 = t.GetMethod(nameof(ToString), Type.EmptyTypes);
-        var callIfNotNull = mi2 != null && mi2.DeclaringType != typeof(object)
-            ? Expression.Call(access, mi2)
+        var toStringMethod = t.GetMethod(nameof(ToString), Type.EmptyTypes);
+        var callIfNotNull = toStringMethod != null && toStringMethod.DeclaringType != typeof(object)
+            ? Expression.Call(access, toStringMethod)
             : Expression.Call(Expression.Convert(access, typeof(object)), ObjectToString);
 
         return Expression.Condition(isNotNull, callIfNotNull, Expression.Constant(null, typeof(string)));

@@ -340,10 +340,10 @@ internal static class BBPredicateBuilder
 
         // Reached for string properties, or when both typed attempts failed. The argument passed
         // to Contains must then be a string expression.
-        var list2 = codes.ToList();
-        var method2 = typeof(List<string>).GetMethod("Contains", [typeof(string)])
+        var codeList = codes.ToList();
+        var stringContains = typeof(List<string>).GetMethod("Contains", [typeof(string)])
                       ?? throw new AppException("Not Implemented Contains", HttpStatusCode.NotImplemented);
-        return Expression.Call(Expression.Constant(list2), method2, left);
+        return Expression.Call(Expression.Constant(codeList), stringContains, left);
     }
 
     private static Expression MakeString(Expression source)
@@ -708,10 +708,10 @@ internal static class BBPredicateBuilder
             .Select(e => e.ToString())
             .ToList();
 
-        var method2 = typeof(List<string>).GetMethod("Contains", [typeof(string)])
+        var stringContains = typeof(List<string>).GetMethod("Contains", [typeof(string)])
                       ?? throw new AppException("Not Implemented Contains", HttpStatusCode.NotImplemented);
 
-        return Expression.Call(Expression.Constant(genericStr), method2, left);
+        return Expression.Call(Expression.Constant(genericStr), stringContains, left);
     }
 
     private static Expression MakeListV3(Expression left, Expression value)
@@ -835,10 +835,10 @@ internal static class BBPredicateBuilder
         // becomes a.
         var genericStr = result.Where(e => e != null).Select(e => e.ToString()?.Trim('\'')?.Trim('"')).ToList();
 
-        var method2 = typeof(List<string>).GetMethod("Contains", [typeof(string)])
+        var stringContains = typeof(List<string>).GetMethod("Contains", [typeof(string)])
                       ?? throw new AppException("Not Implemented Contains", HttpStatusCode.NotImplemented);
 
-        return Expression.Call(Expression.Constant(genericStr), method2, left);
+        return Expression.Call(Expression.Constant(genericStr), stringContains, left);
     }
 
     private class SubstExpressionVisitor : ExpressionVisitor

@@ -653,7 +653,7 @@ internal static class BBPredicateBuilder
                 var valueType = Nullable.GetUnderlyingType(left.Type) ?? left.Type;
                 // Quotes are stripped again here because entries from a list or array have not
                 // passed through the split above.
-                var predicate = new Func<object?, object?>(v =>
+                var toValueType = new Func<object?, object?>(v =>
                 {
                     if (v is string str)
                     {
@@ -679,9 +679,9 @@ internal static class BBPredicateBuilder
 
                 // Only conversions that produce exactly the underlying type are kept, so entries
                 // that fail to convert are dropped silently instead of failing the filter.
-                var many = result.Select(predicate)
+                var convertedValues = result.Select(toValueType)
                     .Where(e => e != null && e.GetType() == valueType).ToList();
-                many.ForEach(e => { addMethod.Invoke(genericList, [e]); });
+                convertedValues.ForEach(e => { addMethod.Invoke(genericList, [e]); });
 
                 var method = listType.GetMethod("Contains", [valueType])
                              ?? throw new AppException("Not Implemented Contains", HttpStatusCode.NotImplemented);
@@ -769,7 +769,7 @@ internal static class BBPredicateBuilder
             if (result is not null && result.Count > 0)
             {
                 var valueType = Nullable.GetUnderlyingType(left.Type) ?? left.Type;
-                var predicate = new Func<object?, object?>(v =>
+                var toValueType = new Func<object?, object?>(v =>
                 {
                     if (v is string str)
                     {
@@ -793,7 +793,7 @@ internal static class BBPredicateBuilder
                 var addMethod = listType.GetMethod("Add", [valueType])
                                 ?? throw new AppException("Not Implemented Add", HttpStatusCode.NotImplemented);
 
-                object[] many = result.Select(predicate)
+                object[] convertedValues = result.Select(toValueType)
                     .Where(e => e != null && e.GetType() == valueType).ToArray();
 
                 // This selects the generic single-argument Enumerable.OfType<T>, which turns the
@@ -803,7 +803,7 @@ internal static class BBPredicateBuilder
                     .First(method => method.Name == "OfType" && method.GetParameters().Length == 1 &&
                                      method.IsGenericMethod && method.GetGenericArguments().Length == 1)
                     .MakeGenericMethod(valueType);
-                var typedValues = oftypeMethod.Invoke(null, [many]);
+                var typedValues = oftypeMethod.Invoke(null, [convertedValues]);
                 if (Log.IsEnabled(LogEventLevel.Debug))
                     Log.Debug("ArrayType: {ArrayType}, ArrayValues: {ArrayValues} ", typedValues?.GetType(), typedValues);
 

@@ -340,10 +340,10 @@ internal static class BBPredicateBuilder
 
         // Reached for string properties, or when both typed attempts failed. The argument passed
         // to Contains must then be a string expression.
-        var list2 = codes.ToList();
-        var method2 = typeof(List<string>).GetMethod("Contains", [typeof(string)])
+        var codeList = codes.ToList();
+        var stringContains = typeof(List<string>).GetMethod("Contains", [typeof(string)])
                       ?? throw new AppException("Not Implemented Contains", HttpStatusCode.NotImplemented);
-        return Expression.Call(Expression.Constant(list2), method2, left);
+        return Expression.Call(Expression.Constant(codeList), stringContains, left);
     }
 
     private static Expression MakeString(Expression source)
@@ -653,7 +653,7 @@ internal static class BBPredicateBuilder
                 var valueType = Nullable.GetUnderlyingType(left.Type) ?? left.Type;
                 // Quotes are stripped again here because entries from a list or array have not
                 // passed through the split above.
-                var predicate = new Func<object?, object?>(v =>
+                var toValueType = new Func<object?, object?>(v =>
                 {
                     if (v is string str)
                     {
@@ -679,9 +679,9 @@ internal static class BBPredicateBuilder
 
                 // Only conversions that produce exactly the underlying type are kept, so entries
                 // that fail to convert are dropped silently instead of failing the filter.
-                var many = result.Select(predicate)
+                var convertedValues = result.Select(toValueType)
                     .Where(e => e != null && e.GetType() == valueType).ToList();
-                many.ForEach(e => { addMethod.Invoke(genericList, [e]); });
+                convertedValues.ForEach(e => { addMethod.Invoke(genericList, [e]); });
 
                 var method = listType.GetMethod("Contains", [valueType])
                              ?? throw new AppException("Not Implemented Contains", HttpStatusCode.NotImplemented);
@@ -694,12 +694,10 @@ internal static class BBPredicateBuilder
             {
                 // When there are no entries, "in" becomes a null test, with the left side lifted
                 // to nullable; an empty list on an int Age gives (int?)x.Age == null.
-                object? v = null;
-
                 if (Nullable.GetUnderlyingType(left.Type) is null)
                     left = Expression.Convert(left, typeof(Nullable<>).MakeGenericType(left.Type));
 
-                return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(v, left.Type), left.Type));
+                return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(null, left.Type), left.Type));
             }
         }
 
@@ -710,10 +708,10 @@ internal static class BBPredicateBuilder
             .Select(e => e.ToString())
             .ToList();
 
-        var method2 = typeof(List<string>).GetMethod("Contains", [typeof(string)])
+        var stringContains = typeof(List<string>).GetMethod("Contains", [typeof(string)])
                       ?? throw new AppException("Not Implemented Contains", HttpStatusCode.NotImplemented);
 
-        return Expression.Call(Expression.Constant(genericStr), method2, left);
+        return Expression.Call(Expression.Constant(genericStr), stringContains, left);
     }
 
     private static Expression MakeListV3(Expression left, Expression value)
@@ -771,7 +769,7 @@ internal static class BBPredicateBuilder
             if (result is not null && result.Count > 0)
             {
                 var valueType = Nullable.GetUnderlyingType(left.Type) ?? left.Type;
-                var predicate = new Func<object?, object?>(v =>
+                var toValueType = new Func<object?, object?>(v =>
                 {
                     if (v is string str)
                     {
@@ -795,7 +793,7 @@ internal static class BBPredicateBuilder
                 var addMethod = listType.GetMethod("Add", [valueType])
                                 ?? throw new AppException("Not Implemented Add", HttpStatusCode.NotImplemented);
 
-                object[] many = result.Select(predicate)
+                object[] convertedValues = result.Select(toValueType)
                     .Where(e => e != null && e.GetType() == valueType).ToArray();
 
                 // This selects the generic single-argument Enumerable.OfType<T>, which turns the
@@ -805,7 +803,7 @@ internal static class BBPredicateBuilder
                     .First(method => method.Name == "OfType" && method.GetParameters().Length == 1 &&
                                      method.IsGenericMethod && method.GetGenericArguments().Length == 1)
                     .MakeGenericMethod(valueType);
-                var typedValues = oftypeMethod.Invoke(null, [many]);
+                var typedValues = oftypeMethod.Invoke(null, [convertedValues]);
                 if (Log.IsEnabled(LogEventLevel.Debug))
                     Log.Debug("ArrayType: {ArrayType}, ArrayValues: {ArrayValues} ", typedValues?.GetType(), typedValues);
 
@@ -827,22 +825,20 @@ internal static class BBPredicateBuilder
             }
 
 
-            string? v = null;
-
             if (Nullable.GetUnderlyingType(left.Type) is null)
                 left = Expression.Convert(left, typeof(Nullable<>).MakeGenericType(left.Type));
 
-            return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(v, left.Type), left.Type));
+            return Expression.MakeBinary(ExpressionType.Equal, left, Expression.Convert(Expression.Constant(null, left.Type), left.Type));
         }
 
         // Trim removes every leading and trailing quote, not just one matching pair, so "''a''"
         // becomes a.
         var genericStr = result.Where(e => e != null).Select(e => e.ToString()?.Trim('\'')?.Trim('"')).ToList();
 
-        var method2 = typeof(List<string>).GetMethod("Contains", [typeof(string)])
+        var stringContains = typeof(List<string>).GetMethod("Contains", [typeof(string)])
                       ?? throw new AppException("Not Implemented Contains", HttpStatusCode.NotImplemented);
 
-        return Expression.Call(Expression.Constant(genericStr), method2, left);
+        return Expression.Call(Expression.Constant(genericStr), stringContains, left);
     }
 
     private class SubstExpressionVisitor : ExpressionVisitor

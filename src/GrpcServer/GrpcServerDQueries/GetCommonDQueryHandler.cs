@@ -48,7 +48,7 @@ public class GetCommonDQueryHandler
         // The let config must name at least one known entity; both branches below depend on it.
         if (letExpr.Count == 0)
         {
-            var errorResult = new BadRequestException(
+            throw new BadRequestException(
                 "No entity was found",
                 StatusCodes.Status400BadRequest,
                 null
@@ -66,8 +66,6 @@ public class GetCommonDQueryHandler
                     }
                 }
             };
-
-            throw errorResult;
         }
 
         // The third test keeps (PageIndex - 1) * PageSize within int range for Skip. For
@@ -116,13 +114,13 @@ public class GetCommonDQueryHandler
 
             System.Console.WriteLine(
                 Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToQueryString(
-                    (System.Linq.IQueryable)query
+                    query
                 )
             );
 
             // Counting runs on the grouped query before Skip/Take, so TotalItems covers every
             // group, not just the current page.
-            var result = new CommonPageInfoResDto
+            var pageInfo = new CommonPageInfoResDto
             {
                 PageIndex = request.PageIndex,
                 PageSize = request.PageSize,
@@ -131,20 +129,20 @@ public class GetCommonDQueryHandler
 
             // Ceiling division: 25 items at page size 10 give 2 + 1 = 3 pages, and 0 items give 0
             // pages.
-            result.TotalPages =
-                result.TotalItems / request.PageSize
-                + (result.TotalItems % request.PageSize == 0 ? 0 : 1);
+            pageInfo.TotalPages =
+                pageInfo.TotalItems / request.PageSize
+                + (pageInfo.TotalItems % request.PageSize == 0 ? 0 : 1);
 
             query = query.Skip((request.PageIndex - 1) * request.PageSize).Take(request.PageSize);
             System.Console.WriteLine("begin-query: ");
             System.Console.WriteLine(
                 Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToQueryString(
-                    (System.Linq.IQueryable)query
+                    query
                 )
             );
 
             System.Console.WriteLine("end-query: ");
-            return new GetCommonDQueryResult((await query.ToListAsync(cancellationToken)).ToList(), result);
+            return new GetCommonDQueryResult((await query.ToListAsync(cancellationToken)).ToList(), pageInfo);
         }
 
         // Only the first let entry picks the entity, and any further entries do not affect the

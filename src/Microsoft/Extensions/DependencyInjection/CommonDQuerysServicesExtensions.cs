@@ -86,9 +86,8 @@ namespace BuildingBlocks.GrpcServer.GrpcServerDQueries
             Console.WriteLine("end-query: ");
             var items = await finalQuery.ToListAsync(cancellationToken);
 
-            var result = new GetCommonDQueryResult(items.ToList().Select(f => (object)f).ToList()
+            return new GetCommonDQueryResult(items.ToList().Select(f => (object)f).ToList()
                 , pageInfo);
-            return result;
         }
 
         public static bool MapDefaultServer = true;

@@ -28,14 +28,14 @@ public static class LookupCommonEfExtensions
 		CancellationToken cancellationToken = default)
 	{
 		// gọi phiên bản generic qua reflection
-		var m = typeof(LookupCommonEfExtensions)
+		var genericMethod = typeof(LookupCommonEfExtensions)
 				.GetMethod(nameof(GetCommonLookupsQueryableAsync), BindingFlags.Static | BindingFlags.Public)!
 				.MakeGenericMethod(type);
 
 		// The array must list arguments in the generic method's parameter order, since Invoke
 		// binds by position. The cast holds because the nullable mark on the result does not
 		// change the runtime task type.
-		return (Task<IQueryable<CommonLookupResDto>?>)m.Invoke(null, new object?[]
+		return (Task<IQueryable<CommonLookupResDto>?>)genericMethod.Invoke(null, new object?[]
 		{
             _sp, filters, orders, ordersV3, filtersV3, search, ids, cancellationToken
 		})!;

@@ -34,8 +34,8 @@ internal static class BBEfCoreQueryableExtensions
         List<string> propNames = [];
 
         //先添加基类或者接口的属性
-        var tInhritPropers = tInhiritFrom.GetProperties();
-        foreach (var item in tInhritPropers)
+        var inheritedProperties = tInhiritFrom.GetProperties();
+        foreach (var item in inheritedProperties)
         {
             if (propNames.Any(f => f == item.Name) == false)
             {
@@ -225,22 +225,22 @@ internal static class BBEfCoreQueryableExtensions
                 //创建表达式
                 if (filterExpression == null)
                 {
-                    var filterExpression1 = BBPredicateBuilder.Build<TEntity>(
+                    var rulePredicate = BBPredicateBuilder.Build<TEntity>(
                         item.Rule.Field,
                         item!.Rule.Operator,
                         item!.Rule.Value, valueExpression,
                         parameters);
-                    if (filterExpression1 != null)
-                        expressions.Add(filterExpression1);
+                    if (rulePredicate != null)
+                        expressions.Add(rulePredicate);
                 }
                 else
                 {
-                    var filterExpression1 = BBPredicateBuilder.Build<TEntity>(filterExpression,
+                    var rulePredicate = BBPredicateBuilder.Build<TEntity>(filterExpression,
                             item!.Rule.Operator,
                             item!.Rule.Value, valueExpression,
                             parameters);
-                    if (filterExpression1 != null)
-                        expressions.Add(filterExpression1);
+                    if (rulePredicate != null)
+                        expressions.Add(rulePredicate);
                 }
             }
             // A rule on an unknown field or with an unconvertible value is left out (filter by ids rests on

@@ -19,10 +19,10 @@ public static class FilterV1ToV3Extensions
             mergedFilters.Rules.Add(new FilterRulesValue() { RuleSet = req.FiltersV3 });
 
         // V1 filters become one AND group, with each operator lowercased from its enum name.
-        var f = new FilterRuleSet { Condition = "AND" };
+        var v1Filters = new FilterRuleSet { Condition = "AND" };
 
         foreach (var filter in req.Filters ?? [])
-            f.Rules.Add(
+            v1Filters.Rules.Add(
                 new FilterRulesValue()
                 {
                     Rule = new FilterRule()
@@ -35,7 +35,7 @@ public static class FilterV1ToV3Extensions
 
         // This group is added even when there are no V1 filters, so the result can hold an empty
         // rule set.
-        mergedFilters.Rules.Add(new FilterRulesValue() { RuleSet = f });
+        mergedFilters.Rules.Add(new FilterRulesValue() { RuleSet = v1Filters });
 
         return mergedFilters;
     }

@@ -38,17 +38,17 @@ namespace BuildingBlocks.EFCore
             if (!GenericExtensions.IsCQRSCommand(typeof(TRequest)))
                 return await next();
 
-            var _dbFacadeResolver = _sp.GetService<IDbFacadeResolver>(); // resolve DbContext dynamically
+            var dbFacadeResolver = _sp.GetService<IDbFacadeResolver>(); // resolve DbContext dynamically
 
             // Without a registered resolver the command runs with no transaction at all.
-            if (_dbFacadeResolver is null)
+            if (dbFacadeResolver is null)
                 return await next();
 
-            var strategy = _dbFacadeResolver.Database.CreateExecutionStrategy();
+            var strategy = dbFacadeResolver.Database.CreateExecutionStrategy();
 
             // Captured once, before the strategy runs, so a retried attempt still treats the
             // request as outer or inner by the state it had on entry.
-            var isInnerTransaction = _dbFacadeResolver.Database.CurrentTransaction is not null;
+            var isInnerTransaction = dbFacadeResolver.Database.CurrentTransaction is not null;
 
             // if connection strategy is enabled, we need to execute the transaction in a strategy
             // all logic is in the context
@@ -57,8 +57,8 @@ namespace BuildingBlocks.EFCore
                 _logger.LogInformation("Starting transaction for {RequestType}", typeof(TRequest).Name);
                 // An outer request's transaction is reused rather than nested; a new one is begun
                 // only when none is open on this connection.
-                var transaction = _dbFacadeResolver.Database.CurrentTransaction ??
-                                  await _dbFacadeResolver.Database.BeginTransactionAsync(cancellationToken);
+                var transaction = dbFacadeResolver.Database.CurrentTransaction ??
+                                  await dbFacadeResolver.Database.BeginTransactionAsync(cancellationToken);
 
                 try
                 {
@@ -69,7 +69,7 @@ namespace BuildingBlocks.EFCore
                     {
                         // Inner requests flush pending changes before their own handler runs but
                         // never commit or dispose; the outer request owns the transaction.
-                        if (_dbFacadeResolver is DbContext dbContext1 && dbContext1.ChangeTracker.HasChanges())
+                        if (dbFacadeResolver is DbContext dbContext1 && dbContext1.ChangeTracker.HasChanges())
                         {
                             await dbContext1.SaveChangesAsync(cancellationToken);
                         }
@@ -82,7 +82,7 @@ namespace BuildingBlocks.EFCore
                     // So, the behaviors order is important, external transaction must be applied before this behavior
                     var response = await next();
 
-                    if (_dbFacadeResolver is DbContext dbContext && dbContext.ChangeTracker.HasChanges())
+                    if (dbFacadeResolver is DbContext dbContext && dbContext.ChangeTracker.HasChanges())
                     {
                         await dbContext.SaveChangesAsync(cancellationToken);
                     }
@@ -91,11 +91,11 @@ namespace BuildingBlocks.EFCore
                     var domainEvents = _sp.GetRequiredService<IDomainEventsAccessor>().DequeueUncommittedDomainEvents();
                     if (domainEvents.Count > 0)
                     {
-                        var _eventDispatcher = _sp.GetService<IEventDispatcher>();
+                        var eventDispatcher = _sp.GetService<IEventDispatcher>();
                         // With no dispatcher registered, dequeued events are dropped and the
                         // commit still proceeds.
-                        if (_eventDispatcher is not null)
-                            await _eventDispatcher.SendAsync(domainEvents, typeof(TRequest), cancellationToken);
+                        if (eventDispatcher is not null)
+                            await eventDispatcher.SendAsync(domainEvents, typeof(TRequest), cancellationToken);
                     }
 
                     // Commit comes after event dispatch, so work done by event handlers on the

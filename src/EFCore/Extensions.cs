@@ -347,9 +347,8 @@ public static class Extensions
                     await context.CreateEmptyDatabaseIfNotExistsAsync(cancellationToken);
                     if ((serviceDbOptions?.EnableTransferSchema ?? false) || context is IDbContextHasOldestSchema)
                     {
-                        Serilog.ILogger logger = Serilog.Log.Logger;
                         int transferSchemaResult = await context.TransferMigrationTableToNewSchemaAsync(cancellationToken);
-                        logger.Information(messageTemplate: "transfer schema {transferSchemaResult}", transferSchemaResult);
+                        Serilog.Log.Logger.Information(messageTemplate: "transfer schema {transferSchemaResult}", transferSchemaResult);
                     }
                 }
                 // Reached only after creation succeeded, so a retry after a later failure skips

@@ -20,11 +20,11 @@ public class CustomAggregateMethodCallTranslatorProvider : SqlServerAggregateMet
     /// </summary>
     public override SqlExpression? Translate(IModel model, MethodInfo method, EnumerableExpression source, IReadOnlyList<SqlExpression> arguments, IDiagnosticsLogger<DbLoggerCategory.Query> logger)
     {
-        var _pluginTranslators = new CustomAggregateMethodCallTranslatorPlugins(this.Dependencies);
+        var pluginTranslators = new CustomAggregateMethodCallTranslatorPlugins(this.Dependencies);
 
-        foreach (var tr in _pluginTranslators.Translators)
+        foreach (var translator in pluginTranslators.Translators)
         {
-            if (tr.Translate(method, source, arguments, logger) is { } result)
+            if (translator.Translate(method, source, arguments, logger) is { } result)
                 return result;
         }
 

@@ -6,10 +6,10 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BuildingBlocks.CommonDQueries.InternalPlugins;
 internal static class PluginValidationRulesExtensions
 {
-    public static Dictionary<string, object> GetEnumValues<Status>()
+    public static Dictionary<string, object> GetEnumValues<TEnum>()
     {
         var enumValues = new Dictionary<string, object>();
-        foreach (var val in Enum.GetValues(typeof(Status)))
+        foreach (var val in Enum.GetValues(typeof(TEnum)))
         {
             // The cast to int throws for enums whose underlying type is not int; TryAdd keeps the
             // first name when values repeat.

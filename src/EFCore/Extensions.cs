@@ -75,7 +75,7 @@ public static class Extensions
                 options.UseSqlServer(connectionString, dbOptions => dbOptions.MigrationsAssembly(typeof(TContext).Assembly.GetName().Name));
 
                 //https://docs.microsoft.com/en-us/ef/core/dbcontext-configuration/#avoiding-dbcontext-threading-issues
-                IEnumerable<IInterceptor> interceptorsFuncResult = new List<IInterceptor>() {
+                IEnumerable<IInterceptor> defaultInterceptors = new List<IInterceptor>() {
                     new AggregatesDomainEventsStorageInterceptor(sp, sp.GetRequiredService<IAggregatesDomainEventsRequestStorage>()),
                     new AuditInterceptor(sp,sp.GetRequiredService<ICurrentTenantAndUserProvider>())
                 };
@@ -83,7 +83,7 @@ public static class Extensions
                 // The result of interceptorsFunc replaces the defaults rather than adding to them,
                 // so it must include them to keep auditing and domain-event storage. A null result
                 // keeps the defaults.
-                options.AddInterceptors(interceptorsFunc?.Invoke(sp, interceptorsFuncResult) ?? interceptorsFuncResult);
+                options.AddInterceptors(interceptorsFunc?.Invoke(sp, defaultInterceptors) ?? defaultInterceptors);
 
                 // Runs last, so settings made here override the ones above.
                 dbContextBuilder?.Invoke(options, sp);
